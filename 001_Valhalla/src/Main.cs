@@ -109,6 +109,9 @@ public partial class Main : Node3D
     /// <summary>Wind direction override in radians.</summary>
     public float? WindOverride { get; set; }
     public GameData Data => _data;
+
+    /// <summary>True on a dedicated server (--server), which has no local player.</summary>
+    public bool IsServer => _serverPort != null;
     public WorldClock Clock { get; private set; } = new(8, 1200);
     private IReadOnlyDictionary<string, Core.Combat.WeaponSwing> _swingClips = new Dictionary<string, Core.Combat.WeaponSwing>();
 
@@ -482,7 +485,7 @@ public partial class Main : Node3D
         }
     }
 
-    public void StartWorld(int seed, float hours, double elapsedSeconds, float timeScale, bool streams, bool ledges)
+    public void StartWorld(int seed, float hours, double elapsedSeconds = 0, float timeScale = 1, bool streams = false, bool ledges = false)
     {
         Seed = seed;
         _terrain = TerrainGenerator.Create(_data, (uint)seed, streams, ledges);

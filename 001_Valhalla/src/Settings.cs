@@ -48,7 +48,7 @@ public static class Settings {
 	}
 
 	public static void SaveRoster() {
-		using var file = FileAccess.Open(RosterPath, FileAccess.ModeFlags.Write);
+		using var file = Godot.FileAccess.Open(RosterPath, Godot.FileAccess.ModeFlags.Write);
 		if (file is null) return;
 		file.StoreString(Roster.ToJson());
 	}
@@ -65,8 +65,8 @@ public static class Settings {
 			ServerAddress = (string)cfg.GetValue("server", "address", ServerAddress);
 			ServerPassword = (string)cfg.GetValue("server", "password", ServerPassword);
 		}
-		if (FileAccess.FileExists(RosterPath))
-			Roster = CharacterRoster.FromJson(FileAccess.GetFileAsString(RosterPath));
+		if (Godot.FileAccess.FileExists(RosterPath))
+			Roster = CharacterRoster.FromJson(Godot.FileAccess.GetFileAsString(RosterPath));
 		if (MachineId == "") {
 			MachineId = Guid.NewGuid().ToString("N");
 			Save();

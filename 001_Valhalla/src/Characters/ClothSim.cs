@@ -20,19 +20,26 @@ public partial class ClothSim : SkeletonModifier3D
     private const float ParticleSpeed = 3f;
     private const float SpringAttenuation = 0.8f;
     private const float FlutterMost = 4f;
-    private static readonly (float Reaction, float Speed, float Wavelength) Wave;
+    /// <summary>The mantle's travelling wave: its push (m/s²), its speed (rad/s) and its length in points. --clothwave=reaction,speed,wavelength</summary>
+    private static readonly (float Reaction, float Speed, float Wavelength) Wave = Args("--clothwave=", 12f, 9f, 3f) is [var reaction, var speed, var wavelength] ? (reaction, speed, wavelength) : default;
     private const float BendSoft = 0.5f;
     private const float TopBend = 1.5f;
     private Vector3 _felt;
-    private static readonly float Follow;
-    private static readonly float MaxBend;
-    private static readonly float WindFelt;
+    /// <summary>The share of the body's motion a mantle point takes along without gaining speed; 0 leaves it to the spring. --clothfollow=</summary>
+    private static readonly float Follow = Args("--clothfollow=", 0.6f)[0];
+    /// <summary>Radians a mantle link may bend against the one above before the bend is softened. --clothbend=</summary>
+    private static readonly float MaxBend = Args("--clothbend=", 0.55f)[0];
+    /// <summary>Scales the wind the cloth feels. --clothwind=</summary>
+    private static readonly float WindFelt = Args("--clothwind=", 1f)[0];
     private const float StepSeconds = 0.011111111f;
     private Vector3? _lastOrigin;
     private float _time;
-    private static readonly (float, float, float, float) MantlePull;
-    private static readonly (float, float, float) EarPull;
-    private static readonly (float, float, float, float) SleevePull;
+    /// <summary>Mantle: pull at the root and at the hem, drag, and how fast the air reaches it. --mantle=root,hem,drag,air</summary>
+    private static readonly (float, float, float, float) MantlePull = Args("--mantle=", 40f, 14f, 0.12f, 3f) is [var mRoot, var mHem, var mDrag, var mAir] ? (mRoot, mHem, mDrag, mAir) : default;
+    /// <summary>Ear flaps: pull at the root and at the tip, and drag. --ear=root,tip,drag</summary>
+    private static readonly (float, float, float) EarPull = Args("--ear=", 12f, 5f, 0.2f) is [var eRoot, var eTip, var eDrag] ? (eRoot, eTip, eDrag) : default;
+    /// <summary>Sleeves: pull at the shoulder and at the cuff, drag, and gravity. --sleeve=shoulder,cuff,drag,gravity</summary>
+    private static readonly (float, float, float, float) SleevePull = Args("--sleeve=", 14f, 7f, 0.2f, 4f) is [var sRoot, var sCuff, var sDrag, var sGravity] ? (sRoot, sCuff, sDrag, sGravity) : default;
     private const float BehindSpine = 0.07f;
     private const float OverGap = 0.04f;
     private const float OverWidth = 0.16f;
@@ -40,6 +47,14 @@ public partial class ClothSim : SkeletonModifier3D
     private const float OverGives = 0.35f;
 
     private static string? Arg(string prefix) => OS.GetCmdlineUserArgs().FirstOrDefault(a => a.StartsWith(prefix))?[prefix.Length..];
+
+    /// <summary>The comma-separated numbers given after <paramref name="prefix"/> on the command line; each one missing or unreadable keeps its default.</summary>
+    private static float[] Args(string prefix, params float[] defaults)
+    {
+        var given = Arg(prefix)?.Split(',') ?? [];
+        return defaults.Select((fallback, i) => i < given.Length
+            && float.TryParse(given[i], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : fallback).ToArray();
+    }
 
     /// <summary>0..1: the wind strength added to the breeze the cloth
     /// feels.</summary>

@@ -480,6 +480,10 @@ public partial class Interaction : Node
     /// </summary>
     bool ClickMode => Settings.Controls == ControlScheme.ClickToMove && Player?.CameraRig?.ThirdPerson != true;
 
+    /// <summary>True while the left button would work a resource: the hovered one when clicking to move, the
+    /// one in front otherwise. Combat stays idle meanwhile.</summary>
+    public bool AimingAtWork => ClickMode ? _hovered != null || _hoveredLog != null : _frontNode != null || _frontLog != null;
+
     void WalkTo(bool clickMode)
     {
         if (!clickMode || Player == null) return;

@@ -466,7 +466,7 @@ public partial class Player : CharacterBody3D
         // display 950 ms only under AutoMove and otherwise none, a known swing its own length, any
         // other blow 1100 ms, anything else 700 ms.
         _faceLockedUntil = Time.GetTicksMsec() + (ulong)(pick ? 900
-            : speed > 1 ? 450 : displaying ? (AutoMove ? 950 : 0) : swung != null ? (ulong)(swung.Length * 1000) : madeSwing ? 1100 : 700);
+            : speed > 1 ? 450 : displaying ? (AutoMove ? 950UL : 0UL) : swung != null ? (ulong)(swung.Length * 1000) : madeSwing ? 1100UL : 700UL);
         if (madeSwing)
         {
             // A blow lasts exactly as long as the face lock, so Swinging, Rooted and SwingLeft all
@@ -552,16 +552,124 @@ public partial class Player : CharacterBody3D
         if (host)
         {
             Simulate(Dead ? PlayerInput.None : RemoteInput, dt);
-            PlayerInput remote = RemoteInput;
             // One-off presses are cleared, so a tick without fresh input does not jump or roll
             // again.
-            remote.Jump = false;
-            remote.Dodge = false;
-            RemoteInput = remote;
+            RemoteInput = RemoteInput with { Jump = false, Dodge = false };
             return;
         }
         // A client draws other bodies from what the host sends.
         FollowSnapshot(dt);
+    }
+
+    /// <summary>How long a roll pressed while he cannot roll yet waits for its chance.</summary>
+    private const ulong DodgeQueueMs = 300;
+
+    /// <summary>
+    /// One tick of the body under an input: the roll, the lunge or the walk, gravity and the jump or
+    /// floating while swimming, the slide with its step up, then where he faces and looks, the guard and
+    /// the rig.
+    /// </summary>
+    private void Simulate(PlayerInput input, float dt)
+    {
+        ulong now = Time.GetTicksMsec();
+        var move = input.Move.LimitLength();
+        bool moving = move.LengthSquared() > 0.04f;
+        bool onFloor = IsOnFloor();
+        bool supported = onFloor || Supported();
+        _sinceSupport = supported ? 0 : _sinceSupport + dt;
+        float? floatAt = Float(supported, moving, dt);
+
+        // A roll pressed mid-blow, mid-roll or in the air is held a moment and taken when he is free.
+        if (input.Dodge && HasStamina(DodgeCost))
+        {
+            _dodgeQueuedUntil = now + DodgeQueueMs;
+            _queuedMove = move;
+        }
+        if (now < _dodgeQueuedUntil && !Rooted && !Dodging && !Swimming && _sinceSupport < CoyoteTime && HasStamina(DodgeCost))
+        {
+            _dodgeQueuedUntil = 0;
+            StartDodge(input with { Move = _queuedMove });
+        }
+
+        // No sprint while winded, afloat, on guard or planted in a blow.
+        bool sprinting = input.Sprint && moving && !_winded && Stamina > 0 && !Swimming && !Steady && !Rooted;
+        TickStamina(input, dt, sprinting);
+
+        var velocity = Velocity;
+        var along = new Vector3(move.X, 0, move.Y);
+        Vector3 flat;
+        if (Dodging)
+        {
+            // This tick's share of the roll's distance along its curve, as a speed; u is where the
+            // roll stands at the end of the tick.
+            float u = 1 - ((_dodgeUntil - now) / 1000f - dt) / DodgeSeconds;
+            flat = _dodgeDirection * (DodgeAt(u) - DodgeAt(u - dt / DodgeSeconds)) * DodgeDistance / dt;
+        }
+        else if (now < _lungeUntil) flat = _lungeDirection * SprintSpeed;
+        else
+        {
+            float speed = Rooted ? 0 : Swimming ? SwimSpeed : Steady ? GuardSpeed(along) : sprinting ? SprintSpeed : WalkSpeed;
+            flat = new Vector3(velocity.X, 0, velocity.Z).Lerp(along * speed, 1 - Mathf.Exp(-Acceleration * dt));
+        }
+        velocity.X = flat.X;
+        velocity.Z = flat.Z;
+
+        // Afloat he is eased to the float line instead of falling.
+        if (floatAt is float line) velocity.Y = (line - GlobalPosition.Y) * (1 - Mathf.Exp(-Acceleration * dt)) / dt;
+        else if (!onFloor) velocity.Y -= Gravity * dt;
+        // A jump still counts a moment after the ground has gone from under him.
+        if (input.Jump && floatAt == null && !Rooted && !Dodging && _sinceSupport < CoyoteTime)
+        {
+            velocity.Y = JumpVelocity;
+            _sinceSupport = CoyoteTime;
+        }
+
+        Velocity = velocity;
+        var step = flat * dt;
+        MoveAndSlide();
+        StepUp(step);
+        FreeIfTrapped(dt);
+
+        // An action turns him to its target while its face lock lasts; a roll keeps him facing the roll.
+        if (now >= _faceLockedUntil) _actionYaw = null;
+        float yaw = _model.Rotation.Y;
+        float? want = null;
+        if (!Dead && !Dodging)
+        {
+            if (now < _faceLockedUntil) want = _actionYaw;
+            else if (input.HasFace && (Steady || !moving))
+            {
+                // Standing, the head looks first and the body turns only once the look is past what
+                // the neck allows, then all the way round. On guard he faces it outright.
+                float off = Mathf.Abs(Mathf.AngleDifference(yaw, input.FaceYaw));
+                _turningToLook = off > TurnedToLook && (_turningToLook || off > FreeLook);
+                if (Steady || _turningToLook) want = input.FaceYaw;
+            }
+            else
+            {
+                _turningToLook = false;
+                if (moving) want = Mathf.Atan2(move.X, move.Y);
+            }
+        }
+        if (want is float w)
+            _model.Rotation = new Vector3(0, Mathf.LerpAngle(yaw, w, 1 - Mathf.Exp(-TurnSharpness * dt)), 0);
+        HeadYaw = !Dodging && input.HasFace
+            && Mathf.Abs(Mathf.AngleDifference(_model.Rotation.Y, input.FaceYaw)) <= FreeLook ? input.FaceYaw : float.NaN;
+
+        // The guard is up while asked for, unless rolling, afloat, mid-blow, aiming, two-handed or
+        // knocked aside.
+        ShowBlocking(input.Block && !Dodging && !Swimming && !Swinging && !AimingBow && !HoldsTwoHanded
+            && now >= _guardDownUntil);
+
+        if (_viking != null)
+        {
+            _viking.Guarding = Blocking || AimingBow;
+            if (AimingBow) _viking.AimBow(true);
+            // Walking down over bumps and steps is not a fall.
+            _viking.OnFloor = IsOnFloor() || Velocity.Y <= 0 && NearGround();
+        }
+        _viking?.SetMotion(Velocity);
+        _viking?.LookToward(Dead ? null : HeadDirection(HeadYaw));
     }
 
     private const float CoyoteTime = 0.15f;

@@ -145,7 +145,7 @@ public partial class Creature : CharacterBody3D
 	private Vector3 _lastAt;
 	private bool _hasSnapshot;
 
-	public static Creature Create(CreatureDef def, long id, Vector3 position, float maxHealth, CreatureBrain brain)
+	public static Creature Create(CreatureDef def, long id, Vector3 position, float maxHealth, CreatureBrain brain = null)
 	{
 		var creature = new Creature
 		{
@@ -305,9 +305,9 @@ public partial class Creature : CharacterBody3D
 		if (Dead || Brain == null) return default;
 		// With MaxHealth at 0 the brain is told full health instead of dividing by zero.
 		var command = Brain.Think(new System.Numerics.Vector2(GlobalPosition.X, GlobalPosition.Z), players, now, MaxHealth > 0 ? Health / MaxHealth : 1);
-		// Resting or asleep, it regains 0.5% of max health a second, so 100 max gives 0.5 a
+		// Resting idle, it regains 0.5% of max health a second, so 100 max gives 0.5 a
 		// second.
-		if (Brain.State == BrainState.Resting || Brain.State == BrainState.Asleep) Health = Mathf.Min(MaxHealth, Health + MaxHealth * 0.005f * dt);
+		if (Brain.State == BrainState.Idle) Health = Mathf.Min(MaxHealth, Health + MaxHealth * 0.005f * dt);
 		// Recovering from a blow, or laid flat by it: no moves of its own.
 		if (now < StaggerUntil || Stun.Stunned(now))
 			command = new BrainCommand(System.Numerics.Vector2.Zero, 0f);
@@ -406,7 +406,7 @@ public partial class Creature : CharacterBody3D
 	{
 		// A shorter request never cuts short a longer showing already under way.
 		_labelUntil = Math.Max(_labelUntil, Time.GetTicksMsec() / 1000.0 + seconds);
-		_label.Modulate = Def.Behavior == "hostile" || Brain?.State == BrainState.Fleeing
+		_label.Modulate = Def.Behavior == "hostile" || Brain?.State == BrainState.Flee
 			? new Color(1f, 0.6f, 0.5f) : new Color(1f, 0.95f, 0.85f);
 	}
 

@@ -236,7 +236,7 @@ public partial class CreatureManager : Node3D
 		// The creature's own id and any fighting creature are skipped as targets. With no target
 		// left, neither the call nor the assist happens.
 		if (brain.Threat.Target(now, id => id != creature.Id
-			&& Get(id)?.Brain is { State: BrainState.Attack }) is not { } target)
+			&& Get(id)?.Brain is { State: BrainState.Engage }) is not { } target)
 			return;
 		var position = new System.Numerics.Vector2(
 			creature.GlobalPosition.X, creature.GlobalPosition.Z);
@@ -257,7 +257,7 @@ public partial class CreatureManager : Node3D
 			var others = living.Select(c => new SocialAggro.Other(c.Id,
 				new System.Numerics.Vector2(
 					c.GlobalPosition.X, c.GlobalPosition.Z),
-				c.Def.Faction, c.Brain.State == BrainState.Attack));
+				c.Def.Faction, c.Brain.State == BrainState.Engage));
 			AnswerCall(SocialAggro.Joiners(position, faction, creature.Def.AssistRadius, others,
 				(a, b) => Clear(creature,
 					Ground(a, 1.5f), Ground(b, 1.5f))).Select(Get).OfType<Creature>());
@@ -650,7 +650,7 @@ public partial class CreatureManager : Node3D
 			// Sleeping removes the members without a kill, so RespawnAt is unchanged. The group
 			// can wake again on the next pass if a player comes near.
 			bool allFar = living.All(c => players.All(p => p.DistanceTo(c.GlobalPosition) > SleepDistance));
-			if (!allFar || living.Any(c => c.Brain?.State == BrainState.Attack))
+			if (!allFar || living.Any(c => c.Brain?.State == BrainState.Engage))
 				continue;
 			foreach (var creature in living)
 			{

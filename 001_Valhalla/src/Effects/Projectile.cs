@@ -16,9 +16,9 @@ public partial class Projectile : Node3D
 
     /// <summary>An arrow, shown as the real arrow model as it flies, and left for a while
     /// where it lands.</summary>
-    public static void LaunchArrow(Node parent, Vector3 from, Vector3 to, float speed, Action arrive)
+    public static void LaunchArrow(Node parent, Vector3 from, Vector3 to, float speed, Action onArrive)
     {
-        Launch(parent, from, to, speed, new Color(0.95f, 0.92f, 0.85f), 0.025f, 0f, arrive);
+        Launch(parent, from, to, speed, new Color(0.95f, 0.92f, 0.85f), 0.025f, 0f, onArrive);
         // Launch has just appended the shot to the parent, so it is the last child.
         Projectile projectile = parent.GetChild(parent.GetChildCount() - 1) as Projectile;
         // A missing model leaves the cache null, so the file is checked again on every call. The
@@ -59,15 +59,15 @@ public partial class Projectile : Node3D
     }
 
     public static void Launch(Node parent, Vector3 from, Vector3 to, float speed,
-        Color color, float size, float light, Action arrive)
+        Color color, float size = 0.06f, float light = 0f, Action onArrive = null, float arriveSeconds = 0.05f, float maxSeconds = float.MaxValue)
     {
-        // Flight time is distance over speed. 20 m at 40 m/s takes 0.5 s. The 0.05 s floor applies
+        // Flight time is distance over speed. 20 m at 40 m/s takes 0.5 s. The arriveSeconds floor (0.05 s unless given) applies
         // when from and to coincide.
         Projectile shot = new()
         {
             _from = from, _to = to,
-            _duration = Mathf.Max(from.DistanceTo(to) / speed, 0.05f),
-            _arrive = arrive,
+            _duration = Mathf.Clamp(from.DistanceTo(to) / speed, arriveSeconds, maxSeconds),
+            _arrive = onArrive,
         };
         parent.AddChild(shot);
         shot.GlobalPosition = from;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Godot;
 using Valhalla.Audio;
+using Noise = Valhalla.Audio.Noise;
 
 namespace Valhalla.Effects;
 
@@ -16,7 +17,7 @@ public static class SoundBank
     private const int Rate = 22050;
     private const string Folder = "res://assets/sounds/";
 
-    public static void Play(Node parent, string name, Vector3 at, float volumeDb = 0f, float pitch = 1f)
+    public static void Play(Node parent, string name, Vector3 at, float volume = 0f, float pitch = 1f)
     {
         var clips = Clips(name);
         AudioStream stream;
@@ -34,7 +35,7 @@ public static class SoundBank
             // Pitch varies by ±3% and volume by ±1 dB only for recorded clips. The cached
             // synthesised stream plays the same way every time.
             pitch *= (float)GD.RandRange(0.97, 1.03);
-            volumeDb += (float)GD.RandRange(-1.0, 1.0);
+            volume += (float)GD.RandRange(-1.0, 1.0);
         }
         else stream = Get(name);
         var player = new AudioStreamPlayer3D
@@ -42,7 +43,7 @@ public static class SoundBank
             Stream = stream,
             UnitSize = 5f,
             MaxDistance = 45f,
-            VolumeDb = volumeDb,
+            VolumeDb = volume,
             PitchScale = pitch,
             Autoplay = true
         };
@@ -92,7 +93,7 @@ public static class SoundBank
             for (int i = 0; i < clips.Length; i++)
             {
                 var f = $"{n}_{i}.wav";
-                File.WriteAllBytes(Path.Combine(dir, f), FileAccess.GetFileAsBytes(Folder + f));
+                File.WriteAllBytes(Path.Combine(dir, f), Godot.FileAccess.GetFileAsBytes(Folder + f));
                 html.Append($"<audio controls src=\"{f}\"></audio>");
             }
             html.Append($"<span class=\"tag\">syntes</span><audio controls src=\"{n}.wav\"></audio></div>");

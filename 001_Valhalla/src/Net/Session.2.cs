@@ -154,6 +154,16 @@ public partial class Session : Node
 			Rpc(MethodName.ArrowLaunched, id, from, velocity);
 	}
 
+	/// <summary>
+	/// The drawn arrow leaves the bow, with the damage fixed when the shot was called. A shooter who has
+	/// left the game in the meantime shoots nothing.
+	/// </summary>
+	void LooseArrow(long peer, AbilityDef ability, Vector3 at, Vector3 aim, float dealt)
+	{
+		if (!_players.TryGetValue(peer, out var player) || !_states.TryGetValue(peer, out var state)) return;
+		Loose(peer, player, state.Skills, ability, dealt, aim);
+	}
+
 	[Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
 	void ArrowLaunched(int id, Vector3 from, Vector3 velocity)
 	{
@@ -220,6 +230,44 @@ public partial class Session : Node
 			Gain(peer, skills, ability.Skill, 1.5f);
 		});
 	}
+
+	/// <summary>
+	/// True when the creature is caught by a sweep from <paramref name="at"/>: all round within a nova's
+	/// reach, or within a cleave's reach in the arc ahead toward the aim.
+	/// </summary>
+	static bool InSweep(AbilityDef ability, Vector3 at, Vector3 aim, Creature creature)
+	{
+		float reach = ability.Radius > 0f ? ability.Radius : ability.Range;
+		if (creature.GapTo(at) > reach) return false;
+		if (ability.Kind == "nova") return true;
+		var ahead  = new Vector2(aim.X - at.X, aim.Z - at.Z);
+		var toward = new Vector2(creature.GlobalPosition.X - at.X, creature.GlobalPosition.Z - at.Z);
+		// An aim on the caster, or a creature right on top of him, leaves no side to judge: it is caught.
+		// Otherwise the arc is 120° wide.
+		return ahead.Length() < 0.5f || toward.Length() < 0.1f || ahead.Normalized().Dot(toward.Normalized()) > 0.5f;
+	}
+
+	/// <summary>
+	/// A cleave or nova lands: everything in the sweep takes the blow, unless the swing it belonged to was
+	/// cut short or followed by another.
+	/// </summary>
+	void LandSweep(long peer, Player player, AbilityDef ability, Vector3 at, Vector3 aim, float dealt, int serial, bool heavy)
+	{
+		if (!IsInstanceValid(player) || CombatOf(peer).Dead || player.SwingSerial != serial || !player.Swinging
+			|| !_states.TryGetValue(peer, out var state)) return;
+		var creatures = Main!.Creatures;
+		Effect(ability.Visual, at, at);
+		float stagger = StaggerSeconds(ability.Power);
+		var struck = creatures.Alive.Where(creature => InSweep(ability, at, aim, creature)).ToList();
+		foreach (var creature in struck)
+			creatures.DamageCreature(creature.Id, peer, dealt, ability.Threat, stagger, heavy);
+		if (struck.Count == 0) return;
+		Feel(peer, heavy ? "hit_heavy" : "hit", struck[0].Id);
+		Gain(peer, state.Skills, ability.Skill, 1.5f);
+	}
+
+	/// <summary>True when the player stands within <paramref name="r"/> of the point.</summary>
+	static bool InReach(Player player, Vector3 at, float r) => player.GlobalPosition.DistanceTo(at) <= r;
 
 	int SendShockwave(long peer, SkillSet skills, AbilityDef ability, ItemDef weapon, Shockwave wave, Vector3 blade, Creature? struck)
 	{

@@ -7,7 +7,6 @@ using Valhalla.Characters;
 using Valhalla.Core.Data;
 using Valhalla.Core.Gameplay;
 using Valhalla.Effects;
-using Valhalla.Effects.Impacts;
 using Valhalla.Core.World;
 using Valhalla.World;
 using Material = Valhalla.Effects.Impacts.Material;
@@ -446,7 +445,14 @@ public partial class Session : Node
             if (Networked) Rpc(nameof(PlayerAction), peer, action, struck);
             // The delay is the swing being judged. A next attempt earlier than this needs
             // HeavySwinging's own guard too.
-            Later(0.55f, () => Work(peer, player, state, placed, def, nodeId, byHand));
+            Later(0.55f, () =>
+            {
+                Work(peer, player, state, placed, def, nodeId, byHand);
+                // Work only trains the skill on these: a deposit breaks where the blade lands, a
+                // boulder is hewn open.
+                if (def.Pieces) StrikeDeposit(peer, placed, nodeId, struck);
+                else if (def.Hewn) HewBoulder(peer, player, placed, nodeId, struck);
+            });
             return;
         }
 
@@ -557,6 +563,47 @@ public partial class Session : Node
         Later(0.55f, () => WorkLog(peer, player, state, log, def, second));
     }
 
+    // The blow lands on the log as it lies now: what a cut section yields falls where the section
+    // was, and a log cut through in the middle falls apart into its sections.
+    private void WorkLog(long peer, Player player, (Inventory Inventory, SkillSet Skills) state, FelledLog log,
+        ResourceNodeDef def, int piece)
+    {
+        // The log may have been cut up, or the chopper gone, while the axe was in the air.
+        if (!IsInstanceValid(player) || Changes.Log(log.Id) is not { } lying) return;
+        var data = Main!.Data;
+        var (x, z) = lying.PieceCenter(piece);
+        var outcome = Logs.Chop(data, def, lying, state.Inventory, state.Skills, _random, x, z);
+        if (outcome.Message != "" || outcome.LevelUp)
+            Tell(peer, outcome.LevelUp ? $"{outcome.Message} · {data.Skills[outcome.Skill!].Name} {state.Skills.Level(outcome.Skill!)}!" : outcome.Message);
+        if (!outcome.Ok) return;
+
+        var (cx, cy, cz) = lying.PieceCenter3(outcome.CutPiece);
+        var at = new Vector3(cx, cy, cz);
+        ImpactEverywhere(TerrainWorld.NoNode, at, player.GlobalPosition + Vector3.Up * 1.3f, Material.Wood, 0f);
+        foreach (var (item, amount) in outcome.Items) AddDropEverywhere(item, amount, at);
+        if (outcome.Log is not { } rest) RemoveLogEverywhere(log.Id);
+        else if (ContiguousRun(rest.Left)) SetLogEverywhere(rest);
+        else
+        {
+            // The sections either side of the gap no longer hold together: each goes its own way,
+            // nudged away from the cut.
+            RemoveLogEverywhere(log.Id);
+            foreach (var part in Logs.Split(rest, Changes.NextLogId))
+            {
+                var (px, _, pz) = part.PieceCenter3(0);
+                SetLogEverywhere(part, push: new Vector3(px - cx, 0, pz - cz).Normalized() * 0.5f, loose: true);
+            }
+        }
+        SendState(peer);
+    }
+
+    // True when the set bits are one unbroken run, e.g. 0b0110 but not 0b0101.
+    private static bool ContiguousRun(int bits)
+    {
+        bits >>= System.Numerics.BitOperations.TrailingZeroCount(bits);
+        return (bits & (bits + 1)) == 0;
+    }
+
     private void SetLogEverywhere(FelledLog log, bool falling = false, Vector3? push = null, bool loose = false)
     {
         Main!.Terrain.AddLog(log, falling, push, loose);
@@ -609,7 +656,7 @@ public partial class Session : Node
     // One sending covers everyone and a late joiner alike, because a log carries every fact
     // of what was cut off it: its log trunk (`Roll`) is how the joiner's own copy hangs in
     // `_logTrunks` at all rather than rendering the wrong rung of the family.
-    private void SendLog(FelledLog log, bool falling, long? to = null)
+    private void SendLog(FelledLog log, bool falling = false, long? only = null)
     {
         // The order must match the indices LogSet reads back: falling is at 9, Roll at 10 and Tree
         // at 11.
@@ -620,7 +667,7 @@ public partial class Session : Node
             log.Pieces, log.Left, log.Hits, falling, log.Roll, log.Tree
         };
         // A given peer gets the log on its own, for a late joiner. Otherwise everyone gets it.
-        if (to is long p) RpcId(p, nameof(LogSet), data);
+        if (only is long p) RpcId(p, nameof(LogSet), data);
         else Rpc(nameof(LogSet), data);
     }
 

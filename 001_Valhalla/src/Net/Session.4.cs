@@ -17,7 +17,7 @@ namespace Valhalla.Net;
 /// </summary>
 public partial class Session : Node
 {
-    private void BeginAsHost(bool withLocalPlayer = true)
+    private void BeginAsHost(bool integrated = true)
     {
         Main.Terrain.Changes = Changes;
         SimulateLogs();
@@ -39,7 +39,7 @@ public partial class Session : Node
         }
         else Main.StartWorld(Main.Seed, Main.StartHour, streams: true, ledges: true);
         // A dedicated server is just the world, with no local player.
-        if (!withLocalPlayer)
+        if (!integrated)
         {
             if (save is null) SaveNow();          // a fresh world gets a file from the start
             return;
@@ -123,7 +123,7 @@ public partial class Session : Node
         if (!_playerIds.TryGetValue(peer, out var playerId)) return;
         if (!_states.TryGetValue(peer, out var state)) return;
         var p = player.GlobalPosition;
-        _saved![playerId] = SaveGame.CapturePlayer(state.inventory, state.skills,
+        _saved![playerId] = SaveGame.CapturePlayer(state.Inventory, state.Skills,
             p.X, p.Y, p.Z, _looks.GetValueOrDefault(peer), ClassesOf(peer), _hands.GetValueOrDefault(peer),
             _worn.GetValueOrDefault(peer) as System.Collections.Generic.IReadOnlyDictionary<string, string>);
     }

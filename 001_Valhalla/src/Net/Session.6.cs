@@ -131,7 +131,7 @@ public partial class Session : Node
 			else { DigHere(point.X, point.Z); if (Networked) Rpc(MethodName.GroundDug, point.X, point.Z); }
 		});
 		// Skill is gained at once, before the delayed blow lands.
-		Gain(peer, state.skills, "mining", CarveOut);
+		Gain(peer, state.Skills, "mining", CarveOut);
 	}
 
 	/// <summary>Carves a hollow where the blade struck, relays it, and drops
@@ -192,7 +192,7 @@ public partial class Session : Node
 			if (Networked) Rpc(MethodName.RockOpened, rock.Id, rock.Planes, rock.Box);
 		}
 		// The best pickaxe carried sets the carve radius.
-		var tier = Rules.BestTool(data, state.inventory, "pickaxe")?.ToolTier ?? 0;
+		var tier = Rules.BestTool(data, state.Inventory, "pickaxe")?.ToolTier ?? 0;
 		var radius = CarveRadius + CarveRadiusPerTier * tier;
 		var toward = blade - (player.GlobalPosition + Vector3.Up * 1.3f);
 		toward = toward.LengthSquared() > 0.01f ? toward.Normalized() : Vector3.Forward;
@@ -377,13 +377,13 @@ public partial class Session : Node
 		if (HoeModeStone[modeIndex] > 0)
 		{
 			var cost = new Dictionary<string, int> { ["stone"] = HoeModeStone[modeIndex] };
-			if (!state.inventory.Has(cost))
+			if (!state.Inventory.Has(cost))
 			{
 				Tell(peer, $"{HoeModeNames[modeIndex]} kräver {HoeModeStone[modeIndex]} sten");
 				return;
 			}
 			// The updated inventory is pushed back to the peer.
-			state.inventory.Remove(cost);
+			state.Inventory.Remove(cost);
 			SendState(peer);
 		}
 		var terrain = Main.WorldTerrain;
@@ -401,7 +401,7 @@ public partial class Session : Node
 			HoeHere(point, height, modeIndex, cave);
 			if (Networked) Rpc(MethodName.GroundHoed, point, height, modeIndex, cave);
 		});
-		Gain(peer, state.skills, "building", 0.2f);
+		Gain(peer, state.Skills, "building", 0.2f);
 	}
 
 	private void HoeHere(Vector3 point, float height, int modeIndex, bool cave)

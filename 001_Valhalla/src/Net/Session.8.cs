@@ -33,7 +33,7 @@ public partial class Session : Node
 
     private readonly Dictionary<long, Player> _players = new();
     private readonly Dictionary<long, int> _looks = new();
-    private readonly Dictionary<long, (Inventory inventory, SkillSet skills)> _states = new();
+    private readonly Dictionary<long, (Inventory Inventory, SkillSet Skills)> _states = new();
     private readonly Dictionary<(long, string), ulong> _lastAction = new();
     private readonly System.Random _random = new();
     private readonly Dictionary<long, string> _playerIds = new();

@@ -8,9 +8,7 @@ using Valhalla.Characters;
 using Valhalla.Core.Characters;
 using Valhalla.Core.Data;
 using Valhalla.Core.Gameplay;
-using Valhalla.Core.Networking;
 using Valhalla.Core.World;
-using Valhalla.Interface;
 using Valhalla.World;
 
 namespace Valhalla.Net;

@@ -2,22 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
-using Valhalla.Cli;
-using Valhalla.Core.Building;
-using Valhalla.Core.CharacterModel;
 using Valhalla.Core.Combat;
-using Valhalla.Core.Crafting;
 using Valhalla.Core.Data;
-using Valhalla.Core.Fixtures;
 using Valhalla.Core.Gameplay;
 using Valhalla.Core.World;
-using Valhalla.Core.WorldMap;
-using Valhalla.Core.Fishing;
-using Valhalla.Core.Food;
 using Valhalla.Creatures;
 using Valhalla.UI;
 using Valhalla.World;
 using Valhalla.Characters;
+using Json = Valhalla.Core.Data.Json;
 
 namespace Valhalla.Net;
 
@@ -179,7 +172,7 @@ public partial class Session : Node
     /// <summary>
     /// Players without a combat entry yet are reported as alive.
     /// </summary>
-    public IEnumerable<(long, Vector3, bool)> CombatTargets() =>
+    public IEnumerable<(long Peer, Vector3 Position, bool Alive)> CombatTargets() =>
         _players.Select(p => (p.Key, p.Value.GlobalPosition, !(_combat.GetValueOrDefault(p.Key)?.Dead ?? false)));
 
     public Vector3? PlayerPosition(long peer) =>

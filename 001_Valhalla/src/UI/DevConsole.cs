@@ -356,7 +356,7 @@ public partial class DevConsole : CanvasLayer
         };
         edit.AddThemeFontSizeOverride("font_size", 16);
         edit.AddThemeStyleboxOverride("normal", StartScreen.Painted(6));
-        edit.AddThemeStyleboxOverride("focus", StartScreen.Painted(6, focused: true));
+        edit.AddThemeStyleboxOverride("focus", StartScreen.Painted(6, focus: true));
         edit.AddThemeColorOverride("font_color", StartScreen.Text);
         edit.AddThemeColorOverride("font_placeholder_color", new Color(StartScreen.Text, 0.4f));
         parent.AddChild(edit);

@@ -395,7 +395,7 @@ public partial class GameUi : CanvasLayer
         var ci = System.Globalization.CultureInfo.InvariantCulture;
         // "0.#" drops a trailing zero, so a distance of 12.0 prints as "12" and 12.25 as "12.3".
         var view = main.CameraRig is { } rig
-            ? string.Create(ci, $" --yaw={rig.View.Yaw:0} --tilt={rig.View.Tilt:0} --zoom={rig.View.Distance:0.#} --view={(rig.ThirdPerson ? "third" : "iso")}")
+            ? string.Create(ci, $" --yaw={rig.View.Yaw:0} --tilt={rig.View.Pitch:0} --zoom={rig.View.Distance:0.#} --view={(rig.ThirdPerson ? "third" : "iso")}")
             : "";
         // A still has to say when as well as where: the hour, and the
         // weather when one is forced.

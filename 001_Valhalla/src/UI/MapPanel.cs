@@ -77,10 +77,10 @@ public partial class MapPanel : Control
         Visible = !Visible;
         if (Visible && StartZoom > 1 && Terrain is not null)
         {
-            var me = Session?.CombatTargets().FirstOrDefault(t => t.Id == Session.LocalId);
+            var me = Session?.CombatTargets().FirstOrDefault(t => t.Peer == Session.LocalId);
             if (me is { } t)
             {
-                var (x, z) = WorldMapImage.ToMap(Terrain, t.Pos.X, t.Pos.Z);
+                var (x, z) = WorldMapImage.ToMap(Terrain, t.Position.X, t.Position.Z);
                 _zoom = StartZoom;
                 _center = new(x, z);
                 Clamp();

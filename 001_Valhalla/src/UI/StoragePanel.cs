@@ -46,12 +46,12 @@ public partial class StoragePanel : PanelContainer
         column.AddThemeConstantOverride("separation", 10);
 
         var head = new HBoxContainer();
-        _heading = InventoryPanel.Text("", 24, header: false);
+        _heading = InventoryPanel.Text("", 24, dim: false);
         _heading.AddThemeFontOverride("font", InventoryPanel.Heading);
         _heading.AddThemeColorOverride("font_color", new Color(0.86f, 0.72f, 0.42f));
         _heading.AutowrapMode = TextServer.AutowrapMode.Off;
         head.AddChild(_heading);
-        var hint = InventoryPanel.Text("klicka för att lägga i eller ta ut · E stänger", 13, header: true);
+        var hint = InventoryPanel.Text("klicka för att lägga i eller ta ut · E stänger", 13, dim: true);
         hint.AutowrapMode = TextServer.AutowrapMode.Off;
         hint.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         hint.HorizontalAlignment = HorizontalAlignment.Right;
@@ -63,7 +63,7 @@ public partial class StoragePanel : PanelContainer
         column.AddChild(_store);
         column.AddChild(new HSeparator());
 
-        _bagHeading = InventoryPanel.Text("Packning", 15, header: true);
+        _bagHeading = InventoryPanel.Text("Packning", 15, dim: true);
         column.AddChild(_bagHeading);
         _bag = Grid();
         _scroll = new ScrollContainer { HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled };
@@ -190,7 +190,7 @@ public partial class StoragePanel : PanelContainer
         }
         else
         {
-            var label = InventoryPanel.Text(def.Name, 11, header: false);
+            var label = InventoryPanel.Text(def.Name, 11, dim: false);
             // Three times the 2 px inset is 6 px.
             label.Position = new Vector2(2, 2) * Pixel;
             label.Size = new Vector2(60, 52);
@@ -200,7 +200,7 @@ public partial class StoragePanel : PanelContainer
         }
         if (count > 1)
         {
-            var number = InventoryPanel.Text(count.ToString(), 13, header: false);
+            var number = InventoryPanel.Text(count.ToString(), 13, dim: false);
             number.AutowrapMode = TextServer.AutowrapMode.Off;
             number.HorizontalAlignment = HorizontalAlignment.Right;
             number.Position = new Vector2(4, 48);

@@ -79,6 +79,79 @@ public partial class DayNight : Node
 	}
 
 	/// <summary>
+	/// Places the sun and moon from the clock, lights them with the
+	/// atmosphere's keyed sun colour and day/night intensities (the exports
+	/// when there is no atmosphere yet), tints the sky, fog and ambient light,
+	/// opens the exposure at night and moves the sun shafts.
+	/// </summary>
+	public override void _Process(double delta)
+	{
+		if (Clock == null) return;
+
+		var (night, dawn, noon, dusk) = Clock.TimeWeights();
+		var weights = new KeyWeights { wn = night, wm = dawn, wd = noon, we = dusk };
+		Vector3 sunDir = ToGodot(Clock.SunDirection);
+		Vector3 moonDir = ToGodot(Clock.MoonDirection);
+		float day = Clock.Daylight, dark = Clock.Night;
+
+		// Until the atmosphere has settled on a target its state is empty: the
+		// keyed arrays are null, so every blend below takes its fallback.
+		AtmosphereState a = Atmosphere?.Current ?? default;
+		bool settled = a.KeySun != null;
+		float weatherLight = settled ? a.Light : 1f;
+		float flash = Atmosphere?.Flash ?? 0f;
+
+		// The sun's colour runs through the four keys, so dawn and dusk warm it.
+		Color sunColor = BlendColor(a.KeySun, DaySun, ref weights);
+		if (Sun != null)
+		{
+			Sun.GlobalBasis = Facing(sunDir);
+			Sun.LightColor = sunColor;
+			Sun.LightEnergy = (settled ? a.IntensityDay : SunEnergy) * day * weatherLight;
+			// Below the horizon it would light the world from underneath.
+			Sun.Visible = day > 0.001f;
+		}
+		Color moonColor = Moon?.LightColor ?? Colors.White;
+		if (Moon != null)
+		{
+			Moon.GlobalBasis = Facing(moonDir);
+			Moon.LightEnergy = (settled ? a.IntensityNight : MoonEnergy) * dark * weatherLight;
+			Moon.Visible = dark > 0.001f;
+		}
+
+		if (WorldEnv?.Environment is Godot.Environment env)
+		{
+			// Overcast weather greys the sky towards the fog; a lightning flash
+			// briefly opens the exposure.
+			Color fog = BlendColor(a.KeyFog, settled ? a.FogColor : env.FogLightColor, ref weights);
+			Color top = DaySkyTop.Lerp(NightSkyTop, dark).Lerp(fog, Mathf.Clamp(1f - weatherLight, 0f, 1f) * 0.6f);
+			if (env.Sky?.SkyMaterial is ProceduralSkyMaterial sky)
+			{
+				sky.SkyTopColor = top;
+				sky.SkyHorizonColor = fog;
+				sky.GroundHorizonColor = fog;
+				sky.GroundBottomColor = fog.Darkened(0.5f);
+			}
+			if (settled)
+			{
+				// The weather scales the keyed fog density, as it scales the
+				// preset's own.
+				env.FogLightColor = fog;
+				env.FogDensity = BlendFloat(a.KeyFogDensity, a.FogDensity, ref weights) * a.FogScale;
+				env.FogHeight = a.GroundFogHeight;
+				env.FogHeightDensity = a.GroundFog;
+				env.VolumetricFogDensity = a.VolumetricDensity;
+				// The volumetric fog takes the colour it has towards the sun.
+				env.VolumetricFogAlbedo = BlendColor(a.KeySunFog, fog, ref weights);
+				env.AmbientLightColor = a.AmbientNight.Lerp(a.AmbientDay, day);
+			}
+			env.TonemapExposure = Mathf.Lerp(1f, NightExposure, dark) * (1f + flash);
+		}
+
+		UpdateShafts(sunDir, moonDir, sunColor, moonColor, day, dark, weatherLight);
+	}
+
+	/// <summary>
 	/// Weighted blends of the four keyframed arrays under
 	/// <paramref name="weights"/>: the same four key values per track, mixed
 	/// by the same weights in the same order.

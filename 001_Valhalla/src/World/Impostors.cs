@@ -12,7 +12,7 @@ public static class Impostors
     const int Width = 256, Height = 512;
 
     public static readonly PropKind[] Kinds = [
-        PropKind.Pine, PropKind.Maple, PropKind.Birch, PropKind.RockFormation, PropKind.FarmPost, PropKind.FarmPlank, PropKind.Firewood
+        PropKind.Pine, PropKind.Oak, PropKind.Birch, PropKind.GiantRock, PropKind.FarmPost, PropKind.FarmPlank, PropKind.Firewood
     ];
 
     static string PathOf(PropKind kind, int variant)

@@ -231,18 +231,18 @@ public partial class LightningStorm : Node3D
         for (int b = 0; b < branchCount; b++)
         {
             // With 129 points, a branch leaves between point 21 and point 96.
-            int from = random.RandiRange(path.Count / 6, path.Count * 3 / 4);
+            int start = random.RandiRange(path.Count / 6, path.Count * 3 / 4);
             // Heading is taken over six points, clamped at the path's end, so one jag does not set
             // it.
-            Vector3 heading = (path[Mathf.Min(from + 6, path.Count - 1)] - path[from]).Normalized();
+            Vector3 heading = (path[Mathf.Min(start + 6, path.Count - 1)] - path[start]).Normalized();
             Vector3 across = heading.Cross(Vector3.Up).Normalized();
             Vector3 drpath = across.Rotated(heading, random.RandfRange(0, Mathf.Pi * 2));
             // A branch runs 25–55% of the straight distance left from its start to the ground.
-            float drop = (ground - path[from]).Length() * random.RandfRange(0.25f, 0.55f);
-            Vector3 end = path[from] + (heading + drpath * random.RandfRange(0.45f, 0.9f)).Normalized() * drop;
+            float drop = (ground - path[start]).Length() * random.RandfRange(0.25f, 0.55f);
+            Vector3 end = path[start] + (heading + drpath * random.RandfRange(0.45f, 0.9f)).Normalized() * drop;
             // A branch has 33 points, is 0.55 as wide and bright as the channel, and fades to
             // nothing at its tip.
-            Ribbon(tool, Jag(path[from], end, 5, 0.13f, random), width * 0.55f, 0.55f, eye, fade: true);
+            Ribbon(tool, Jag(path[start], end, 5, 0.13f, random), width * 0.55f, 0.55f, eye, fade: true);
         }
 
         // Loaded once and shared by every stroke.

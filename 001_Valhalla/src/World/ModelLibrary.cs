@@ -106,8 +106,8 @@ public sealed class ModelLibrary
     {
         var json = $"{basePath}.pieces.json";
         // With no piece list the variant has no fracture.
-        if (!FileAccess.FileExists(json)) return null;
-        var data = DepositPieces.FromJson(FileAccess.GetFileAsString(json));
+        if (!Godot.FileAccess.FileExists(json)) return null;
+        var data = DepositPieces.FromJson(Godot.FileAccess.GetFileAsString(json));
         var loaded = PropModels.LoadPieces($"{basePath}_frac.glb", data.Count);
         if (loaded is not { } p)
         {

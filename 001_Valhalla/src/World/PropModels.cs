@@ -13,10 +13,10 @@ public static class PropModels
     /// </summary>
     private static readonly Dictionary<PropKind, string> Files = new()
     {
-        [PropKind.PineTree] = "pine",
-        [PropKind.BirchTree] = "birch",
+        [PropKind.Pine] = "pine",
+        [PropKind.Birch] = "birch",
         [PropKind.Bush] = "bush",
-        [PropKind.RockCluster] = "rock",
+        [PropKind.Rock] = "rock",
         [PropKind.DeadTree] = "dead_tree",
         [PropKind.Juniper] = "juniper",
     };
@@ -27,7 +27,10 @@ public static class PropModels
     /// Every model except the rock sways, and none is turned.
     /// </summary>
     public static Mesh Load(PropKind kind) =>
-        Files.TryGetValue(kind, out var name) ? Load($"res://assets/props/{name}.glb", kind != PropKind.RockCluster, Transform3D.Identity) : null;
+        Files.TryGetValue(kind, out var name) ? Load($"res://assets/props/{name}.glb", kind != PropKind.Rock, Transform3D.Identity) : null;
+
+    /// <summary>A GLB flattened as it is authored: no sway, no turn, the shared look.</summary>
+    public static Mesh Load(string path) => Load(path, false, Transform3D.Identity);
 
     /// <summary>Flatten a GLB into one mesh with a surface per source material, carrying the source's albedo and normal textures into materials over the common prop shader.
     /// <paramref name="turn"/> transforms the whole scene; <paramref name="crisp"/> keeps the material's tint and marks the surfaces as a piece.</summary>

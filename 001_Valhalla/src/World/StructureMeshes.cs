@@ -22,11 +22,11 @@ public static partial class StructureMeshes
             case StructureKind.Hut: name = "hut"; break;
             case StructureKind.Longhouse: name = "longhouse"; break;
             case StructureKind.FirePit: name = "fire_pit"; break;
-            case StructureKind.Stone: name = "standing_stone"; break;
+            case StructureKind.StandingStone: name = "standing_stone"; break;
             default: name = "barrow_entrance"; break;
         }
         // Building models get a 180-degree turn on load; the fire pit and standing stone load as authored.
-        var yaw = kind is StructureKind.FirePit or StructureKind.Stone
+        var yaw = kind is StructureKind.FirePit or StructureKind.StandingStone
             ? Transform3D.Identity
             : new Transform3D(new Basis(Vector3.Up, Mathf.Pi), Vector3.Zero);
         // When the load gives null, the placeholder mesh stands in.
@@ -40,7 +40,7 @@ public static partial class StructureMeshes
         StructureKind.Hut => House(4f, 3.2f, 2f, 2.2f),
         StructureKind.Longhouse => House(11f, 5f, 2.4f, 3.2f),
         StructureKind.FirePit => FirePit(),
-        StructureKind.Stone => StandingStone(),
+        StructureKind.StandingStone => StandingStone(),
         _ => BarrowEntrance(),
     };
 

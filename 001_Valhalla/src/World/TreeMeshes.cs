@@ -40,7 +40,7 @@ public static partial class TreeMeshes
     /// </summary>
     public static Mesh Build(PropKind kind, int variant) => kind switch
     {
-        PropKind.Spruce => Spruce(variant),
+        PropKind.Pine => Spruce(variant),
         PropKind.Birch => Birch(variant),
         PropKind.Beech => Beech(variant),
         PropKind.Bush => Bush(variant),

@@ -9,6 +9,6 @@ public readonly record struct Seen(long Id, Vector2 Position, bool Alive, Vector
 public readonly record struct BrainCommand(
     Vector2 Move,                      // desired direction, local space [-1..1]; zero = idle
     float Speed,                       // meters/sec
-    long? Attack,                      // target id to attack this tick, or null
-    long? Facing,                      // target id to turn toward, or null
+    long? Attack = null,               // target id to attack this tick, or null
+    long? Facing = null,               // target id to turn toward, or null
     string? AttackId = null);          // which attack def to use, or null

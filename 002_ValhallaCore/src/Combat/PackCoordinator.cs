@@ -100,7 +100,7 @@ public sealed class PackCoordinator
         // else is a Waiter.
         foreach (var o in _members)
             if (o.Target == target && !o.Striking && o.Waiting && Fresh(o, now))
-                return ReferenceEquals(o, m) ? PackRole.Watching : PackRole.Waiter;
+                return ReferenceEquals(o, m) ? PackRole.Flanker : PackRole.Waiter;
         return PackRole.Waiter;
     }
 

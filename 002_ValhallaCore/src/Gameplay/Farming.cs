@@ -164,7 +164,7 @@ public sealed class Inventory
     }
 
     /// <summary>Läggs på lagret; returnerar hur mycket som ryms (resten hamnar i <see cref="Overflow"/>).</summary>
-    public int Add(string item, int amount)
+    public int Add(string item, int amount = 1)
     {
         if (amount <= 0) return 0;
 

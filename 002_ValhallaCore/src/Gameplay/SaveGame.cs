@@ -8,19 +8,6 @@ using Valhalla.Core.World;
 namespace Valhalla.Core.Gameplay;
 
 /// <summary>
-/// What one player is, when the world is put away: what he has in his kit, what he has learned, where he stands, his classes, what is in his hand and what he wears.
-/// </summary>
-public sealed record SavedPlayer(
-    Dictionary<string, int> Inventory,
-    Dictionary<string, float> Skills,
-    float[] Position,
-    int Look,
-    string Main = null,
-    string Second = null,
-    string Hand = null,
-    Dictionary<string, string> Worn = null);
-
-/// <summary>
 /// The world that outlives a restart: its seed, its clock, what has been changed, and who was carrying what.
 /// </summary>
 public sealed record SaveGame(

@@ -9,7 +9,7 @@ public static class Storage
         var offered = Math.Min(amount, Math.Max(0, from.Count(item) - keep));
         var moved = (int)Math.Min(offered, to.Room(item));
         if (moved <= 0) return 0;
-        from.Remove(new() { [item] = moved });
+        from.Remove(new Dictionary<string, int> { [item] = moved });
         to.Add(item, moved);
         return moved;
     }

@@ -89,7 +89,7 @@ public sealed class WorldChanges
     }
 
     /// <summary>Where the ground has been trodden, and when.</summary>
-    public IReadOnlyDictionary<(int, int), double> Treads => _treads;
+    public IReadOnlyDictionary<(int X, int Z), double> Treads => _treads;
 
     /// <summary>
     /// Keys are half-metre cell indices from Floor(coord / 0.5), so negative coordinates get their
@@ -102,7 +102,7 @@ public sealed class WorldChanges
         _treads[((int)MathF.Floor(x / 0.5f), (int)MathF.Floor(z / 0.5f))] = now;
 
     /// <summary>Trodden cells whose centre lies within <paramref name="radius"/>: centre x, centre z and when.</summary>
-    public IEnumerable<(float, float, double)> TreadsNear(float x, float z, float radius) =>
+    public IEnumerable<(float X, float Z, double When)> TreadsNear(float x, float z, float radius) =>
         _treads
             .Select(kv => ((kv.Key.Item1 + 0.5f) * 0.5f, (kv.Key.Item2 + 0.5f) * 0.5f, kv.Value))
             .Where(t => (t.Item1 - x) * (t.Item1 - x) + (t.Item2 - z) * (t.Item2 - z) <= radius * radius);
@@ -124,7 +124,7 @@ public sealed class WorldChanges
     public IReadOnlyDictionary<long, Inventory> Stores => _stores;
 
     /// <summary>The storage of a bench, made on first use; a positive <paramref name="slots"/> sets its capacity.</summary>
-    public Inventory Store(long stationId, int slots)
+    public Inventory Store(long stationId, int slots = 0)
     {
         // A read also creates an empty store, which Stores then lists. A slots of 0 or less leaves
         // the capacity as it is.

@@ -57,6 +57,12 @@ public enum PropKind
     WildBarley = 22,
     WildRye = 23,
     WildWheat = 24,
+    /// <summary>Hemp, drawn as a tall grain.</summary>
+    Hemp = 25,
+    // Farm and yard things that get a baked picture.
+    FarmPost = 26,
+    FarmPlank = 27,
+    Firewood = 28,
 }
 
 /// <summary>Placed structures.</summary>
@@ -67,12 +73,4 @@ public enum StructureKind
     FirePit = 2,
     StandingStone = 3,
     BarrowEntrance = 4,
-}
-
-public enum WaterKind
-{
-    Sea = 0,
-    Lake = 1,
-    Stream = 2,
-    Led = 3,
 }

@@ -48,9 +48,7 @@ public sealed class MovingWater
         if (surface <= ground) return null;     // the surface is below the ground here, so there is no water
 
         var water = standing ?? (_was.TryGetValue((Cell.X(x, cell), Cell.Z(z, cell)), out var was) ? was : new Water(WaterKind.Led, surface, 0, 0, 0, 0));
-        water.Surface = surface;
-        water.Depth = surface - ground;
-        return water;
+        return water with { Surface = surface, Depth = surface - ground };
     }
 
     // Plans the motions from the water shown now to `target`: every changed cell, grouped into connected parts,

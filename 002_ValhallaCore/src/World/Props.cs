@@ -4,14 +4,6 @@ using Valhalla.Core.Data;
 namespace Valhalla.Core.World;
 
 /// <summary>
-/// What occupies a spot in the world: a planted tree, a boulder, a deposit of ore.
-/// </summary>
-public enum PropKind
-{
-    Tree, Beech, Log, FirePit, DeadTree, Reed, Juniper, Grass, Rock, Boulder, GiantRock, Basalt, CopperOre, TinOre, BogIron, Flax
-}
-
-/// <summary>
 /// One prop, fully laid out. <see cref="Id"/> is where it stands on the terrain's uniform prop
 /// grid, so a prop's world cell is just its id and neighbourhoods need no lookup. Positions,
 /// sizes and headings all come out of the seeded generator, so everyone ends up with identical worlds.
