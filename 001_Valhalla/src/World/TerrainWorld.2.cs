@@ -470,7 +470,7 @@ public partial class TerrainWorld : Node3D
             root.AddChild(body);
         }
 
-        if (s.Kind == StructureKind.Campfire)
+        if (s.Kind == StructureKind.FirePit)
             root.AddChild(new FireLight { Position = new Vector3(0f, 0.6f, 0f) });
 
         return root;

@@ -173,7 +173,7 @@ public partial class TerrainWorld : Node3D
             {
                 if (VegetationScatter.At(_terrain, cx, cz) is not { } t
                     || !IsTree(t.Kind)
-                    || t.Kind is PropKind.Pine or PropKind.PineTall
+                    || t.Kind is PropKind.Pine or PropKind.TallPine
                     || Changes?.IsDepleted(t.Id) == true)
                     continue;
                 var d = (t.X - x) * (t.X - x) + (t.Z - z) * (t.Z - z);
@@ -480,7 +480,7 @@ public partial class TerrainWorld : Node3D
         body.SetMeta(StepMeta, "wood");
         foreach (var p in props)
         {
-            if (p.Kind == PropKind.TreeDead && _cardTrees.TryGetValue(PropKind.TreeDead, out var deadCards))
+            if (p.Kind == PropKind.DeadTree && _cardTrees.TryGetValue(PropKind.DeadTree, out var deadCards))
             {
                 // A dead tree's card blocks with a box sized to its drawing.
                 var box = deadCards[(int)((ulong)(p.Id * 2654435761L) % (ulong)deadCards.Length)].GetAabb();

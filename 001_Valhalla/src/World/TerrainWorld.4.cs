@@ -15,7 +15,7 @@ public partial class TerrainWorld : Node3D
     public event System.Action<Valhalla.Core.Gameplay.FelledLog> LogSettled;
     public Valhalla.Core.World.SnowCover Snow { get; set; }
     public BiomeAtmosphere Atmosphere { get; set; }
-    private Vector2 _coverOrigin;
+    private Vector2 _coverOrigin = new(float.NaN, float.NaN);
 
     /// <summary>
     /// Show the stump a felled tree leaves, with a collider the size of its cut, or take it away again.
@@ -461,7 +461,7 @@ public partial class TerrainWorld : Node3D
                 float depth = 0f;
                 // With an override, a positive depth puts the line at 0.5 and zero or less gives
                 // 1000. Any line over 500 counts as no snow.
-                float line = SnowOverride is float h ? (depth = h) > 0 ? .5f : 1000 : Snow.SnowLine(_biomeOrder[i], now, ref depth);
+                float line = SnowOverride is float h ? (depth = h) > 0 ? .5f : 1000 : Snow.SnowLine(_biomeOrder[i], now, out depth);
                 // Without snow the depth eases to zero while the line holds still, so snow thins
                 // where it is. On the first pass it starts at 1000.
                 _snowTargets[i] = line > 500 ? new Vector4(_snowStarted ? _snowLines[i].X : 1000, 0, 0, 0)

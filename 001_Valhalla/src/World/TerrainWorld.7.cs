@@ -7,8 +7,19 @@ using Valhalla.Core.World;
 
 public partial class TerrainWorld : Node3D
 {
-	private sealed partial record CaveData
+	private sealed partial record CaveData(
+		Vector3[] Vertices,
+		Vector3[] Normals,
+		Color[] Colors,
+		Vector2[] Shore,
+		Vector2[] Bedrock,
+		float[] Floor,
+		float[] Biome,
+		int[] Indices)
 	{
+		private float[] zg = Biome;
+		private int[] zh = Indices;
+
 		public float[] Biome
 		{
 			get => zg;
@@ -46,6 +57,12 @@ public partial class TerrainWorld : Node3D
 		List<LilyPlacement> Lilies,
 		List<ReedPlacement> Reeds,
 		CaveData Caves);
+
+	/// <summary>A lily pad on a lake: where it floats, its turn and size, which pad mesh, and how deep its stem reaches.</summary>
+	private readonly record struct LilyPlacement(Vector3 Position, float Turn, float Scale, int Variant, float Depth);
+
+	/// <summary>A reed clump at a lake's edge: where it stands, its turn and size, which clump mesh, and its tint.</summary>
+	private readonly record struct ReedPlacement(Vector3 Position, float Turn, float Scale, int Variant, Color Tint);
 
 	private sealed class LogView
 	{

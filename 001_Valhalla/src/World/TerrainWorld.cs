@@ -81,9 +81,9 @@ public partial class TerrainWorld : Node3D
         return Valhalla.Core.World.TerrainGenerator.Classify(_terrain.HeightAt(x, z), _terrain.UpnessAt(x, z), 0.5f, _terrain.IsOnPath(x, z)) switch
         {
             GroundType.Path => "path",
-            GroundType.Steep => "stone",
-            GroundType.Cover => "snow",
-            GroundType.Beach => "sand",
+            GroundType.Rock => "stone",
+            GroundType.Snow => "snow",
+            GroundType.Sand => "sand",
             _ => "grass",
         };
     }
@@ -173,17 +173,17 @@ public partial class TerrainWorld : Node3D
                     {
                         // The card up to the handover, the far panel beyond it.
                         node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, cards[field.Key],
-                            1f, 0f, TreeMeshes.HandOver.Y + Slack, null, canSit: true, fades: true));
+                            1f, 0f, TreeMeshes.HandOver.Y + Slack, null, vary: true, crossFade: true));
                         node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, far[field.Key],
-                            1f, Mathf.Max(TreeMeshes.HandOver.X - Slack, 0f), drop, null, canSit: true, fades: true));
+                            1f, Mathf.Max(TreeMeshes.HandOver.X - Slack, 0f), drop, null, vary: true, crossFade: true));
                     }
                     else
                         node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, cards[field.Key],
-                            1f, 0f, drop, canSit: true, fades: true));
+                            1f, 0f, drop, vary: true, crossFade: true));
                     if (picture != null)
                     {
                         var printed = BuildProps(group.Key, field.ToList(), node.Position, picture,
-                            1f, Mathf.Max(TreeMeshes.ToPicture.X - Slack, 0f), 0f, null, canSit: true, fades: true, passOnly: true);
+                            1f, Mathf.Max(TreeMeshes.ToPicture.X - Slack, 0f), 0f, null, vary: true, crossFade: true, picture: true);
                         // The far picture casts no shadow.
                         printed.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
                         node.AddChild(printed);
@@ -298,10 +298,10 @@ public partial class TerrainWorld : Node3D
         c = c.Lerp(p[GroundType.Path], 1f - TerrainNoise.SmoothStep(0.96000004f, 2.08f, distance));
 
         // Cover needs both height and flat ground: it only shows where upness is 0.6 or more.
-        c = c.Lerp(p[GroundType.Cover], TerrainNoise.SmoothStep(Slack, 29f, height) * TerrainNoise.SmoothStep(0.45f, 0.6f, upness));
+        c = c.Lerp(p[GroundType.Snow], TerrainNoise.SmoothStep(Slack, 29f, height) * TerrainNoise.SmoothStep(0.45f, 0.6f, upness));
         // The edges are reversed, so the lowest ground is beach: full at height 0.3 and below,
         // none above 1.2.
-        c = c.Lerp(p[GroundType.Beach], TerrainNoise.SmoothStep(1.2f, 0.3f, height));
+        c = c.Lerp(p[GroundType.Sand], TerrainNoise.SmoothStep(1.2f, 0.3f, height));
 
         // Alpha is not transparency: it is 1 along the paths and fades out past their edge, and is raised again below
         // where ground was dug or painted.
@@ -310,12 +310,12 @@ public partial class TerrainWorld : Node3D
         // Inside the nearest stream's width the ground darkens toward sand.
         var nearest = _terrain.Streams.Nearest(x, z);
         if (nearest is (var stream, var streamDistance) && streamDistance < stream.Width * 0.9f)
-            c = c.Lerp(p[GroundType.Beach] * 0.75f,
+            c = c.Lerp(p[GroundType.Sand] * 0.75f,
                        TerrainNoise.SmoothStep(stream.Width * 0.9f, stream.Width * 0.4f, streamDistance));
 
         var lake = _terrain.Lakes.At(x, z);
         if (lake is not null && height < lake.Level + 0.4f)
-            c = c.Lerp(p[GroundType.Beach] * 0.8f, TerrainNoise.SmoothStep(lake.Level + 0.4f, lake.Level - 0.3f, height));
+            c = c.Lerp(p[GroundType.Sand] * 0.8f, TerrainNoise.SmoothStep(lake.Level + 0.4f, lake.Level - 0.3f, height));
 
         // Digging counts whether the ground was raised or lowered, from 0.04 deep, alongside paint
         // channels 1 and 2.
