@@ -19,6 +19,7 @@ public class BuildingSupportTests
         Assert.All(courses, stack =>
         {
             Assert.Equal(1.2f, stack.Max(p => Support.BoundsOf(foundation, p).MaxY), 0.01f);
+            // The floor sits 0.2 over the highest ground and the lowest course reaches the lowest.
             Assert.True(stack.Min(p => Support.BoundsOf(foundation, p).MinY) <= slope(stack.Key.X - 1, 0));
         });
         Assert.Equal(D.Blueprints["hut"].Pieces.Count - 4, house.Count(p => p.Item != "stone_foundation"));
@@ -63,6 +64,7 @@ public class BuildingSupportTests
         Assert.True(along[3] > 0);
         Assert.Equal([floors[4]], Support.Unsupported(D, changes.Pieces, Flat));
         Assert.Equal(0f, Support.Of(D, "wood_floor", new Placement(12, 1.05f, 0, 0, ""), changes.Pieces, Flat));
+        Assert.Equal(1f, Support.Of(D, "wood_floor", new Placement(12, 1.05f, 0, 0, ""), changes.Pieces, Flat, anchored: true));
 
         var crumbling = new Crumbling();
         Assert.Empty(crumbling.Due([floors[4]], 10));
