@@ -481,8 +481,9 @@ public partial class Interaction : Node
     bool ClickMode => Settings.Controls == ControlScheme.ClickToMove && Player?.CameraRig?.ThirdPerson != true;
 
     /// <summary>True while the left button would work a resource: the hovered one when clicking to move, the
-    /// one in front otherwise. Combat stays idle meanwhile.</summary>
-    public bool AimingAtWork => ClickMode ? _hovered != null || _hoveredLog != null : _frontNode != null || _frontLog != null;
+    /// one in front, the ground to dig or the ground to hoe otherwise. Combat stays idle meanwhile.</summary>
+    public bool AimingAtWork => ClickMode ? _hovered != null || _hoveredLog != null
+        : _frontNode != null || _frontLog != null || _digPoint != null || _levelPoint != null;
 
     void WalkTo(bool clickMode)
     {

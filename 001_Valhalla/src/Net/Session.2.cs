@@ -155,12 +155,14 @@ public partial class Session : Node
 	}
 
 	/// <summary>
-	/// The drawn arrow leaves the bow, with the damage fixed when the shot was called. A shooter who has
-	/// left the game in the meantime shoots nothing.
+	/// The drawn arrow leaves the bow, with the damage fixed when the shot was called, at the shooter's
+	/// live aim when one came after the call, else at the called aim. A shooter who has left the game in
+	/// the meantime shoots nothing.
 	/// </summary>
-	void LooseArrow(long peer, AbilityDef ability, Vector3 at, Vector3 aim, float dealt)
+	void LooseArrow(long peer, AbilityDef ability, Vector3 at, Vector3 aim, float dealt, double called)
 	{
 		if (!_players.TryGetValue(peer, out var player) || !_states.TryGetValue(peer, out var state)) return;
+		if (_liveAims.TryGetValue(peer, out var live) && live.Item2 > called) aim = live.Item1;
 		Loose(peer, player, state.Skills, ability, dealt, aim);
 	}
 

@@ -445,7 +445,10 @@ public partial class Session : Node
             if (Networked) Rpc(nameof(PlayerAction), peer, action, struck);
             // The delay is the swing being judged. A next attempt earlier than this needs
             // HeavySwinging's own guard too.
-            Later(0.55f, () =>
+            const float lands = 0.55f;
+            ImpactEverywhere(nodeId, struck, player.GlobalPosition + Vector3.Up * 1.3f,
+                action == "pick" ? Material.Stone : Material.Wood, lands);
+            Later(lands, () =>
             {
                 Work(peer, player, state, placed, def, nodeId, byHand);
                 // Work only trains the skill on these: a deposit breaks where the blade lands, a
@@ -582,7 +585,11 @@ public partial class Session : Node
         ImpactEverywhere(TerrainWorld.NoNode, at, player.GlobalPosition + Vector3.Up * 1.3f, Material.Wood, 0f);
         foreach (var (item, amount) in outcome.Items) AddDropEverywhere(item, amount, at);
         if (outcome.Log is not { } rest) RemoveLogEverywhere(log.Id);
-        else if (ContiguousRun(rest.Left)) SetLogEverywhere(rest);
+        else if (ContiguousRun(rest.Left))
+        {
+            SetLogEverywhere(rest);
+            Main.Terrain.PushLog(rest.Id, at, at - player.GlobalPosition);
+        }
         else
         {
             // The sections either side of the gap no longer hold together: each goes its own way,

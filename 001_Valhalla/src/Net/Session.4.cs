@@ -397,8 +397,9 @@ public partial class Session : Node
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void InventoryState(string[] items, int[] counts)
+    private void InventoryState(string[] items, int[] counts, bool free)
     {
+        LocalInventory.Free = free;
         // Zip pairs items and counts by index and stops at the shorter array.
         LocalInventory.Set(items.Zip(counts, (i, c) => new System.Collections.Generic.KeyValuePair<string, int>(i, c)));
         StateChanged?.Invoke();

@@ -465,7 +465,7 @@ public partial class Session : Node
         // Callers have already found this peer in _states; the indexer throws otherwise.
         var (inv, skills) = _states[peer];
         RpcId(peer, MethodName.InventoryState,
-            inv.Counts.Keys.ToArray(), inv.Counts.Values.ToArray());
+            inv.Counts.Keys.ToArray(), inv.Counts.Values.ToArray(), inv.Free);
         RpcId(peer, MethodName.SkillState,
             skills.Experience.Keys.ToArray(), skills.Experience.Values.ToArray());
     }

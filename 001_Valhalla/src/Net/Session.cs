@@ -315,7 +315,7 @@ public partial class Session : Node
                     float arrowDamage = Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Item2));
                     // The arrow is released after the draw: 0.5 s when aimed, otherwise 0.8666667
                     // s. Damage is fixed now, so Might that runs out during the draw still counts.
-                    Later(aimed ? 0.5f : 0.8666667f, () => LooseArrow(peer, ability, at, aim, arrowDamage));
+                    Later(aimed ? 0.5f : 0.8666667f, () => LooseArrow(peer, ability, at, aim, arrowDamage, now));
                     break;
                 }
 
