@@ -22,8 +22,7 @@ public static class InputSetup
         ("move_to_cursor", [], [MouseButton.Left]),
         ("secondary", [], [MouseButton.Right]),
         ("interact", [Key.E], []),
-        // Fighting: the left button and the four loadout keys.
-        ("attack", [], [MouseButton.Left]),
+        // Fighting: the four loadout keys (the left button strikes through move_to_cursor).
         ("ability_q", [Key.Q], []),
         ("ability_r", [Key.R], []),
         ("ability_t", [Key.T], []),

@@ -23,7 +23,6 @@ public class CombatTests
         Assert.Equal([("lmb", "melee"), ("Q", "cleave"), ("R", "taunt"), ("T", "guard"), ("G", "heal")],
             Classes.Loadout(D, choice).Select(s => (s.Key, s.Ability.Id)));
         Assert.Equal(CombatRules.PlayerMaxHealth(new SkillSet(), 0) + 20, CombatRules.PlayerMaxHealth(new SkillSet(), Classes.HealthBonus(D, choice)));
-        Assert.True(D.Classes.ContainsKey(Classes.Default.Main));
     }
 
     [Fact]

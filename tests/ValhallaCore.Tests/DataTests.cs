@@ -40,7 +40,7 @@ public class DataTests
     [Fact]
     public void LoadingWiresTheStacksAndSubstitutes()
     {
-        Assert.Equal(D.Items["arrow"].Stack, Valhalla.Core.Gameplay.Inventory.StackOf("arrow"));
+        Assert.Equal(D.Items["raw_meat"].Stack, Valhalla.Core.Gameplay.Inventory.StackOf("raw_meat"));
         Assert.NotNull(Valhalla.Core.Gameplay.Inventory.Substitutes);
     }
 }

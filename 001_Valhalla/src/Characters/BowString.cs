@@ -209,7 +209,7 @@ public partial class BowString : Node3D
     /// The transform of node relative to root, composed from the local
     /// transforms of every 3D node in between.
     /// </summary>
-    private static Transform3D Relative(Node3D node, Node3D root)
+    internal static Transform3D Relative(Node3D node, Node3D root)
     {
         var accumulated = Transform3D.Identity;
         // The root's own transform is not included.

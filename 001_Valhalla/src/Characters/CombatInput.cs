@@ -83,7 +83,7 @@ public partial class CombatInput : Node
         }
         // Clicking to move, the left button strikes only at a creature (or with the bow drawn), else it walks;
         // otherwise it strikes, and keeps striking while held.
-        bool clickMode = Settings.Controls == ControlScheme.ClickToMove && Player.CameraRig?.ThirdPerson != true;
+        bool clickMode = Interaction.ClickMode;
         if (overUi || clickMode && Hovered == null && !_aiming) return;
         if (Input.IsActionJustPressed("move_to_cursor") || !clickMode && Input.IsActionPressed("move_to_cursor") && CanUse(strike))
             Use(strike, target, aim, pointer);

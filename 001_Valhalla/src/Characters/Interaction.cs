@@ -478,7 +478,7 @@ public partial class Interaction : Node
     /// <summary>
     /// Third-person view always uses facing mode, even with click-to-move selected.
     /// </summary>
-    bool ClickMode => Settings.Controls == ControlScheme.ClickToMove && Player?.CameraRig?.ThirdPerson != true;
+    public bool ClickMode => Settings.Controls == ControlScheme.ClickToMove && Player?.CameraRig?.ThirdPerson != true;
 
     /// <summary>True while the left button would work a resource: the hovered one when clicking to move, the
     /// one in front, the ground to dig or the ground to hoe otherwise. Combat stays idle meanwhile.</summary>

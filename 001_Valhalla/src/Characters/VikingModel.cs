@@ -159,7 +159,7 @@ public partial class VikingModel : Node3D
     /// the carry, the guard, the bow's aim, the head, and the cloth over all of them.</summary>
     void Rig(Skeleton3D skeleton)
     {
-        var toRig = Relative(skeleton, this);
+        var toRig = BowString.Relative(skeleton, this);
         float Height(string bone, float fallback) =>
             skeleton.FindBone(bone) is var b and >= 0 ? (toRig * skeleton.GetBoneGlobalRest(b).Origin).Y : fallback;
         NeckHeight = Height("DEF-neck", 1.5f);
@@ -455,7 +455,7 @@ public partial class VikingModel : Node3D
         Aabb? bounds = null;
         foreach (var mesh in at.FindChildren("*", "MeshInstance3D", true, false).OfType<MeshInstance3D>())
         {
-            var box = Relative(mesh, at) * mesh.Mesh.GetAabb();
+            var box = BowString.Relative(mesh, at) * mesh.Mesh.GetAabb();
             bounds = bounds is Aabb merged ? merged.Merge(box) : box;
         }
         if (bounds is not Aabb b) return null;
@@ -464,14 +464,5 @@ public partial class VikingModel : Node3D
         near[axis] = b.Position[axis];
         far[axis] = b.End[axis];
         return far.LengthSquared() >= near.LengthSquared() ? far : near;
-    }
-
-    /// <summary>The transform of a node in the space of an ancestor, from the local transforms between.</summary>
-    static Transform3D Relative(Node node, Node root)
-    {
-        var t = Transform3D.Identity;
-        for (var n = node; n != null && n != root; n = n.GetParent())
-            if (n is Node3D placed) t = placed.Transform * t;
-        return t;
     }
 }

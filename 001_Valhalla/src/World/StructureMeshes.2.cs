@@ -21,20 +21,15 @@ public static partial class StructureMeshes
         // The door is at most 1.2 m wide and leaves a lintel of at least 0.1 m.
         float door = Mathf.Min(1.2f, len * 0.3f), doorTop = Mathf.Min(1.9f, wall - 0.1f);
 
-        void Wall(Vector3 center, Vector3 size)
-        {
-            Box(st, center, size, Timber);
-            colliders.Add((center, size));
-        }
         // The back wall and the two end walls run the full length and width; the end walls
         // overlap the corners, which the posts hide.
-        Wall(new Vector3(0, wall / 2, -width / 2 + thick / 2), new Vector3(len, wall, thick));
-        Wall(new Vector3(-len / 2 + thick / 2, wall / 2, 0), new Vector3(thick, wall, width));
-        Wall(new Vector3(len / 2 - thick / 2, wall / 2, 0), new Vector3(thick, wall, width));
+        Solid(st, colliders, new Vector3(0, wall / 2, -width / 2 + thick / 2), new Vector3(len, wall, thick), Timber);
+        Solid(st, colliders, new Vector3(-len / 2 + thick / 2, wall / 2, 0), new Vector3(thick, wall, width), Timber);
+        Solid(st, colliders, new Vector3(len / 2 - thick / 2, wall / 2, 0), new Vector3(thick, wall, width), Timber);
         // The front wall is two pieces either side of the door, with a lintel over it.
         float piece = (len - door) / 2;
-        Wall(new Vector3(-len / 2 + piece / 2, wall / 2, width / 2 - thick / 2), new Vector3(piece, wall, thick));
-        Wall(new Vector3(len / 2 - piece / 2, wall / 2, width / 2 - thick / 2), new Vector3(piece, wall, thick));
+        Solid(st, colliders, new Vector3(-len / 2 + piece / 2, wall / 2, width / 2 - thick / 2), new Vector3(piece, wall, thick), Timber);
+        Solid(st, colliders, new Vector3(len / 2 - piece / 2, wall / 2, width / 2 - thick / 2), new Vector3(piece, wall, thick), Timber);
         Box(st, new Vector3(0, (doorTop + wall) / 2, width / 2 - thick / 2), new Vector3(door, wall - doorTop, thick), Timber);
 
         // Dark corner posts, a little proud of the walls.
@@ -71,23 +66,25 @@ public static partial class StructureMeshes
     {
         var st = Begin();
         var colliders = new List<(Vector3, Vector3)>();
-        void Solid(Vector3 center, Vector3 size, Color color)
-        {
-            Box(st, center, size, color);
-            colliders.Add((center, size));
-        }
         // The mound: three steps, each smaller and a shade lighter; its front stops 0.4 m behind
         // the entrance so the passage mouth stands out of it.
-        Solid(new Vector3(0, 0.6f, -2.4f), new Vector3(5f, 1.4f, 4f), MossStone.Darkened(0.1f));
-        Solid(new Vector3(0, 1.5f, -2.6f), new Vector3(3.6f, 0.8f, 3f), MossStone);
-        Solid(new Vector3(0, 2.05f, -2.7f), new Vector3(2.2f, 0.5f, 2f), MossStone.Lightened(0.05f));
+        Solid(st, colliders, new Vector3(0, 0.6f, -2.4f), new Vector3(5f, 1.4f, 4f), MossStone.Darkened(0.1f));
+        Solid(st, colliders, new Vector3(0, 1.5f, -2.6f), new Vector3(3.6f, 0.8f, 3f), MossStone);
+        Solid(st, colliders, new Vector3(0, 2.05f, -2.7f), new Vector3(2.2f, 0.5f, 2f), MossStone.Lightened(0.05f));
         // The passage: a near-black block between the uprights, its face at z = 0.
-        Solid(new Vector3(0, 0.85f, -0.3f), new Vector3(1.2f, 1.7f, 0.6f), DarkTimber.Darkened(0.7f));
+        Solid(st, colliders, new Vector3(0, 0.85f, -0.3f), new Vector3(1.2f, 1.7f, 0.6f), DarkTimber.Darkened(0.7f));
         // The uprights flank the passage exactly; the lintel spans both.
-        Solid(new Vector3(-0.85f, 0.9f, 0.1f), new Vector3(0.5f, 2f, 0.6f), Stone);
-        Solid(new Vector3(0.85f, 0.9f, 0.1f), new Vector3(0.5f, 2f, 0.6f), Stone);
-        Solid(new Vector3(0, 2.05f, 0.1f), new Vector3(2.3f, 0.45f, 0.75f), Stone.Darkened(0.05f));
+        Solid(st, colliders, new Vector3(-0.85f, 0.9f, 0.1f), new Vector3(0.5f, 2f, 0.6f), Stone);
+        Solid(st, colliders, new Vector3(0.85f, 0.9f, 0.1f), new Vector3(0.5f, 2f, 0.6f), Stone);
+        Solid(st, colliders, new Vector3(0, 2.05f, 0.1f), new Vector3(2.3f, 0.45f, 0.75f), Stone.Darkened(0.05f));
         return (End(st), colliders.ToArray());
+    }
+
+    /// <summary>A box that collides: drawn, and its bounds added to the colliders.</summary>
+    private static void Solid(SurfaceTool st, List<(Vector3, Vector3)> colliders, Vector3 center, Vector3 size, Color color)
+    {
+        Box(st, center, size, color);
+        colliders.Add((center, size));
     }
 
     // ── crafting stations ─────────────────────────────────────────────────────
@@ -102,11 +99,6 @@ public static partial class StructureMeshes
         var st = Begin();
         var colliders = new List<(Vector3, Vector3)>();
         bool hearth = false;
-        void Solid(Vector3 center, Vector3 size, Color color)
-        {
-            Box(st, center, size, color);
-            colliders.Add((center, size));
-        }
         switch (item)
         {
             case "workbench":
@@ -138,8 +130,8 @@ public static partial class StructureMeshes
             {
                 // The wheel (MillWheel) turns about X at the origin, 1.15 m up, reaching 1.3 m
                 // round and 0.45 m to either side, so the mill house stands clear of it on +X.
-                Solid(new Vector3(1.8f, 0.1f, 0), new Vector3(2.6f, 0.4f, 2.6f), Stone);
-                Solid(new Vector3(1.8f, 1.4f, 0), new Vector3(2.4f, 2.2f, 2.4f), Timber);
+                Solid(st, colliders, new Vector3(1.8f, 0.1f, 0), new Vector3(2.6f, 0.4f, 2.6f), Stone);
+                Solid(st, colliders, new Vector3(1.8f, 1.4f, 0), new Vector3(2.4f, 2.2f, 2.4f), Timber);
                 Roof(st, new Vector3(1.8f, 2.5f, 0), 2.4f, 2.4f, 1.2f, 0.25f);
                 // The axle's bearing in the house wall and a post carrying its outer end.
                 Box(st, new Vector3(0.52f, 1.15f, 0), new Vector3(0.2f, 0.3f, 0.3f), DarkTimber);
@@ -164,9 +156,9 @@ public static partial class StructureMeshes
                 // (0, 0.85, -1.07) with its flame sunk onto the plinth at 0.57, and puts the smoke at
                 // the chimney top (0.22, 2.44, 0.5); the shape below matches those points.
                 hearth = true;
-                Solid(new Vector3(0, 0.28f, 0), new Vector3(2f, 0.56f, 2.3f), Stone);
-                Solid(new Vector3(0, 1.1f, 0.1f), new Vector3(1.8f, 1.1f, 2f), Stone.Lightened(0.05f));
-                Solid(new Vector3(0, 1.8f, 0.15f), new Vector3(1.3f, 0.4f, 1.6f), Stone.Lightened(0.08f));
+                Solid(st, colliders, new Vector3(0, 0.28f, 0), new Vector3(2f, 0.56f, 2.3f), Stone);
+                Solid(st, colliders, new Vector3(0, 1.1f, 0.1f), new Vector3(1.8f, 1.1f, 2f), Stone.Lightened(0.05f));
+                Solid(st, colliders, new Vector3(0, 1.8f, 0.15f), new Vector3(1.3f, 0.4f, 1.6f), Stone.Lightened(0.08f));
                 // The mouth: sooty back, two jambs and a lintel.
                 Box(st, new Vector3(0, 0.88f, -0.93f), new Vector3(0.7f, 0.64f, 0.1f), Linear(0.08f, 0.07f, 0.06f));
                 Box(st, new Vector3(-0.5f, 0.9f, -1f), new Vector3(0.3f, 0.7f, 0.25f), Stone.Darkened(0.1f));
@@ -177,7 +169,7 @@ public static partial class StructureMeshes
             }
             default:
                 // A plain banded crate.
-                Solid(new Vector3(0, 0.5f, 0), new Vector3(1f, 1f, 1f), Timber);
+                Solid(st, colliders, new Vector3(0, 0.5f, 0), new Vector3(1f, 1f, 1f), Timber);
                 Box(st, new Vector3(0, 0.5f, 0), new Vector3(1.04f, 0.08f, 1.04f), DarkTimber);
                 break;
         }

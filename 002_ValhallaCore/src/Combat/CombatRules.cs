@@ -184,7 +184,6 @@ public static class CombatRules
             if (terrain.IsNearSite(x, z, 1f)) continue;
             int min = def.GroupSize is { Length: > 0 } size ? size[0] : 1;
             int max = def.GroupSize is { Length: > 1 } sizes ? sizes[1] : min;
-            if (max < min) max = min;
             int count = min + (int)(TerrainNoise.Hash01(chunkX, chunkZ, seed + 3) * (max - min + 1));
             groups.Add(new SpawnGroup(GroupId(chunkX, chunkZ, index), def.Id, x, z,
                 Math.Clamp(count, 1, MaxGroup)));

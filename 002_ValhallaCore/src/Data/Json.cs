@@ -17,30 +17,25 @@ public static class Json
     public static T? Deserialize<T>(string json) => JsonSerializer.Deserialize<T>(json, Options);
 
     /// <summary>A number under <paramref name="key"/>, or 0 when there is none.</summary>
-    public static float Number(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? value switch
+    public static float Number(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? (JsonElement)value switch
     {
-        JsonElement { ValueKind: JsonValueKind.Number } e => e.GetSingle(),
-        JsonElement { ValueKind: JsonValueKind.True } => 1,
-        JsonElement => 0,
-        IConvertible c => Convert.ToSingle(c),
+        { ValueKind: JsonValueKind.Number } e => e.GetSingle(),
+        { ValueKind: JsonValueKind.True } => 1,
         _ => 0,
     } : 0;
 
     /// <summary>A string under <paramref name="key"/>, or null when there is none.</summary>
-    public static string? Text(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? value switch
+    public static string? Text(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? (JsonElement)value switch
     {
-        JsonElement { ValueKind: JsonValueKind.String } e => e.GetString(),
-        JsonElement { ValueKind: JsonValueKind.Null or JsonValueKind.Undefined } => null,
-        JsonElement e => e.GetRawText(),
-        null => null,
-        _ => value.ToString(),
+        { ValueKind: JsonValueKind.String } e => e.GetString(),
+        { ValueKind: JsonValueKind.Null or JsonValueKind.Undefined } => null,
+        var e => e.GetRawText(),
     } : null;
 
     /// <summary>A nested block under <paramref name="key"/>, or null when there is none.</summary>
-    public static Dictionary<string, object>? Block(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? value switch
+    public static Dictionary<string, object>? Block(Dictionary<string, object> block, string key) => block.TryGetValue(key, out var value) ? (JsonElement)value switch
     {
-        JsonElement { ValueKind: JsonValueKind.Object } e => e.EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value.Clone()),
-        Dictionary<string, object> d => d,
+        { ValueKind: JsonValueKind.Object } e => e.EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value.Clone()),
         _ => null,
     } : null;
 }

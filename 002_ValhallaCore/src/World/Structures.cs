@@ -37,21 +37,20 @@ public static class Structures
     /// <summary>
     /// A house's ground plan in its blueprint's own frame: the bounds of the ground-level foundations, each reaching a
     /// metre either side of its centre as <see cref="Gameplay.Blueprints.Expand"/> grounds them (all pieces when there
-    /// are none). Without the blueprint, a square as wide as the stand-in mesh is long.
+    /// are none).
     /// </summary>
     internal static (float MinX, float MinZ, float MaxX, float MaxZ) Footprint(GameData data, StructureKind kind)
     {
-        string id = kind == StructureKind.Longhouse ? "longhouse" : "hut";
-        if (!data.Blueprints.TryGetValue(id, out var blueprint) || blueprint.Pieces.Count == 0)
-        {
-            float half = kind == StructureKind.Longhouse ? 5.5f : 2f;
-            return (-half, -half, half, half);
-        }
+        var blueprint = data.Blueprints[kind == StructureKind.Longhouse ? "longhouse" : "hut"];
         var floor = blueprint.Pieces.Where(p => p.Y == 0 && data.BuildingPieces.TryGetValue(p.Item, out var d) && d.Shape == "floor").ToList();
         float reach = floor.Count > 0 ? 1f : 0f;
         var pieces = floor.Count > 0 ? floor : blueprint.Pieces;
         return (pieces.Min(p => p.X) - reach, pieces.Min(p => p.Z) - reach, pieces.Max(p => p.X) + reach, pieces.Max(p => p.Z) + reach);
     }
+
+    /// <summary>How far a plan reaches from its origin.</summary>
+    internal static float Reach((float MinX, float MinZ, float MaxX, float MaxZ) plan) =>
+        MathF.Sqrt(MathF.Max(plan.MinX * plan.MinX, plan.MaxX * plan.MaxX) + MathF.Max(plan.MinZ * plan.MinZ, plan.MaxZ * plan.MaxZ));
 
     /// <summary>
     /// Every structure at every place, in the order of the map's places. Deterministic for a seed; needs the trails
@@ -129,8 +128,7 @@ public static class Structures
     static Vector2? Site(Vector2 fire, float radius, (float MinX, float MinZ, float MaxX, float MaxZ) plan, float angle,
         float along, PathNetwork paths, List<(Vector2 At, float Reach)> placed)
     {
-        // How far the plan reaches from its origin.
-        float reach = MathF.Sqrt(MathF.Max(plan.MinX * plan.MinX, plan.MaxX * plan.MaxX) + MathF.Max(plan.MinZ * plan.MinZ, plan.MaxZ * plan.MaxZ));
+        float reach = Reach(plan);
         float near = reach + FireRoom, far = radius * 0.75f - reach;
         if (far < near) return null;
         for (int attempt = 0; attempt < 12; attempt++)

@@ -49,8 +49,7 @@ public sealed class TerrainGenerator
             var plan = World.Structures.Footprint(data, s.Kind);
             // Half a metre round the foundations for the eaves and walls.
             plan = (plan.MinX - 0.5f, plan.MinZ - 0.5f, plan.MaxX + 0.5f, plan.MaxZ + 0.5f);
-            float reach = MathF.Sqrt(MathF.Max(plan.MinX * plan.MinX, plan.MaxX * plan.MaxX) + MathF.Max(plan.MinZ * plan.MinZ, plan.MaxZ * plan.MaxZ));
-            return (new Vector2(s.X, s.Z), MathF.Cos(turn), MathF.Sin(turn), plan, reach);
+            return (new Vector2(s.X, s.Z), MathF.Cos(turn), MathF.Sin(turn), plan, World.Structures.Reach(plan));
         }).ToArray();
         Edits = new TerrainEdits();
         Caves = new CaveGround(HeightAt);
