@@ -276,6 +276,8 @@ public partial class IsoCameraRig : Node3D
         {
             Settings.ThirdPerson = !Settings.ThirdPerson;
             Settings.Save();
+            // The orbit view goes back to its orthographic lens.
+            if (!Settings.ThirdPerson) _camera.Projection = Godot.Camera3D.ProjectionType.Orthogonal;
             // A mode change also clears the Esc release, so the follow view captures the mouse
             // again.
             _released = false;          // switching styles puts you back in the game rather than on the menu bar
