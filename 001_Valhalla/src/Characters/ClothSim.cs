@@ -158,7 +158,7 @@ public partial class ClothSim : SkeletonModifier3D
                 Bodies = sphere.Where(Whole).ToArray(),
                 Middle = skeleton.FindBone("DEF-hips") is var root and >= 0 ? root : skeleton.GetBoneParent(bones[0]),
                 Side = name.Contains("front") ? 1f : -1f,
-                LegBodies = sleeve ? 0 : (mantle ? carapace : legs).Count(Whole),
+                LegBodies = sleeve || ear ? 0 : (mantle ? carapace : legs).Count(Whole),
                 Hangs = cloak || mantle,
                 Radial = mantle || sleeve,
                 Chest = mantle ? skeleton.FindBone("DEF-spine.003") : -1,
@@ -168,7 +168,7 @@ public partial class ClothSim : SkeletonModifier3D
         }
 
         // Neighbouring mantle strips are tied at their rest gaps.
-        var sheet = modifier._chains.Where(c => c.Name.StartsWith("cloth_mantle")).OrderBy(c => c.Name).ToArray();
+        var sheet = modifier._chains.Where(c => c.Name.StartsWith("cloth_mantle")).OrderBy(c => c.Across).ThenBy(c => c.Name).ToArray();
         if (sheet.Length > 1)
             modifier._sheets.Add(new Sheet
             {
