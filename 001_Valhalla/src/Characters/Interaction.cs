@@ -371,6 +371,10 @@ public partial class Interaction : Node
             // While a log is targeted, node and plot handling below never runs.
             return;
         }
+        if (AutoGather && _plotTarget is { Item: "garden_plot" } chosen
+            && (new Vector2(chosen.X - Player.GlobalPosition.X, chosen.Z - Player.GlobalPosition.Z).Length() > 3.7f
+                || !Session.Changes.Stations.Any(s => s.Id == chosen.Id)))
+            _plotTarget = null;
         if (AutoGather && _plotTarget == null)
             _plotTarget = Session.Changes.Stations.FirstOrDefault(s => s.Item == "garden_plot"
                 && new Vector2(s.X - Player.GlobalPosition.X, s.Z - Player.GlobalPosition.Z).Length() <= 3.7f);
