@@ -436,8 +436,11 @@ public partial class Creature : CharacterBody3D
 		if (Def.StepSound == null || _animations is null || Dead) return;
 		if (_animations.CurrentAnimation != "walk" || !_animations.IsPlaying()) { _lastWalkPos = 0; return; }
 		double length = _animations.CurrentAnimationLength, position = _animations.CurrentAnimationPosition;
+		bool back = _animations.SpeedScale < 0f;
 		foreach (double beat in new[] { 0.02, length * 0.5 + 0.02 })
-			if ((_lastWalkPos < beat && position >= beat) || (position < _lastWalkPos && beat <= position))
+			if (back
+				? (_lastWalkPos > beat && position <= beat) || (position > _lastWalkPos && beat >= position)
+				: (_lastWalkPos < beat && position >= beat) || (position < _lastWalkPos && beat <= position))
 				SoundBank.Play(this, Def.StepSound, GlobalPosition, 0f, (float)GD.RandRange(0.9, 1.1));
 		_lastWalkPos = position;
 	}
