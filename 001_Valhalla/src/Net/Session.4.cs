@@ -82,7 +82,7 @@ public partial class Session : Node
             inventory.Add("leather_pouch", 1);
             worn = Rules.Wear(Main.Data, inventory, worn ?? new(), "leather_pouch");
         }
-        return (look < 0 ? look : save.Look, new Godot.Vector3(
+        return (look < 0 ? save.Look : look, new Godot.Vector3(
             save.Position[0], save.Position[1] + 0.5f, save.Position[2]), save.Hand, worn);
     }
 
