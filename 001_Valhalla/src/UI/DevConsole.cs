@@ -77,7 +77,7 @@ public partial class DevConsole : CanvasLayer
         _items = new ItemList { CustomMinimumSize = new Vector2(0, 120), SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, MaxColumns = 8, SameColumnWidth = true };
         _items.AddThemeFontSizeOverride("font_size", 15);
         _items.ItemActivated += Give;
-        _items.ItemClicked += (i, _, __) => Give(i);
+        _items.ItemClicked += (i, _, __) => _items.Select((int)i);
         v.AddChild(_items);
         FillItems();
 
