@@ -1257,7 +1257,7 @@ public static partial class TreeMeshes
         return mesh;
     }
 
-    /// One material per texture and fade pair, shared by every mesh that uses it.
+    /// One material per texture, foot texture and fade pair, shared by every mesh that uses it.
     private static readonly Dictionary<(string, Vector2, Vector2), ShaderMaterial> Materials = [];
 
     private static ShaderMaterial Material(string texture, float alphaCut,
@@ -1265,7 +1265,8 @@ public static partial class TreeMeshes
     {
         // A hit returns the same instance to every caller, so a parameter changed on it shows on
         // every mesh that uses it.
-        if (Materials.TryGetValue((texture, fadeIn, fadeOut), out var m)) return m;
+        var key = (foot == null ? texture : $"{texture}|{foot}", fadeIn, fadeOut);
+        if (Materials.TryGetValue(key, out var m)) return m;
         m = new ShaderMaterial { Shader = Shader };
         m.SetShaderParameter("albedo_texture", GD.Load<Texture2D>($"res://assets/foliage/{texture}.png"));
         m.SetShaderParameter("alpha_cut", alphaCut);
@@ -1276,7 +1277,7 @@ public static partial class TreeMeshes
             m.SetShaderParameter("has_foot", true);
             m.SetShaderParameter("foot_texture", GD.Load<Texture2D>($"res://assets/foliage/{foot}.png"));
         }
-        return Materials[(texture, fadeIn, fadeOut)] = m;
+        return Materials[key] = m;
     }
 
     private static Vector3 RandomInSphere(RandomNumberGenerator rng)
