@@ -69,6 +69,9 @@ public class CreatureTests
         Assert.True(pack.TryStrike(b, 1, 1, 1.2, 0.5, behind: true));
         Assert.False(pack.TryStrike(a, 1, 1, 1.5, 0.5));
         Assert.True(pack.TryStrike(a, 1, 1, 2.5, 0.5));
+        // A striker that turns to another target waits its turn there like anyone else.
+        Assert.True(pack.TryStrike(b, 2, 1, 2.6));
+        Assert.False(pack.TryStrike(a, 2, 1, 2.7));
 
         SocialAggro.Other[] others =
         [

@@ -55,6 +55,7 @@ public sealed class PackCoordinator
     {
         if (strikers <= 0) return true;                     // cooperation off
         var m = Of(who);
+        if (m.Target != target) m.Striking = false;         // new fight, new cadence
         m.Target = target;
         m.Heard = now;
         if (m.Striking) return true;                        // still mid-swing
