@@ -187,6 +187,7 @@ public sealed class Inventory
         // nothing.
         if (!Has(items)) return false;
         if (Free) return true;
+        var counts = new Dictionary<string, int>(_counts);
         foreach (var (item, n) in items)
         {
             var left = n;
@@ -194,18 +195,21 @@ public sealed class Inventory
             // are read once, before any are reduced.
             var order = new[] { item }.Concat(Substitutes.GetValueOrDefault(item) ?? Array.Empty<string>())
                                       .OrderBy(i => i == item ? 0 : 1)
-                                      .ThenByDescending(Count); // störst först
+                                      .ThenByDescending(i => counts.GetValueOrDefault(i)); // störst först
             foreach (var i in order)
             {
-                var use = Math.Min(left, Count(i));
+                var use = Math.Min(left, counts.GetValueOrDefault(i));
                 if (use == 0) continue;
-                _counts[i] -= use;
+                counts[i] -= use;
                 // Emptied entries are dropped so Counts and SlotsUsed hold no zero stacks.
-                if (_counts[i] == 0) _counts.Remove(i);
+                if (counts[i] == 0) counts.Remove(i);
                 left -= use;
                 if (left == 0) break;
             }
+            if (left > 0) return false;
         }
+        _counts.Clear();
+        foreach (var (i, k) in counts) _counts[i] = k;
         return true;
     }
 

@@ -283,7 +283,8 @@ public static class Rules
         if (missing.Count > 0)
             return new CraftOutcome(false, "Saknar " + string.Join(", ", missing), false);
 
-        inventory.Remove(recipe.Inputs);
+        // An item and its substitute in one recipe can pass the count above and still fall short.
+        if (!inventory.Remove(recipe.Inputs)) return new CraftOutcome(false, "Saknar material", false);
         foreach (var (itemId, amount) in recipe.Outputs) inventory.Add(itemId, amount);
         bool leveled = skills.Gain(recipe.Skill, CraftExperience);
         return new CraftOutcome(
