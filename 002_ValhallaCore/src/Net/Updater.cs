@@ -33,7 +33,7 @@ public sealed class UpdateManifest
         // Paths are split on both separators, so "a\..\b" is caught as well, and any colon is
         // refused.
         foreach (var f in listed)
-            if (f.Path.StartsWith("/") || f.Path.Contains(":")
+            if (f.Path.StartsWith("/") || f.Path.StartsWith("\\") || f.Path.Contains(":")
                 || f.Path.Split(['/', '\\']).Contains(".."))
                 throw new InvalidDataException("update path outside the install: " + f.Path);
         // Hex case is ignored, so an upper-case local hash still matches.
