@@ -52,6 +52,15 @@ public class WorldTests
     }
 
     [Fact]
+    public void ACaveEditMarksEveryBlockThatReadsItsSamplesAndTheFloorIsFoundWhereItIs()
+    {
+        var caves = new CaveGround((x, z) => 5f);
+        // X sample 31 (15.5 m) is the last of block 0, and block 1 reads it for its ring.
+        Assert.Contains((1, 0, 0), caves.Level(new System.Numerics.Vector3(15.4f, 5f, 8f), 0.3f, 4f));
+        Assert.Equal(5f, caves.GroundBelow(new System.Numerics.Vector3(12f, 6.2f, 12f)), 0.01f);
+    }
+
+    [Fact]
     public void TheMapShowsLandAndSea()
     {
         const int pixels = 64;

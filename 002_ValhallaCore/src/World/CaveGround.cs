@@ -171,13 +171,12 @@ private IReadOnlyCollection<(int X, int Y, int Z)> Cut(Vector3 centre, float rad
                         // from the plain height field; the count restarts at 0 on every cut.
                         if (old > 0 && proposed <= 0 && RockDensity(z, iy, ix) > Math.Clamp(this._height(z * Voxel, ix * Voxel) - iy * Voxel, -2f, 2f)) LastRockHewn++;
                         this._changed[(z, iy, ix)] = proposed;
-                        // A sample whose index is a multiple of Cells lies on the face two blocks
-                        // share and is also read by the block before it, so both are marked.
-                        // Example: X index 64 marks blocks 2 and 1. C# % keeps the sign, so of the
-                        // negatives only exact multiples such as -32 match.
-                        foreach (var dx in (z % Cells) == 0 ? (int[])[0, -1] : [0])
-                            foreach (var dy in (iy % Cells) == 0 ? (int[])[0, -1] : [0])
-                                foreach (var dz in (ix % Cells) == 0 ? (int[])[0, -1] : [0])
+                        // A sample on the face two blocks share, or the last one before it, is
+                        // read by both blocks, so both are marked. Example: X index 64 marks
+                        // blocks 2 and 1, and X index 63 marks blocks 1 and 2.
+                        foreach (var dx in Readers(z))
+                            foreach (var dy in Readers(iy))
+                                foreach (var dz in Readers(ix))
                                     touched.Add((FloorDiv(z, Cells) + dx, FloorDiv(iy, Cells) + dy, FloorDiv(ix, Cells) + dz));
                     }
 
@@ -199,6 +198,13 @@ private IReadOnlyCollection<(int X, int Y, int Z)> Cut(Vector3 centre, float rad
     /// 32 is 0. It goes through float, so it is exact only while |a| stays below 2^24.
     /// </summary>
     private static int FloorDiv(int a, int b) => (int)MathF.Floor((float)a / b);
+
+    /// <summary>
+    /// The blocks along one axis whose meshes read sample index i: its own, the one before when i
+    /// lies on their shared face, and the one after when i is the last sample before that face,
+    /// which the next block reads for its ring. C# % keeps the sign, hence the second modulo.
+    /// </summary>
+    private static int[] Readers(int i) => i % Cells == 0 ? [0, -1] : (i % Cells + Cells) % Cells == Cells - 1 ? [0, 1] : [0];
 
     /// Moves the samples within the radius towards a flat pad at the given height: strongest
     /// at the centre and fading out to nothing at the edge.
@@ -228,9 +234,9 @@ private IReadOnlyCollection<(int X, int Y, int Z)> Cut(Vector3 centre, float rad
                         // values that stay the same.
                         if (MathF.Abs(proposed - old) < 0.0001f) continue;
                         this._changed[(z, iy, ix)] = proposed;
-                        foreach (var x in (z % Cells) == 0 ? (int[])[0, -1] : [0])
-                            foreach (var iy2 in (iy % Cells) == 0 ? (int[])[0, -1] : [0])
-                                foreach (var y in (ix % Cells) == 0 ? (int[])[0, -1] : [0])
+                        foreach (var x in Readers(z))
+                            foreach (var iy2 in Readers(iy))
+                                foreach (var y in Readers(ix))
                                     touched.Add((FloorDiv(z, Cells) + x, FloorDiv(iy, Cells) + iy2, FloorDiv(ix, Cells) + y));
                     }
                 }
@@ -310,7 +316,10 @@ public (int Size, Vector3 At) LastCrumbled { get; private set; }
                         this._changed[(wx, wy, wz)] = -Voxel;
                         at += new Vector3(wx, wy, wz) * Voxel;
                         n++;
-                        touched.Add((FloorDiv(wx, Cells), FloorDiv(wy, Cells), FloorDiv(wz, Cells)));
+                        foreach (var ox in Readers(wx))
+                            foreach (var oy in Readers(wy))
+                                foreach (var oz in Readers(wz))
+                                    touched.Add((FloorDiv(wx, Cells) + ox, FloorDiv(wy, Cells) + oy, FloorDiv(wz, Cells) + oz));
                     }
             // With nothing loose the size stays 0 and the position stays at the centre.
             if (n > 0) LastCrumbled = (n, at / n);
@@ -325,7 +334,10 @@ public (int Size, Vector3 At) LastCrumbled { get; private set; }
                     // Values are stored as given, with no crumbling; a later duplicate position
                     // overwrites an earlier one.
                     this._changed[(x, y, z)] = density;
-                    touched.Add((FloorDiv(x, Cells), FloorDiv(y, Cells), FloorDiv(z, Cells)));
+                    foreach (var dx in Readers(x))
+                        foreach (var dy in Readers(y))
+                            foreach (var dz in Readers(z))
+                                touched.Add((FloorDiv(x, Cells) + dx, FloorDiv(y, Cells) + dy, FloorDiv(z, Cells) + dz));
                 }
             foreach (var block in touched)
             {
@@ -413,7 +425,7 @@ public float TopAt(float x, float z)
             for (var i = 0; i < 400; i++)
             {
                 var next = Density(new Vector3(p.X, y - Step, p.Z));
-                if (next > 0) return y - Step * (next / (next - below));
+                if (next > 0) return y - Step + Step * (next / (next - below));
                 below = next;
                 y -= Step;
             }
