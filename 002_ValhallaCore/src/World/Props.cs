@@ -117,7 +117,7 @@ public static class VegetationScatter
         // dense+skirt, so slopes don't hand that share to sparse kinds.
         PropKind? kind =
             high && roll < dense && veg.Dense.Count > 0 ? Pick(veg.Dense, TerrainNoise.Hash01(gx, gz, seed + 4))
-            : high && roll < dense + skirt ? Pick(veg.Edge, TerrainNoise.Hash01(gx, gz, seed + 7))
+            : high && roll < dense + skirt && veg.Edge is { Count: > 0 } ? Pick(veg.Edge, TerrainNoise.Hash01(gx, gz, seed + 7))
             : Sparse();
         PropKind? Sparse()
         {
