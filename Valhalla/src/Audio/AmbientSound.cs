@@ -157,7 +157,7 @@ public partial class AmbientSound : Node
 
     private Vector2 NextFrame()
     {
-        var dt = 1 / (float)Rate;
+        var dt = 1 / Rate;
 
         // Wind: a gust level that wanders to a new target every few seconds, driving two
         // independently filtered noise channels, one for each ear.
@@ -248,8 +248,8 @@ public partial class AmbientSound : Node
         var t = _noteTime / _noteLength;
         var freq = Mathf.Lerp(_noteFrom, _noteTo, t);
         _notePhase += freq * dt * Mathf.Tau;
-        var attack = Mathf.Sin(Mathf.Pi * t);                 // a note swells in and fades
-        var partial = Mathf.Sin(_notePhase + Mathf.Sin(_notePhase * 0.5f) * 0.4f) * attack * attack * 0.07f;
+        var envelope = Mathf.Sin(Mathf.Pi * t);                 // a note swells in and fades
+        var partial = Mathf.Sin(_notePhase + Mathf.Sin(_notePhase * 0.5f) * 0.4f) * envelope * envelope * 0.07f;
         _noteTime += dt;
         // A note time of -1 means no note is playing.
         if (_noteTime >= _noteLength) _noteTime = -1;

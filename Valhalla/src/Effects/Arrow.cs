@@ -138,10 +138,10 @@ public partial class Arrow : Node3D
         if (Ground is { } ground && b.Y < ground(b.X, b.Z))
         {
             // cross it where it was while still above, not at the potential overshoot of this frame
-            float das = a.Y - ground(a.X, a.Z), dbs = b.Y - ground(b.X, b.Z);
+            float aboveA = a.Y - ground(a.X, a.Z), aboveB = b.Y - ground(b.X, b.Z);
             // For example, 0.3 above at a and 0.1 below at b gives 0.75 of the way. The Max keeps
             // a flat step from dividing by zero.
-            return a.Lerp(b, Mathf.Clamp(das / Mathf.Max(das - dbs, 0.0001f), 0f, 1f));
+            return a.Lerp(b, Mathf.Clamp(aboveA / Mathf.Max(aboveA - aboveB, 0.0001f), 0f, 1f));
         }
         return null;
     }

@@ -34,7 +34,7 @@ public partial class Projectile : Node3D
         Node3D pivot = new();
         // Point lays the pivot's X axis along the flight, so this sets the model 0.78 m back along
         // that axis.
-        model.Position = new Vector3(-0.78f, 0f, 0f);
+        model.Position = new Vector3(-Arrow.Length, 0f, 0f);
         Characters.ItemRelief.Apply(model, "arrow");
         pivot.AddChild(model);
         projectile.AddChild(pivot);
@@ -117,7 +117,7 @@ public partial class Projectile : Node3D
         }
         _trail.Emitting = false;
         foreach (Node child in GetChildren())
-            if (child != (Node)_trail) child.QueueFree();
+            if (child != _trail) child.QueueFree();
         // The trail stays 0.4 s so the particles already emitted can fade before the node goes.
         GetTree().CreateTimer(0.4f, true).Timeout += QueueFree;
     }

@@ -23,7 +23,7 @@ public partial class Session : Node
         var data = Main!.Data;
         if (!data.Recipes.TryGetValue(recipeId, out var recipe)) return;
         var at = player.GlobalPosition;
-        var near = Changes.StationsNear(at.X, at.Z, 5f);
+        var near = Changes.StationsNear(at.X, at.Z, StationReach);
         var result = Rules.Craft(data, recipe, s.Inventory, s.Skills, near);
         // The message goes out even on failure, so the player learns why.
         Tell(peer, result.LevelUp ? $"{result.Message} · {data.Skills[recipe.Skill].Name} {s.Skills.Level(recipe.Skill)}!" : result.Message);

@@ -63,11 +63,11 @@ public partial class CharacterCreator : PanelContainer
 		[
 			("Hår", () => 2, () => _look.Hair == "none" ? 0 : 1, i => _look = _look with { Hair = i == 0 ? "none" : "hair_long" }),
 			("Skägg", () => 2, () => _look.Beard == "none" ? 0 : 1, i => _look = _look with { Beard = i == 0 ? "none" : "beard_full" }),
-			("Hudfärg", lu(c.Skin), () => c.Skin.IndexOf(_look.Colors["skin"]), i => SetColor("skin", c.Skin[i])),
-			("Hårfärg", lu(c.Hair), () => c.Hair.IndexOf(_look.Colors["hair"]), i => SetColor("hair", c.Hair[i])),
-			("Tunika", lu(c.Cloth), () => c.Cloth.IndexOf(_look.Colors["cloth_main"]), i => SetColor("cloth_main", c.Cloth[i])),
-			("Byxor", lu(c.Cloth), () => c.Cloth.IndexOf(_look.Colors["cloth_accent"]), i => SetColor("cloth_accent", c.Cloth[i])),
-			("Läder", lu(c.Leather), () => c.Leather.IndexOf(_look.Colors["leather"]), i => SetColor("leather", c.Leather[i])),
+			("Hudfärg", countOf(c.Skin), () => c.Skin.IndexOf(_look.Colors["skin"]), i => SetColor("skin", c.Skin[i])),
+			("Hårfärg", countOf(c.Hair), () => c.Hair.IndexOf(_look.Colors["hair"]), i => SetColor("hair", c.Hair[i])),
+			("Tunika", countOf(c.Cloth), () => c.Cloth.IndexOf(_look.Colors["cloth_main"]), i => SetColor("cloth_main", c.Cloth[i])),
+			("Byxor", countOf(c.Cloth), () => c.Cloth.IndexOf(_look.Colors["cloth_accent"]), i => SetColor("cloth_accent", c.Cloth[i])),
+			("Läder", countOf(c.Leather), () => c.Leather.IndexOf(_look.Colors["leather"]), i => SetColor("leather", c.Leather[i])),
 		];
 		if (_look.Body == "woman")
 		{
@@ -77,7 +77,7 @@ public partial class CharacterCreator : PanelContainer
 		}
 		Build();
 
-		static Func<int> lu(System.Collections.ICollection list) => () => list.Count;
+		static Func<int> countOf(System.Collections.ICollection list) => () => list.Count;
 	}
 
 	private void SetColor(string role, string hex)

@@ -128,9 +128,8 @@ public partial class GameUi : CanvasLayer
         _storagePanel = new StoragePanel { Session = Session };
         AddChild(_storagePanel);
 
-        (PanelContainer craft, _craftingList, _craftingHeader) =
+        (_craftingPanel, _craftingList, _craftingHeader) =
             MakePanel("Tillverka  (C)", new Vector2(16, 120), fromRight: false);
-        _craftingPanel = craft;
 
         _buildPanel = new PanelContainer
         {
@@ -152,8 +151,7 @@ public partial class GameUi : CanvasLayer
         _icons = new PieceIcons();
         AddChild(_icons);
 
-        (PanelContainer panel, _classList, _) = MakePanel("Klasser  (K)", new Vector2(16, 120), fromRight: false);
-        _classPanel = panel;
+        (_classPanel, _classList, _) = MakePanel("Klasser  (K)", new Vector2(16, 120), fromRight: false);
 
         // Bottom centre, not by the corner with the other panels:
         // that's where you're looking while placing a piece.
@@ -349,14 +347,14 @@ public partial class GameUi : CanvasLayer
         _crosshair.Visible = rig?.MouseLook == true;
         // Without a camera rig, the viewport's mouse position is used.
         var at = rig?.PointerPosition() ?? GetViewport().GetMousePosition();
-        var windowRect = GetViewport().GetVisibleRect().Size;
+        var windowSize = GetViewport().GetVisibleRect().Size;
         var size = _hover.GetCombinedMinimumSize();
         // The tooltip flips to the pointer's left when it would run off the right edge. In a
         // 1920-wide window with the pointer at 1800 and a 200-wide label, 1800 + 18 + 200 = 2018
         // overflows, so x = 1800 − 12 − 200 = 1588. It is then kept at least 4 px from the left
         // and bottom edges.
-        var x = at.X + 18 + size.X > windowRect.X ? at.X - 12 - size.X : at.X + 18;
-        _hover.Position = new Vector2(Mathf.Max(x, 4), Mathf.Min(at.Y + 10, windowRect.Y - size.Y - 4));
+        var x = at.X + 18 + size.X > windowSize.X ? at.X - 12 - size.X : at.X + 18;
+        _hover.Position = new Vector2(Mathf.Max(x, 4), Mathf.Min(at.Y + 10, windowSize.Y - size.Y - 4));
 
         // Walked backwards so RemoveAt does not skip the next entry.
         for (var i = _messages.Count - 1; i >= 0; i--)
@@ -438,7 +436,7 @@ public partial class GameUi : CanvasLayer
         var data = main.Data;
         // Nearby stations decide both the header and what Rules.Missing treats as available.
         var stations = Session.Changes.StationsNear(
-            Player.GlobalPosition.X, Player.GlobalPosition.Z, 5);
+            Player.GlobalPosition.X, Player.GlobalPosition.Z, Session.StationReach);
 
         _craftingHeader.Text = stations.Count == 0
             ? "Tillverka  (C) · för hand"
@@ -623,7 +621,7 @@ public partial class GameUi : CanvasLayer
         if (Player is Valhalla.Characters.Player actor)
         {
             // Stamina is read on a 0–100 scale, and the bar runs 0–1.
-            var share = actor.Stamina / 100f;
+            var share = actor.Stamina / Valhalla.Characters.Player.StaminaMax;
             _stamina.Value = share;
             // The bar fades in while stamina is below 99.5% and out when it is full. At 3 alpha
             // per second, a full fade takes a third of a second.
@@ -700,12 +698,11 @@ public partial class GameUi : CanvasLayer
         grid.AddThemeConstantOverride("h_separation", 8);
         grid.AddThemeConstantOverride("v_separation", 8);
         // The hammer for tearing down comes first in every category.
-        var none = new Button { CustomMinimumSize = new Vector2(112, 132) };
-        none.ToggleMode = true;
-        none.ButtonPressed = BuildMode.Selected == "hammer";
-        none.FocusMode = Control.FocusModeEnum.None;
-        none.TooltipText = "Byggklubba: klicka på det du vill riva";
-        var hammerButton = none;
+        var hammerButton = new Button { CustomMinimumSize = new Vector2(112, 132) };
+        hammerButton.ToggleMode = true;
+        hammerButton.ButtonPressed = BuildMode.Selected == "hammer";
+        hammerButton.FocusMode = Control.FocusModeEnum.None;
+        hammerButton.TooltipText = "Byggklubba: klicka på det du vill riva";
         var hammerColumn = new VBoxContainer { MouseFilter = Control.MouseFilterEnum.Ignore,
             AnchorRight = 1, AnchorBottom = 1 };
         var hammerIcon = new TextureRect

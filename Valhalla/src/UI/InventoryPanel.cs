@@ -47,8 +47,8 @@ public partial class InventoryPanel : PanelContainer
         _slot = Scaled("res://assets/ui/slot.png");
         _slotHand = Scaled("res://assets/ui/slot_hand.png");
 
-        var margin = new VBoxContainer();
-        margin.AddThemeConstantOverride("separation", 10);
+        var column = new VBoxContainer();
+        column.AddThemeConstantOverride("separation", 10);
 
         var head = new HBoxContainer();
         _heading = Text("Packning", 24);
@@ -62,22 +62,22 @@ public partial class InventoryPanel : PanelContainer
         hint.HorizontalAlignment = HorizontalAlignment.Right;
         hint.VerticalAlignment = VerticalAlignment.Center;
         head.AddChild(hint);
-        margin.AddChild(head);
+        column.AddChild(head);
 
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 22);
 
-        var getting = new VBoxContainer { CustomMinimumSize = new Vector2(152, 0) };
-        getting.AddThemeConstantOverride("separation", 6);
+        var leftColumn = new VBoxContainer { CustomMinimumSize = new Vector2(152, 0) };
+        leftColumn.AddThemeConstantOverride("separation", 6);
         _equipment = new GridContainer { Columns = 2 };
         _equipment.AddThemeConstantOverride("h_separation", 8);
         _equipment.AddThemeConstantOverride("v_separation", 2);
-        getting.AddChild(_equipment);
-        getting.AddChild(new HSeparator());
-        getting.AddChild(Text("Färdigheter", 15, dim: true));
+        leftColumn.AddChild(_equipment);
+        leftColumn.AddChild(new HSeparator());
+        leftColumn.AddChild(Text("Färdigheter", 15, dim: true));
         _skills = new VBoxContainer();
-        getting.AddChild(_skills);
-        row.AddChild(getting);
+        leftColumn.AddChild(_skills);
+        row.AddChild(leftColumn);
 
         _grid = new GridContainer { Columns = Columns };
         _grid.AddThemeConstantOverride("h_separation", 4);
@@ -86,8 +86,8 @@ public partial class InventoryPanel : PanelContainer
         _scroll.AddChild(_grid);
         row.AddChild(_scroll);
 
-        margin.AddChild(row);
-        AddChild(margin);
+        column.AddChild(row);
+        AddChild(column);
     }
 
     /// <summary>Show or hide the panel; refreshes it when shown.</summary>
@@ -119,13 +119,13 @@ public partial class InventoryPanel : PanelContainer
             _equipment.AddChild(cell);
         }
 
-        string? sling = worn.GetValueOrDefault("bag");
+        string? wornBag = worn.GetValueOrDefault("bag");
         int capacity = Rules.BagSlots(data, worn);
         // _frameFor starts non-null, so the first refresh sets a frame even when no bag is worn.
-        if (sling != _frameFor)
+        if (wornBag != _frameFor)
         {
-            _frameFor = sling;
-            AddThemeStyleboxOverride("panel", FrameFor(sling));
+            _frameFor = wornBag;
+            AddThemeStyleboxOverride("panel", FrameFor(wornBag));
         }
 
         // Split each count into stacks of at most the item's stack size.
@@ -138,7 +138,7 @@ public partial class InventoryPanel : PanelContainer
             // not take a slot in its own grid. A stack size of zero or less counts as 1, so the
             // loop always ends. For example, 25 of an item with stack 10 gives stacks of 10, 10
             // and 5.
-            int left = many - (item == sling ? 1 : 0), per = Math.Max(1, data.Items[item].Stack);
+            int left = many - (item == wornBag ? 1 : 0), per = Math.Max(1, data.Items[item].Stack);
             while (left > 0)
             {
                 stacks.Add((item, Math.Min(per, left)));
@@ -146,7 +146,7 @@ public partial class InventoryPanel : PanelContainer
             }
         }
         // Counts stacks, not items, and can go over capacity, for example "14 / 12".
-        _heading.Text = $"{(sling != null ? data.Items[sling].Name : "Utan väska")}   {stacks.Count} / {capacity}";
+        _heading.Text = $"{(wornBag != null ? data.Items[wornBag].Name : "Utan väska")}   {stacks.Count} / {capacity}";
 
         foreach (Node child in _grid.GetChildren())
             child.QueueFree();
@@ -258,7 +258,7 @@ public partial class InventoryPanel : PanelContainer
         _bags ??= Scaled("res://assets/ui/bags.png");
         // Each sprite is 64 px on the source strip, 192 after scaling, so bag i starts at x = i ×
         // 192. For example, the satchel starts at 192.
-        const int cell = 64 * Pixel, art = 192, border = 42;
+        const int cell = 64 * Pixel, art = cell, border = 42;
         var style = new StyleBoxTexture
         {
             Texture = _bags,

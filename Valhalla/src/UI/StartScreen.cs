@@ -181,8 +181,8 @@ public partial class StartScreen : Control
 
         foreach (var who in Roster.Characters)
         {
-            var butts = Valhalla.Core.Characters.Appearance.FromLook(Appearance, who.Look).Body;
-            var button = MakeButton($"{who.Name}   ·   {(butts == "woman" ? "Kvinna" : "Man")}", 20);
+            var body = Valhalla.Core.Characters.Appearance.FromLook(Appearance, who.Look).Body;
+            var button = MakeButton($"{who.Name}   ·   {(body == "woman" ? "Kvinna" : "Man")}", 20);
             button.ToggleMode = true;
             // The list is rebuilt on every selection, so only the selected character's button
             // starts pressed.

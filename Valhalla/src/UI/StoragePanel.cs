@@ -118,16 +118,16 @@ public partial class StoragePanel : PanelContainer
 
         string worn = Session.LocalWorn.GetValueOrDefault("bag");
         int capacity = Rules.BagSlots(data, Session.LocalWorn);
-        var rigList = Stacks(Session.LocalInventory, worn);
-        _bagHeading.Text = $"Packning   {rigList.Count} / {capacity}";
+        var packList = Stacks(Session.LocalInventory, worn);
+        _bagHeading.Text = $"Packning   {packList.Count} / {capacity}";
         foreach (var c in _bag.GetChildren()) c.QueueFree();
         // Empty slots are shown rather than collapsed, a row with nothing in it is the whole point,
         // it is space you have left rather than a grid that forgot its shape.
-        int shown = Mathf.Max(capacity, (rigList.Count + Columns - 1) / Columns * Columns);
+        int shown = Mathf.Max(capacity, (packList.Count + Columns - 1) / Columns * Columns);
         for (int i = 0; i < shown; i++)
         {
-            _bag.AddChild(i < rigList.Count
-                ? Slot(rigList[i].item, rigList[i].count, true)
+            _bag.AddChild(i < packList.Count
+                ? Slot(packList[i].item, packList[i].count, true)
                 : Slot(null, 0, true));
         }
         const int rows = 4, width = 622, heightOfCell = 76;
