@@ -231,8 +231,8 @@ public partial class Main : Node3D
         {
             // A bare --host or --server uses port 24580, the same default Begin applies when a
             // join address has no port.
-            if (arg == "--host") hostPort = 24580;
-            else if (arg == "--server") _serverPort = 24580;
+            if (arg == "--host") hostPort = Session.DefaultPort;
+            else if (arg == "--server") _serverPort = Session.DefaultPort;
             else if (arg.StartsWith("--server=") && int.TryParse(arg[9..], out int p)) _serverPort = p;
             else if (arg.StartsWith("--password=")) _joinPassword = arg[11..];
             else if (arg == "--console") _openConsole = true;
@@ -473,7 +473,7 @@ public partial class Main : Node3D
             // The address is "address:port"; the port defaults to 24580, and a port that isn't a
             // number throws.
             string[] parts = join.Split(':');
-            Session.Join(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : 24580, PlayerLook, _joinPassword);
+            Session.Join(parts[0], parts.Length > 1 ? int.Parse(parts[1]) : Session.DefaultPort, PlayerLook, _joinPassword);
         }
         else if (hostPort is int port)
         {
@@ -769,9 +769,9 @@ public partial class Main : Node3D
     /// local player's swing on a monster and for incoming hits to the local player, and nowhere else.</summary>
     public void FeelBlow(string kind, long creature)
     {
-        // Each kind maps to a camera shake amount, a shake pitch and a hit-stop length; unknown
+        // Each kind maps to a camera shake amount, a shake length and a hit-stop length; unknown
         // kinds do nothing.
-        var (shake, pitch, stopDuration) = kind switch
+        var (shake, shakeSeconds, stopDuration) = kind switch
         {
             "hit" => (0.05f, 0.14f, 0.06f),
             "hit_heavy" => (0.11f, 0.20f, 0.09f),
@@ -784,7 +784,7 @@ public partial class Main : Node3D
             "slam" => (0.14f, 0.30f, 0f),
             _ => (0f, 0f, 0f),
         };
-        CameraRig?.Shake(shake, pitch);
+        CameraRig?.Shake(shake, shakeSeconds);
         if (stopDuration > 0)
         {
             _localPlayer?.Viking?.HitStop(stopDuration);
@@ -842,16 +842,16 @@ public partial class Main : Node3D
             if (parts[0] is "chop_wood" or "chip_stone") // a hit on wood or stone in front of the player
             {
                 var camBasis = GetViewport().GetCamera3D().GlobalBasis;
-                var yaw = -camBasis.Z; yaw.Y = 0;
-                var at = from + yaw.Normalized() * 1.5f + Vector3.Up * 0.8f;
-                Impacts.Play(this, at, at + yaw.Normalized().Rotated(Vector3.Up, 1.2f) * 3,
+                var forward = -camBasis.Z; forward.Y = 0;
+                var at = from + forward.Normalized() * 1.5f + Vector3.Up * 0.8f;
+                Impacts.Play(this, at, at + forward.Normalized().Rotated(Vector3.Up, 1.2f) * 3,
                     parts[0] == "chop_wood" ? Impacts.Material.Wood : Impacts.Material.Stone);
             }
             else if (parts[0] == "fire_slam")
             {
                 var camBasis = GetViewport().GetCamera3D().GlobalBasis;
-                var yaw = -camBasis.Z; yaw.Y = 0;
-                var foot = from + yaw.Normalized() * 1.2f;
+                var forward = -camBasis.Z; forward.Y = 0;
+                var foot = from + forward.Normalized() * 1.2f;
                 foot.Y = WorldTerrain?.HeightAt(foot.X, foot.Z) ?? from.Y;
                 AbilityEffects.Play(this, "fire_slam", foot, foot + Vector3.Right * 2.5f);
             }
@@ -882,7 +882,7 @@ public partial class Main : Node3D
         // For example, 13.5 hours reads as 13:30.
         int minutes = (int)((Clock.Hours - hours) * 60);
         string speed = Clock.TimeScale > 1 ? $"  ×{Clock.TimeScale:0}" : "";
-        string controls = (int)Settings.Controls == 0
+        string controls = Settings.Controls == ControlScheme.Wasd
             ? "WASD gå, figuren tittar mot musen"
             : "Håll/klicka vänster musknapp för att gå";
         string rotate = Settings.CameraRotation ? " · Z/X rotera" : "";
@@ -896,7 +896,7 @@ public partial class Main : Node3D
         _hud.Text = $"{hours:00}:{minutes:00}{speed} · {biome} · {Atmosphere.WeatherName} ({position.X:0}, {position.Z:0}) · {Session.Status} · {Session.PlayerCount} spelare · {Engine.GetFramesPerSecond():0} fps"
             + $"\n{controls} · Shift spring · Space hopp · Ctrl rulla (eller Space med skölden uppe) · hjul zoom · mittenknapp dra: vrid kameran (dubbelklick: tillbaka){rotate}"
             + "\nVänsterklick hugg (träd, sten, djur) · E plocka och använd · Tab packning · C tillverka · B bygga · Q/R/T/G förmågor"
-            + $"\nF1 styrning ({((int)Settings.Controls == 0 ? "WASD" : "klicka")}) · F2 snabb tid · F3 projektion · F4 kamerarotation ({(Settings.CameraRotation ? "på" : "av")}) · M karta · P figur · F6 gratis ({(Settings.Free ? "på" : "av")}) · F5 {(Settings.ThirdPerson ? "vy uppifrån" : "tredjeperson")} · H dölj hjälpen";
+            + $"\nF1 styrning ({(Settings.Controls == ControlScheme.Wasd ? "WASD" : "klicka")}) · F2 snabb tid · F3 projektion · F4 kamerarotation ({(Settings.CameraRotation ? "på" : "av")}) · M karta · P figur · F6 gratis ({(Settings.Free ? "på" : "av")}) · F5 {(Settings.ThirdPerson ? "vy uppifrån" : "tredjeperson")} · H dölj hjälpen";
     }
 
     /// <summary>Scripted digging: "x,z>x,z@t" digs (or, with a leading "+", raises) along that line once t seconds have passed.</summary>

@@ -67,9 +67,9 @@ public partial class Updater : Node {
 			Found?.Invoke("", false);
 			return;
 		}
-		var mb = _needed.Sum(f => f.Size);
-		GD.Print($"[update] {_manifest.Commit}: {_needed.Count} files, {mb / 1e6:0.0} MB");
-		Found?.Invoke(_needed.Count == 0 ? "" : $"Ny version ({_manifest.Commit}, {mb / 1e6:0} MB)", _needed.Count > 0);
+		var totalBytes = _needed.Sum(f => f.Size);
+		GD.Print($"[update] {_manifest.Commit}: {_needed.Count} files, {totalBytes / 1e6:0.0} MB");
+		Found?.Invoke(_needed.Count == 0 ? "" : $"Ny version ({_manifest.Commit}, {totalBytes / 1e6:0} MB)", _needed.Count > 0);
 	}
 
 	/// <summary>Downloads every changed file into the staging folder, then starts the

@@ -56,7 +56,7 @@ public partial class IsoCameraRig : Node3D
     {
         // The follow view has its own 1–8 range, the same as TpMin/TpMax. Both current and target
         // values are set, so the change shows at once without easing.
-        _tpDistance = _tpTargetDistance = Mathf.Clamp(distance, 1f, 8f);
+        _tpDistance = _tpTargetDistance = Mathf.Clamp(distance, TpMin, TpMax);
         Distance = _targetDistance = Mathf.Clamp(distance, MinDistance, MaxDistance);
     }
 

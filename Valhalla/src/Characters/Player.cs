@@ -94,7 +94,7 @@ public partial class Player : CharacterBody3D
     public float Yaw => _model.Rotation.Y;
     public VikingModel? Viking => _viking;
     private const float ArriveDistance = 0.25f;
-    private float _arriveDistance = 0.25f;
+    private float _arriveDistance = ArriveDistance;
 
     /// <summary>Walk to a point and stop within a distance of it, for a scripted test or a guided move.</summary>
     public void MoveTo(Godot.Vector3 point, float stopDistance)
@@ -1038,7 +1038,7 @@ public partial class Player : CharacterBody3D
         Vector3? cursor = CameraRig?.CursorWorldPoint();
 
         // Key movement under control scheme 0 or in third person; otherwise he moves by clicking.
-        if (Settings.Controls == 0 || (CameraRig?.ThirdPerson ?? false))
+        if (Settings.Controls == ControlScheme.Wasd || (CameraRig?.ThirdPerson ?? false))
         {
             // The movement keys walk him relative to the camera's steering heading.
             if (!AutoMove)

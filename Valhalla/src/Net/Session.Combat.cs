@@ -198,7 +198,7 @@ public partial class Session : Node
 		if (own is null)
 		{
 			float listed = Swings.GetValueOrDefault(swing).Item1;
-			lands = listed > 0f ? listed : 0.55f;
+			lands = listed > 0f ? listed : SwingLands;
 		}
 		else lands = own.Lands;
 
@@ -312,7 +312,7 @@ public partial class Session : Node
 		return item;
 	}
 
-	static Creature? BladeIn(CreatureManager creatures, Vector3 blade) => CreatureAt(creatures, blade, 0.55f);
+	static Creature? BladeIn(CreatureManager creatures, Vector3 blade) => CreatureAt(creatures, blade, CreatureSlack);
 
 	static float BodyHeight(Creature c) => Mathf.Max(1.2f, c.Def.Radius * 2.4f);
 
@@ -449,7 +449,7 @@ public partial class Session : Node
 				player.SpendStamina(5f);
 				Feel(peer, "parry", creature);
 				Effect("parry", at, attacker);
-				state.Item2.Gain("defense", 1.5f);
+				state.Skills.Gain("defense", 1.5f);
 				Main.Creatures.ShowEverywhere(at + Vector3.Up * 2f, "Parerat!", new Color(1f, 0.85f, 0.4f, 1f));
 				if (creature != NoCreature)
 					Main.Creatures.Parried(creature, at, heavy);
@@ -464,7 +464,7 @@ public partial class Session : Node
 				player.SpendStamina(broken ? 40f : Mathf.Clamp(damage * 0.6f, 6f, 40f));
 				Feel(peer, broken ? "guard_break" : "block", NoCreature);
 				Effect("block", at, attacker);
-				state.Item2.Gain("defense", 0.8f);
+				state.Skills.Gain("defense", 0.8f);
 				if (broken)
 				{
 					player.BreakGuard(900);
@@ -487,7 +487,7 @@ public partial class Session : Node
 		combat.LastHurt = now;
 		Feel(peer, damage > 25f ? "hurt_heavy" : "hurt", NoCreature);
 		Effect("hit_player", player.GlobalPosition, player.GlobalPosition);
-		state.Item2.Gain("defense", 0.5f);
+		state.Skills.Gain("defense", 0.5f);
 		Main.Creatures.ShowEverywhere(player.GlobalPosition + Vector3.Up * 2f, $"-{damage:0}", new Color(1f, 0.35f, 0.3f, 1f));
 		if (combat.Health > 0f) return;
 		Fall(peer, player, combat, now, source + " fällde dig. Du vaknar vid starten.");
@@ -498,7 +498,7 @@ public partial class Session : Node
 		combat.Health    = 0f;
 		combat.Dead      = true;
 		// Respawn is 6 seconds after the fall and is handled in TickCombat.
-		combat.RespawnAt = now + 6d;
+		combat.RespawnAt = now + RespawnSeconds;
 		player.Dead      = true;
 		Tell(peer, told);
 	}
@@ -525,11 +525,11 @@ public partial class Session : Node
 			// gives 1 to 3.
 			int count = _random.Next(drop.Min, drop.Max + 1);
 			if (count <= 0) continue;
-			state.Item1.Add(drop.Item, count);
+			state.Inventory.Add(drop.Item, count);
 			gained.Add($"+{count} {Main!.Data.Items[drop.Item].Name}");
 		}
 		// The skill gain and kill message happen even when nothing dropped.
-		state.Item2.Gain(def.Skill, 4f);
+		state.Skills.Gain(def.Skill, 4f);
 		Tell(peer, def.Name + " fälld" + (gained.Count > 0 ? ": " + string.Join(", ", gained) : ""));
 		SendState(peer);
 	}
@@ -567,8 +567,8 @@ public partial class Session : Node
 
 			// Passive regen is 3 health per second after 6 seconds unhurt. It stacks with the
 			// timed regen, and both are capped at max.
-			if (now - combat.LastHurt > 6d)
-				combat.Health = Mathf.Min(max, combat.Health + 3f * (float)delta);
+			if (now - combat.LastHurt > RegenDelay)
+				combat.Health = Mathf.Min(max, combat.Health + RegenPerSecond * (float)delta);
 			if (now < combat.RegenUntil)
 				combat.Health = Mathf.Min(max, combat.Health + combat.RegenRate * (float)delta);
 		}

@@ -92,9 +92,9 @@ public partial class Session : Node
 
     private void StrikeDeposit(long peer, PropPlacement node, long nodeId, Vector3 blade)
     {
-        if (!_states.TryGetValue(peer, out var spelare)) return;
-        var stenhackan = Rules.BestTool(Main.Data, spelare.Item1, "pickaxe");
-        var damage = Rules.PieceDamage(stenhackan?.ToolTier ?? 0);
+        if (!_states.TryGetValue(peer, out var state)) return;
+        var pickaxe = Rules.BestTool(Main.Data, state.Inventory, "pickaxe");
+        var damage = Rules.PieceDamage(pickaxe?.ToolTier ?? 0);
         StrikeDepositAt(node, nodeId, blade, damage);
     }
 
@@ -134,8 +134,8 @@ public partial class Session : Node
         if (world.LoadedNode(nodeId) is { } where)
             foreach (var piece in fallen)
             {
-                var shut = world.DepositPieceMiddle(where, piece);
-                world.Impact(nodeId, shut, shut + Vector3.Up, Material.Stone, 0f);
+                var middle = world.DepositPieceMiddle(where, piece);
+                world.Impact(nodeId, middle, middle + Vector3.Up, Material.Stone, 0f);
             }
         world.ShowDeposit(nodeId, health);
         if (health.All(h => h == 0))
@@ -287,7 +287,7 @@ public partial class Session : Node
                 var ground = Main.WorldTerrain;
                 Vector3 destination;
                 if (cmd.Point is { } coordinates)
-                    destination = new Vector3(coordinates.Item1, Mathf.Max(ground.HeightAt(coordinates.Item1, coordinates.Item2), 0f) + 1, coordinates.Item2);
+                    destination = new Vector3(coordinates.X, Mathf.Max(ground.HeightAt(coordinates.X, coordinates.Z), 0f) + 1, coordinates.Z);
                 else if (ground.Map.Places.FirstOrDefault(p => p.Place.Id == cmd.Text || p.Place.Name.Equals(cmd.Text, System.StringComparison.OrdinalIgnoreCase)) is { } place)
                 {
                     var spawn = ground.FindSpawnPoint(place.Place.Id);
@@ -356,9 +356,9 @@ public partial class Session : Node
     {
         if (!_states.TryGetValue(peer, out var state)) return;
         if (item is null) { SetHand(peer, null); return; }
-        if (!Main.Data.Items.TryGetValue(item, out var def) || state.Item1.Count(item) == 0) return;
+        if (!Main.Data.Items.TryGetValue(item, out var def) || state.Inventory.Count(item) == 0) return;
         if (Rules.WornSlot(def) is not null)
-            SetWorn(peer, Rules.Wear(Main.Data, state.Item1, _worn.GetValueOrDefault(peer) ?? new(), item));
+            SetWorn(peer, Rules.Wear(Main.Data, state.Inventory, _worn.GetValueOrDefault(peer) ?? new(), item));
         else if (Rules.CanHold(def))
             SetHand(peer, _hands.GetValueOrDefault(peer) == item ? null : item);
     }
@@ -367,11 +367,11 @@ public partial class Session : Node
     {
         if (!_states.TryGetValue(peer, out var state)) return;
         var current = _hands.GetValueOrDefault(peer);
-        var hand = Rules.Hand(Main.Data, state.Item1, current, usedTool);
+        var hand = Rules.Hand(Main.Data, state.Inventory, current, usedTool);
         if (hand != current) SetHand(peer, hand);
         if (_worn.TryGetValue(peer, out var worn))
         {
-            var stillWorn = Rules.StillWorn(state.Item1, worn);
+            var stillWorn = Rules.StillWorn(state.Inventory, worn);
             if (stillWorn.Count != worn.Count) SetWorn(peer, stillWorn);
         }
     }
@@ -386,7 +386,7 @@ public partial class Session : Node
     private void SetWorn(long peer, Dictionary<string, string> worn)
     {
         _worn[peer] = worn;
-        if (_states.TryGetValue(peer, out var state)) Rules.FitBag(Main.Data, state.Item1, worn);
+        if (_states.TryGetValue(peer, out var state)) Rules.FitBag(Main.Data, state.Inventory, worn);
         ShowWorn(peer, worn);
         if (Networked) Rpc(MethodName.WornChanged, peer, worn.Values.ToArray());
     }

@@ -114,8 +114,8 @@ public partial class Session : Node
 			var biome = terrain.BiomeAt(centre.X, centre.Z);
 			// Example: biome tier 4 needs tool tier 2 or more. At biome tier 2 or lower, any tool
 			// cuts.
-			var tierMax = Math.Max(0, biome.Tier - 2);
-			if (tool.ToolTier < tierMax)
+			var minToolTier = Math.Max(0, biome.Tier - 2);
+			if (tool.ToolTier < minToolTier)
 			{
 				Tell(peer, $"Berget i {biome.Name.ToLowerInvariant()} är för hårt för {tool.Name.ToLowerInvariant()}");
 				return;
@@ -145,10 +145,10 @@ public partial class Session : Node
 		RecheckAnchors(centre, radius + 3f);
 		var caves = Main.WorldTerrain.Caves;
 		var rockHewn = caves.LastRockHewn;
-		var (lumpen, lumpAt) = caves.LastCrumbled;
+		var (lumpSize, lumpAt) = caves.LastCrumbled;
 		// Example: 12 rock hewn gives (12 + 0..4) / 5, so 2 or 3 stone, and never less than 1.
 		// With no rock hewn there is a 35% chance of a single stone.
-		var from = rockHewn > 0 ? Math.Max(1, (rockHewn + _random.Next(5)) / 5)
+		var stoneCount = rockHewn > 0 ? Math.Max(1, (rockHewn + _random.Next(5)) / 5)
 			: _random.NextDouble() < 0.35 ? 1 : 0;
 		var at = point + normal * CarveOut;
 		// Drops from hewn rock land on the ground below the blow.
@@ -156,22 +156,22 @@ public partial class Session : Node
 		// Stone drops in stacks of at most two. Stepping i by 2 spreads them on a small grid: i =
 		// 0 gives x −1, z −0.5; i = 2 gives x +1, z −0.5; i = 4 gives x 0, z +0.5, each times
 		// DigDepth.
-		for (var i = 0; i < from; i += 2)
-			AddDropEverywhere("stone", Math.Min(2, from - i),
+		for (var i = 0; i < stoneCount; i += 2)
+			AddDropEverywhere("stone", Math.Min(2, stoneCount - i),
 				new(at.X + (i % 3 - 1) * DigDepth, rockHewn > 0 ? floor : at.Y, at.Z + (i / 3 - 0.5f) * DigDepth));
 		// Hewing rock now and then cracks a flint out of it.
 		if (rockHewn > 0 && _random.NextDouble() < 0.15)
 			AddDropEverywhere("flint", 1, new(at.X, floor, at.Z));
 		// Where a lump crumbled loose, stone scatters on the ground there.
-		if (lumpen > 0)
+		if (lumpSize > 0)
 		{
-			var breaks = new Vector3(lumpAt.X, lumpAt.Y, lumpAt.Z);
-			Effect("hit", breaks, breaks);
-			var ground = Main.WorldTerrain.GroundAt(breaks.X, breaks.Y, breaks.Z);
+			var crumbledAt = new Vector3(lumpAt.X, lumpAt.Y, lumpAt.Z);
+			Effect("hit", crumbledAt, crumbledAt);
+			var ground = Main.WorldTerrain.GroundAt(crumbledAt.X, crumbledAt.Y, crumbledAt.Z);
 			// Example: 20 crumbled gives 2 stone. Any amount from 48 up gives the cap of 6, and
 			// anything under 16 still gives 1.
-			AddDropEverywhere("stone", Math.Clamp(lumpen / 8, 1, 6),
-				new(breaks.X, ground, breaks.Z));
+			AddDropEverywhere("stone", Math.Clamp(lumpSize / 8, 1, 6),
+				new(crumbledAt.X, ground, crumbledAt.Z));
 		}
 	}
 
@@ -214,9 +214,9 @@ public partial class Session : Node
 			// A snapshot is taken because SetAnchored changes the pieces while they are walked.
 			foreach (var piece in Changes.PiecesNear(at.X, at.Z, reach).Where(p => p.Anchored).ToList())
 			{
-				if (!data.BuildingPieces.TryGetValue(piece.Item, out var struck)) continue;
+				if (!data.BuildingPieces.TryGetValue(piece.Item, out var def)) continue;
 				var placement = new Placement(piece.X, piece.Y, piece.Z, piece.RotationY, "");
-				if (Main.Terrain.AnchoredAt(struck, placement)) continue;
+				if (Main.Terrain.AnchoredAt(def, placement)) continue;
 				// Nothing is relayed when SetAnchored returns false.
 				if (!Changes.SetAnchored(piece.Id, false)) continue;
 				if (Networked) Rpc(MethodName.PieceAnchored, piece.Id, false);
@@ -245,7 +245,7 @@ public partial class Session : Node
 	/// <summary>Every client carves the same block from the same centre, so
 	/// the shared cave field stays in step.</summary>
 	private void CarveHere(Vector3 centre, float radius) =>
-		Main.WorldTerrain.Caves.CarveBlock(new System.Numerics.Vector3(centre.X, centre.Y, centre.Z), radius, 0.25f);
+		Main.WorldTerrain.Caves.CarveBlock(new System.Numerics.Vector3(centre.X, centre.Y, centre.Z), radius, CarveRounding);
 
 	[Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
 	private void GroundDug(float x, float z) => DigHere(x, z);

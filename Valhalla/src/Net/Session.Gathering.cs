@@ -321,7 +321,7 @@ public partial class Session : Node
         // clock left it at and then by whatever was in its way. The host says where it
         // is occasionally; each lands within a couple of seconds of it.
         _clockTimer += delta;
-        if (_clockTimer >= 2.0)
+        if (_clockTimer >= ClockInterval)
         {
             _clockTimer = 0;
             var clock = Main!.Clock;
@@ -407,7 +407,7 @@ public partial class Session : Node
             return;
         }
 
-        var (yields, _, _, tellMessage) = Rules.Action(data, def, state.Item1, byHand);
+        var (yields, _, _, tellMessage) = Rules.Action(data, def, state.Inventory, byHand);
         if (yields == null)
         {
             Tell(peer, tellMessage ?? "");
@@ -545,25 +545,25 @@ public partial class Session : Node
         if (Changes.Log(logId) is not { } log || !data.ResourceNodes.TryGetValue(log.Prop, out var def)) return;
 
         var p = player.GlobalPosition;
-        var (second, away) = log.Nearest(p.X, p.Z);
+        var (piece, distance) = log.Nearest(p.X, p.Z);
         // A negative index means no piece was found.
-        if (second < 0 || away > GatherReach) return;
+        if (piece < 0 || distance > GatherReach) return;
 
         // Without a fitting tool, no swing is played, and Logs.Chop is asked only for its message.
-        if (Rules.BestTool(data, state.Item1, def.Tool ?? "axe") == null)
+        if (Rules.BestTool(data, state.Inventory, def.Tool ?? "axe") == null)
         {
-            Tell(peer, Logs.Chop(data, def, log, state.Item1, state.Item2, _random, p.X, p.Z).Message);
+            Tell(peer, Logs.Chop(data, def, log, state.Inventory, state.Skills, _random, p.X, p.Z).Message);
             return;
         }
 
         // The swing aims at the nearest piece, on the ground beneath it.
-        var (cx, cz) = log.PieceCenter(second);
+        var (cx, cz) = log.PieceCenter(piece);
         // The Y value is the terrain height at the piece's centre, not the log's own height.
         var struck = new Vector3(cx, Main.WorldTerrain!.HeightAt(cx, cz), cz);
         UpdateHand(peer, def.Tool);
         player.PlayAction("chop", struck);
         if (Networked) Rpc(nameof(PlayerAction), peer, "chop", struck);
-        Later(0.55f, () => WorkLog(peer, player, state, log, def, second));
+        Later(0.55f, () => WorkLog(peer, player, state, log, def, piece));
     }
 
     // The blow lands on the log as it lies now: what a cut section yields falls where the section

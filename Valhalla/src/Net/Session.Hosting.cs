@@ -168,11 +168,11 @@ public partial class Session : Node
     {
         if (!IsHost) return;
         long id = Multiplayer.GetRemoteSenderId();
-        string? no = JoinCheck.Refusal(protocol, password, _password);
-        if (no is not null)
+        string? refusal = JoinCheck.Refusal(protocol, password, _password);
+        if (refusal is not null)
         {
-            GD.Print($"[server] peer {id} refused: {no}");
-            RpcId(id, MethodName.Refused, no);
+            GD.Print($"[server] peer {id} refused: {refusal}");
+            RpcId(id, MethodName.Refused, refusal);
             // The refusal is sent first and the disconnect waits one second, so the reliable
             // Refused message has time to leave before the link drops.
             Later(1f, () => { if (Multiplayer.MultiplayerPeer is ENetMultiplayerPeer enet) enet.DisconnectPeer((int)id); });

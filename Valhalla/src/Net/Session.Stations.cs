@@ -35,8 +35,8 @@ public partial class Session : Node
         var mill = Changes.Mill(stationId);
         // Ground flour comes out before grain goes in, so one request both empties and refills the
         // mill.
-        var taken = Milling.Take(mill, state.Item1);
-        var loaded = Milling.Load(data, mill, state.Item1);
+        var taken = Milling.Take(mill, state.Inventory);
+        var loaded = Milling.Load(data, mill, state.Inventory);
 
         var lines = taken.Select(t => $"+{t.Value} {data.Items[t.Key].Name}").ToList();
         if (loaded > 0) lines.Add($"{loaded} säd i kvarnen");
@@ -61,7 +61,7 @@ public partial class Session : Node
     private void TickMills(double delta)
     {
         _millTimer += delta;
-        if (_millTimer < 0.5) return;
+        if (_millTimer < MillEvery) return;
         // dt is everything gathered since the last step, not a flat 0.5, so no time is lost:
         // thirty-two frames of 0.016 give 0.512.
         var dt = (float)_millTimer;
@@ -171,14 +171,14 @@ public partial class Session : Node
         // back.
         var keep = _hands.GetValueOrDefault(peer) == item || WornBy(peer).Contains(item) ? 1 : 0;
         var moved = into
-            ? Storage.Move(state.Item1, store, item, amount, keep)
-            : Storage.Move(store, state.Item1, item, amount, 0);
+            ? Storage.Move(state.Inventory, store, item, amount, keep)
+            : Storage.Move(store, state.Inventory, item, amount, 0);
         if (moved == 0)
         {
             // Nothing moved. If the only one is in the hand or worn, say so rather than blaming a
             // full store.
             Tell(peer, into
-                ? keep > 0 && state.Item1.Count(item) <= 1 ? "Det har du i handen eller på dig" : "Tunnan är full"
+                ? keep > 0 && state.Inventory.Count(item) <= 1 ? "Det har du i handen eller på dig" : "Tunnan är full"
                 : "Det får inte plats i packningen");
             return;
         }
@@ -243,7 +243,7 @@ public partial class Session : Node
         var g = player.GlobalPosition;
         if (new Vector2(station.X - g.X, station.Z - g.Z).Length() > 6) { Tell(peer, "För långt bort"); return; }
         // A hammer anywhere in the inventory is enough.
-        if (Rules.BestTool(Main.Data, state.Item1, "hammer") is null) { Tell(peer, "Kräver byggklubba"); return; }
+        if (Rules.BestTool(Main.Data, state.Inventory, "hammer") is null) { Tell(peer, "Kräver byggklubba"); return; }
 
         // The station and what it held go first, and the clients are told, before anything is
         // dropped or handed back.
@@ -254,7 +254,7 @@ public partial class Session : Node
         StoreChanged?.Invoke(stationId);
 
         // Back into the inventory if there's room; what there isn't falls to the ground.
-        state.Item1.Add(station.Item, 1);
+        state.Inventory.Add(station.Item, 1);
 
         // What it was holding too, which is most of what people build for.
         var data = Main.Data;
@@ -305,7 +305,7 @@ public partial class Session : Node
         var rows = Changes.Treads.ToArray();
         if (rows.Length == 0) return;
         RpcId(to, MethodName.TreadState,
-            rows.Select(t => t.Key.Item1).ToArray(), rows.Select(t => t.Key.Item2).ToArray(),
+            rows.Select(t => t.Key.X).ToArray(), rows.Select(t => t.Key.Z).ToArray(),
             rows.Select(t => t.Value).ToArray());
     }
 

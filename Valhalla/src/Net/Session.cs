@@ -211,7 +211,7 @@ public partial class Session : Node
     {
         // 100 is the fallback when the peer has no state yet.
         if (!_states.TryGetValue(peer, out var state)) return 100f;
-        return CombatRules.PlayerMaxHealth(state.Item2, Classes.HealthBonus(Main.Data, ClassesOf(peer)));
+        return CombatRules.PlayerMaxHealth(state.Skills, Classes.HealthBonus(Main.Data, ClassesOf(peer)));
     }
 
     /// <summary>
@@ -275,12 +275,12 @@ public partial class Session : Node
                 float weaponPower = 11f;
                 if (ability.Kind != "spell")
                 {
-                    var (ranged, basePower) = CombatRules.Weapon(data, state.Item1, ability.Kind);
+                    var (ranged, basePower) = CombatRules.Weapon(data, state.Inventory, ability.Kind);
                     weaponPower = basePower;
                     if (ability.Kind == "melee")
                     {
-                        var (_, damage, bonus) = WeaponRules.Melee(data, state.Item1, _hands.GetValueOrDefault(peer));
-                        weaponPower = damage + bonus;
+                        var (_, damage, fire) = WeaponRules.Melee(data, state.Inventory, _hands.GetValueOrDefault(peer));
+                        weaponPower = damage + fire;
                     }
                     if (ability.Kind == "ranged")
                     {
@@ -289,7 +289,7 @@ public partial class Session : Node
                             Tell(peer, "Kräver en båge");
                             return;
                         }
-                        if (ability.Ammo is { } ammo && state.Item1.Count(ammo) < 1)
+                        if (ability.Ammo is { } ammo && state.Inventory.Count(ammo) < 1)
                         {
                             Tell(peer, "Inga " + data.Items[ammo].Name.ToLowerInvariant());
                             return;
@@ -300,7 +300,7 @@ public partial class Session : Node
                 var target = Aimed(creatures, creatureTarget, at, aim, ability.Range, ability.Kind == "melee");
                 // Ammo is checked before aiming and taken here, before the shot is released.
                 if (ability.Kind == "ranged" && ability.Ammo is { } spent)
-                    state.Item1.Remove(new Dictionary<string, int> { [spent] = 1 });
+                    state.Inventory.Remove(new Dictionary<string, int> { [spent] = 1 });
 
                 if (ability.Kind == "ranged")
                 {
@@ -312,7 +312,7 @@ public partial class Session : Node
                     string clip = aimed ? "bow_aimed" : "bow_shoot";
                     player.PlayAction(clip, shotAt);
                     if (Networked) Rpc(MethodName.PlayerAction, peer, clip, shotAt);
-                    float arrowDamage = Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Item2));
+                    float arrowDamage = Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Skills));
                     // The arrow is released after the draw: 0.5 s when aimed, otherwise 0.8666667
                     // s. Damage is fixed now, so Might that runs out during the draw still counts.
                     Later(aimed ? 0.5f : 0.8666667f, () => LooseArrow(peer, ability, at, aim, arrowDamage, now));
@@ -327,8 +327,8 @@ public partial class Session : Node
                     string clip = SwingOf(peer, ability.Kind);
                     player.PlayAction(clip, towards);
                     if (Networked) Rpc(MethodName.PlayerAction, peer, clip, towards);
-                    MeleeBlow(peer, player, state.Item2, ability,
-                        Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Item2)), clip, held);
+                    MeleeBlow(peer, player, state.Skills, ability,
+                        Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Skills)), clip, held);
                     break;
                 }
 
@@ -344,20 +344,20 @@ public partial class Session : Node
                     break;
                 }
 
-                float dealt = Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Item2));
+                float dealt = Dealt(combat, now, CombatRules.Power(ability, weaponPower, state.Skills));
                 string blow = SwingOf(peer, ability.Kind);
                 player.PlayAction(blow, target.GlobalPosition);
                 if (Networked) Rpc(MethodName.PlayerAction, peer, blow, target.GlobalPosition);
                 if (ability.Kind == "melee")
                 {
-                    MeleeBlow(peer, player, state.Item2, ability, dealt, blow, held);
+                    MeleeBlow(peer, player, state.Skills, ability, dealt, blow, held);
                     break;
                 }
                 if (ability.Kind == "spell")
                     creatures.ShowEverywhere(target.GlobalPosition + Vector3.Up * 2.2f, ability.Name, new Color(1f, 0.55f, 0.2f));
                 Effect(ability.Visual, at + Vector3.Up * 1.3f, target.GlobalPosition);
                 creatures.DamageCreature(target.Id, peer, dealt, ability.Threat, CombatRules.StaggerSeconds(ability.Power), false);
-                Gain(peer, state.Item2, ability.Skill, 1.5f);
+                Gain(peer, state.Skills, ability.Skill, 1.5f);
                 break;
             }
             case "cleave":
@@ -365,11 +365,11 @@ public partial class Session : Node
             {
                 var melee = ability.Kind == "nova"
                     ? default
-                    : WeaponRules.Melee(data, state.Item1, _hands.GetValueOrDefault(peer));
+                    : WeaponRules.Melee(data, state.Inventory, _hands.GetValueOrDefault(peer));
                 // Nova uses a flat power of 11. Cleave uses the held weapon's damage plus its
                 // bonus.
-                float power = ability.Kind == "nova" ? 11f : melee.Item2 + melee.Item3;
-                float dealt = Dealt(combat, now, CombatRules.Power(ability, power, state.Item2));
+                float power = ability.Kind == "nova" ? 11f : melee.Damage + melee.Fire;
+                float dealt = Dealt(combat, now, CombatRules.Power(ability, power, state.Skills));
                 var struck = creatures.Alive.Where(creature => InSweep(ability, at, aim, creature)).ToList();
                 string clip = ability.Kind == "cleave" ? swing?.Clip ?? "chop" : "chop";
                 player.PlayAction(clip, struck.Count > 0 ? struck[0].GlobalPosition : Landing(at, aim, 1.5f));
@@ -382,7 +382,7 @@ public partial class Session : Node
                 bool sweptHeavy = ability.Kind == "cleave" && swing != null;
                 // A cleave lands at its weapon's own timing, or 0.55 s without one. A nova uses a
                 // zero delay but still goes through Later.
-                Later(ability.Kind == "cleave" ? swing?.Lands ?? 0.55f : 0f,
+                Later(ability.Kind == "cleave" ? swing?.Lands ?? SwingLands : 0f,
                     () => LandSweep(peer, player, ability, at, aim, dealt, sweepSerial, sweptHeavy));
                 break;
             }
@@ -398,8 +398,8 @@ public partial class Session : Node
                 Effect(ability.Visual, at, snared.GlobalPosition);
                 creatures.ShowEverywhere(snared.GlobalPosition + Vector3.Up * 2.2f, ability.Name, slowColour);
                 creatures.DamageCreature(snared.Id, peer,
-                    Dealt(combat, now, CombatRules.Power(ability, 11f, state.Item2)), ability.Threat, 0f, false);
-                Gain(peer, state.Item2, ability.Skill, 1.5f);
+                    Dealt(combat, now, CombatRules.Power(ability, 11f, state.Skills)), ability.Threat, 0f, false);
+                Gain(peer, state.Skills, ability.Skill, 1.5f);
                 break;
             }
             case "taunt":
@@ -407,7 +407,7 @@ public partial class Session : Node
                 int taunted = creatures.Taunt(peer, at, ability.Range, ability.Threat, now + ability.Seconds);
                 Effect(ability.Visual, at, at);
                 creatures.ShowEverywhere(at + Vector3.Up * 2.2f, taunted > 0 ? "Stridsrop!" : "Stridsrop", new Color(1f, 0.55f, 0.35f));
-                if (taunted > 0) Gain(peer, state.Item2, ability.Skill, 2f);
+                if (taunted > 0) Gain(peer, state.Skills, ability.Skill, 2f);
                 break;
             }
             case "guard":
@@ -423,7 +423,7 @@ public partial class Session : Node
                 var healed = ability.Radius > 0f
                     ? _players.Where(pair => InReach(pair.Value, at, ability.Radius)).Select(pair => pair.Key).ToList()
                     : new List<long> { AllyOrSelf(peer, playerTarget, ability.Range) };
-                float amount = CombatRules.Power(ability, 1f, state.Item2);
+                float amount = CombatRules.Power(ability, 1f, state.Skills);
                 if (ability.Radius > 0f) Effect(ability.Visual, at, at);
                 foreach (long ally in healed)
                 {
@@ -441,7 +441,7 @@ public partial class Session : Node
                     // Threat scales with the full heal amount, not with what was actually gained.
                     creatures.HealThreat(peer, ally, amount * ability.Threat);
                 }
-                Gain(peer, state.Item2, ability.Skill, 1.5f);
+                Gain(peer, state.Skills, ability.Skill, 1.5f);
                 break;
             }
             case "regen":
@@ -452,11 +452,11 @@ public partial class Session : Node
                 allyCombat.RegenUntil = now + ability.Seconds;
                 // The total is spread over the duration: 30 over 10 s regenerates 3 per second.
                 // The 0.1 floor keeps a zero duration from dividing by zero.
-                allyCombat.RegenRate = CombatRules.Power(ability, 1f, state.Item2) / Mathf.Max(ability.Seconds, 0.1f);
+                allyCombat.RegenRate = CombatRules.Power(ability, 1f, state.Skills) / Mathf.Max(ability.Seconds, 0.1f);
                 Effect(ability.Visual, at, _players[ally].GlobalPosition);
                 creatures.ShowEverywhere(_players[ally].GlobalPosition + Vector3.Up * 2.2f, ability.Name, new Color(0.5f, 1f, 0.6f));
                 creatures.HealThreat(peer, ally, ability.Power * ability.Threat);
-                Gain(peer, state.Item2, ability.Skill, 1.5f);
+                Gain(peer, state.Skills, ability.Skill, 1.5f);
                 break;
             }
             case "rune":
@@ -484,7 +484,7 @@ public partial class Session : Node
                 creatures.ShowEverywhere(at + Vector3.Up * 2.2f, ability.Name,
                     ability.Effect == "ward" ? new Color(0.55f, 0.75f, 1f) : new Color(1f, 0.6f, 0.3f));
                 // Skill gain grows with the number blessed: three allies give 4.
-                Gain(peer, state.Item2, ability.Skill, 1f + blessed.Count);
+                Gain(peer, state.Skills, ability.Skill, 1f + blessed.Count);
                 break;
             }
         }
