@@ -65,16 +65,16 @@ public partial class BowAimPose : SkeletonModifier3D
         // Skipped when the hands overlap or the target is within half a metre of the bow.
         if (axis.LengthSquared() < 0.0001f || (target - bow).LengthSquared() < 0.25f) return;
 
-        var now = Effects.Arrow.Aim(bow, target).Normalized();
+        var aimDirection = Effects.Arrow.Aim(bow, target).Normalized();
         // Horizontal axis across the aim. It is zero when aiming straight up or down, and the lift
         // is then skipped.
-        var along = now.Cross(Vector3.Up);
-        if (along.LengthSquared() > 0.0001f) now = now.Rotated(along.Normalized(), Mathf.DegToRad(Raise));
-        var atPoint = new Quaternion(axis.Normalized(), now);
+        var liftAxis = aimDirection.Cross(Vector3.Up);
+        if (liftAxis.LengthSquared() > 0.0001f) aimDirection = aimDirection.Rotated(liftAxis.Normalized(), Mathf.DegToRad(Raise));
+        var atPoint = new Quaternion(axis.Normalized(), aimDirection);
         // Capped at MaxTurn, then blended by the weight.
-        var ahead = atPoint.GetAngle();
+        var angle = atPoint.GetAngle();
         // Scales the angle down, so 2.2 rad gives 1.1 rad.
-        if (ahead > MaxTurn) atPoint = Quaternion.Identity.Slerp(atPoint, MaxTurn / ahead);
+        if (angle > MaxTurn) atPoint = Quaternion.Identity.Slerp(atPoint, MaxTurn / angle);
         atPoint = Quaternion.Identity.Slerp(atPoint, _weight);
 
         // World to skeleton space.
@@ -84,11 +84,11 @@ public partial class BowAimPose : SkeletonModifier3D
         // Set on top of the current rotation rather than replacing it, so whatever spine motion
         // the clip already poses is kept.
         var pose = skeleton.GetBoneGlobalPose(_chest);
-        var restPose = pose.Basis.Orthonormalized().GetRotationQuaternion();
+        var chestRotation = pose.Basis.Orthonormalized().GetRotationQuaternion();
         var parent = skeleton.GetBoneParent(_chest);
-        var parentRest = parent < 0 ? Quaternion.Identity : skeleton.GetBoneGlobalPose(parent).Basis.Orthonormalized().GetRotationQuaternion();
+        var parentRotation = parent < 0 ? Quaternion.Identity : skeleton.GetBoneGlobalPose(parent).Basis.Orthonormalized().GetRotationQuaternion();
         // The turn is applied to the chest's skeleton-space rotation, then taken into parent
         // space. Only rotation is set, so position and scale keep the clip's values.
-        skeleton.SetBonePoseRotation(_chest, (parentRest.Inverse() * turn * restPose).Normalized());
+        skeleton.SetBonePoseRotation(_chest, (parentRotation.Inverse() * turn * chestRotation).Normalized());
     }
 }

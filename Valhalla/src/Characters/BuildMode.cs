@@ -240,9 +240,9 @@ public partial class BuildMode : Node
                     continue;
                 // Of all boxes holding the aim, the smallest wins, so a small piece against a
                 // large one is not hidden by it.
-                var volme = (box.MaxX - box.MinX) * (box.MaxY - box.MinY) * (box.MaxZ - box.MinZ);
-                if (volme < best)
-                { best = volme; hit = pc; }
+                var volume = (box.MaxX - box.MinX) * (box.MaxY - box.MinY) * (box.MaxZ - box.MinZ);
+                if (volume < best)
+                { best = volume; hit = pc; }
             }
         }
 
@@ -317,23 +317,22 @@ public partial class BuildMode : Node
         if (_scriptTimer > 0) return;
         _scriptTimer = 0.5; // Simulated delay between actions
 
-        var (item, offset, lvl, turn) = Script.Dequeue();
+        var (item, offset, quarterTurns, turn) = Script.Dequeue();
 
         var playerPos = Player!.GlobalPosition;
         // The origin is fixed at the first scripted piece, snapped down to a 2-unit grid, and kept
         // for all later pieces: a player at (5.3, -0.4) gives (4, 0, -2).
         _scriptOrigin ??= new Vector3(Mathf.Floor(playerPos.X / 2f) * 2f, 0, Mathf.Floor(playerPos.Z / 2f) * 2f);
-        var playerLocalOrigin = _scriptOrigin.Value;
         var flat = offset;
         flat.Y = 0;
-        var worldPos = playerLocalOrigin + flat;
+        var worldPos = _scriptOrigin.Value + flat;
         var world = Session.Main.WorldTerrain;
         // Offset height counts in steps of 2 above the terrain under the piece, so offset Y 1 puts
         // it 2 above the ground.
         var targetPos = new Vector3(worldPos.X, world.HeightAt(worldPos.X, worldPos.Z) + offset.Y * 2f, worldPos.Z);
 
-        // lvl gives quarter turns and turn adds sixteenths: lvl 1 with turn 2 gives 6, or 135°.
-        Session.Build(item, targetPos, Vector3.Up, lvl * 4 + turn, false, -1);
+        // Quarter turns and turn adds sixteenths: 1 quarter turn with turn 2 gives 6, or 135°.
+        Session.Build(item, targetPos, Vector3.Up, quarterTurns * 4 + turn, false, -1);
     }
 
     /// <summary>

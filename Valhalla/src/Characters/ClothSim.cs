@@ -67,7 +67,7 @@ public partial class ClothSim : SkeletonModifier3D
     public static void Hang(Skeleton3D skeleton)
     {
         // Only a body whose both ends exist on this rig.
-        static bool Whole(Body kv) => kv.From >= 0 && kv.To >= 0;
+        static bool Whole(Body body) => body.From >= 0 && body.To >= 0;
 
         // Old modifiers are detached at once and freed later, so calling Hang again leaves exactly
         // one cloth modifier on the skeleton.
@@ -134,28 +134,28 @@ public partial class ClothSim : SkeletonModifier3D
             // name is shorter.
             var side = sleeve && name.Length > 13 ? name.Substring(13, 1) : "L";
             // A sleeve's own arm, the torso and the legs.
-            Body[] owner = sleeve ? [Pair(skeleton, $"DEF-upper_arm.{side}", $"DEF-forearm.{side}", 0.06f), Pair(skeleton, $"DEF-forearm.{side}", $"DEF-hand.{side}", 0.055f), Pair(skeleton, $"DEF-hand.{side}", $"DEF-f_middle.03.{side}", 0.05f), Pair(skeleton, "DEF-hips", "DEF-spine.001", 0.14f), Pair(skeleton, "DEF-spine.001", "DEF-spine.002", .14f), Pair(skeleton, "DEF-spine.002", "DEF-spine.003", 0.15f), .. legs]
+            Body[] sleeveBodies = sleeve ? [Pair(skeleton, $"DEF-upper_arm.{side}", $"DEF-forearm.{side}", 0.06f), Pair(skeleton, $"DEF-forearm.{side}", $"DEF-hand.{side}", 0.055f), Pair(skeleton, $"DEF-hand.{side}", $"DEF-f_middle.03.{side}", 0.05f), Pair(skeleton, "DEF-hips", "DEF-spine.001", 0.14f), Pair(skeleton, "DEF-spine.001", "DEF-spine.002", .14f), Pair(skeleton, "DEF-spine.002", "DEF-spine.003", 0.15f), .. legs]
                 : [];
             // Bodies keeps the order of these lists after filtering. The first LegBodies entries
             // are therefore the leg or carapace capsules that Constrain handles as legs.
-            Body[] sphere = sleeve ? owner :
+            Body[] bodies = sleeve ? sleeveBodies :
                 mantle ? [.. carapace, .. thorax] :
                 cloak ? [.. legs, .. spine] :
                 ear ? [] : legs;
-            var knot = points.Count;
+            var pointCount = points.Count;
             var chain = new Chain
             {
                 Name = name,
                 Bones = bones,
                 Rest = rest,
-                Lengths = Enumerable.Range(0, knot - 1).Select(k => rest[k + 1].DistanceTo(rest[k])).ToArray(),
-                Pull = Enumerable.Range(0, knot).Select(k =>
-                    mantle ? Mathf.Lerp(MantlePull.Item1, MantlePull.Item2, Mathf.Pow(k / (knot - 1f), .6f)) : ear ? Mathf.Lerp(EarPull.Item1, EarPull.Item2, k / (knot - 1f)) : sleeve ? Mathf.Lerp(SleevePull.Item1, SleevePull.Item2, k / (knot - 1f)) : cloak ? 4f : 7f).ToArray(),
+                Lengths = Enumerable.Range(0, pointCount - 1).Select(k => rest[k + 1].DistanceTo(rest[k])).ToArray(),
+                Pull = Enumerable.Range(0, pointCount).Select(k =>
+                    mantle ? Mathf.Lerp(MantlePull.Item1, MantlePull.Item2, Mathf.Pow(k / (pointCount - 1f), .6f)) : ear ? Mathf.Lerp(EarPull.Item1, EarPull.Item2, k / (pointCount - 1f)) : sleeve ? Mathf.Lerp(SleevePull.Item1, SleevePull.Item2, k / (pointCount - 1f)) : cloak ? 4f : 7f).ToArray(),
                 Drag = mantle ? MantlePull.Item3 : ear ? EarPull.Item3 : sleeve ? SleevePull.Item3 : FeltSmoothing,
                 Gravity = mantle ? 8f : cloak ? 2f : ear ? 1f : sleeve ? SleevePull.Item4 : TopBend,
                 Air = mantle ? MantlePull.Item4 : ear ? 1f : sleeve ? 0.5f : 0,
                 Spring = mantle,
-                Bodies = sphere.Where(Whole).ToArray(),
+                Bodies = bodies.Where(Whole).ToArray(),
                 Middle = skeleton.FindBone("DEF-hips") is var root and >= 0 ? root : skeleton.GetBoneParent(bones[0]),
                 Side = name.Contains("front") ? 1f : -1f,
                 LegBodies = sleeve || ear ? 0 : (mantle ? carapace : legs).Count(Whole),
@@ -394,8 +394,8 @@ public partial class ClothSim : SkeletonModifier3D
             {
                 // A wave travelling along and across the strips, sideways to
                 // each link.
-                var turn = particle[i] - particle[i - 1];
-                var sideways = turn.Cross(_forward.Cross(Vector3.Up));
+                var link = particle[i] - particle[i - 1];
+                var sideways = link.Cross(_forward.Cross(Vector3.Up));
                 if (sideways.LengthSquared() > 1e-8f)
                 {
                     var reach = i / (float)(k - 1);
@@ -435,7 +435,7 @@ public partial class ClothSim : SkeletonModifier3D
             var ahead = local.Dot(_forward);
             // A point less than 0.07 in front of the body's rest-space back is moved to exactly
             // 0.07 behind it along the forward axis.
-            if (ahead > -.07f) particle[i] = motion * (local - _forward * (ahead + .07f));
+            if (ahead > -BehindSpine) particle[i] = motion * (local - _forward * (ahead + BehindSpine));
         }
     }
 
@@ -445,8 +445,8 @@ public partial class ClothSim : SkeletonModifier3D
     {
         var k = chain.Bones.Length;
         var particle = chain.Points;
-        var turn = _forward.Cross(Vector3.Up);
-        var legs = chain.Bodies.Select(b => (allBodies[Array.IndexOf(_allBodies, b)], b.Radius)).ToArray();
+        var across = _forward.Cross(Vector3.Up);
+        var bodies = chain.Bodies.Select(b => (allBodies[Array.IndexOf(_allBodies, b)], b.Radius)).ToArray();
         for (var pass = 0; pass < 2; pass++)
         {
             for (var i = 1; i < k; i++)
@@ -475,7 +475,7 @@ public partial class ClothSim : SkeletonModifier3D
                 // side of the leg, measured at the point's height on the bone.
                 for (var j = 0; j < chain.LegBodies; j++)
                 {
-                    var ((from, to), radius) = legs[j];
+                    var ((from, to), radius) = bodies[j];
                     var pad = radius + JointRadius;
                     var point = particle[i];
                     // The bone line is sampled at the point's height when the point lies within
@@ -485,14 +485,14 @@ public partial class ClothSim : SkeletonModifier3D
                         ? from + (to - from) * ((point.Y - from.Y) / (to.Y - from.Y))
                         : Godot.Geometry3D.GetClosestPointToSegment(point, from, to);
                     var offset = point - onLine;
-                    if (Mathf.Abs(offset.Dot(turn)) > pad + .08f || Mathf.Abs(point.Y - onLine.Y) > pad) continue;
+                    if (Mathf.Abs(offset.Dot(across)) > pad + .08f || Mathf.Abs(point.Y - onLine.Y) > pad) continue;
                     var ahead = offset.Dot(_forward);
                     // Front strips (Side 1) stay at least pad ahead of the leg and back strips at
                     // least pad behind it. For example, with Side -1, pad 0.105 and ahead -0.05,
                     // the point moves 0.055 backward to ahead = -0.105.
                     if (chain.Side * (ahead - chain.Side * pad) < 0) particle[i] = point + _forward * (chain.Side * pad - ahead);
                 }
-                foreach (var ((from, to), radius) in legs)
+                foreach (var ((from, to), radius) in bodies)
                 {
                     var pad = radius + JointRadius;
                     var nearest = Godot.Geometry3D.GetClosestPointToSegment(particle[i], from, to);

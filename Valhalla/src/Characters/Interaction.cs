@@ -272,7 +272,7 @@ public partial class Interaction : Node
             // A log target wins over a node target.
             _target = aimed != null ? null : clickMode ? _hovered : _frontNode;
             _targetByHand = false;
-            _aim = _target is { } aimedNode ? Terrain.DepositAim(Camera, mouse, aimedNode, Player.GetRid()) : (Vector3?)null;
+            _aim = _target is { } aimedNode ? Terrain.DepositAim(Camera, mouse, aimedNode, Player.GetRid()) : null;
             if (!clickMode && _target is { } goal && Terrain.FractureOf(goal) != null)
             {
                 Vector3 foot = Player.GlobalPosition;
@@ -346,12 +346,12 @@ public partial class Interaction : Node
             // If the log is gone, the target is dropped. The return also skips node work for this
             // frame.
             if (log == null) { _logTarget = null; return; }
-            var (nearLog, pieceDistance) = log.Nearest(Player.GlobalPosition.X, Player.GlobalPosition.Z);
+            var (nearPiece, pieceDistance) = log.Nearest(Player.GlobalPosition.X, Player.GlobalPosition.Z);
             // If the nearest piece is more than 0.72 m away, the player walks beside it: out from
             // the log's axis by its radius plus 0.55, on whichever side is nearer.
-            if (AutoGather && nearLog >= 0 && pieceDistance > 0.72f)
+            if (AutoGather && nearPiece >= 0 && pieceDistance > 0.72f)
             {
-                var (centerX, centerZ) = log.PieceCenter(nearLog);
+                var (centerX, centerZ) = log.PieceCenter(nearPiece);
                 var sideways = new Vector3(-log.DirZ, 0, log.DirX).Normalized() * (log.Radius + 0.55f);
                 var left = new Vector3(centerX, Player.GlobalPosition.Y, centerZ) + sideways;
                 var right = new Vector3(centerX, Player.GlobalPosition.Y, centerZ) - sideways;
@@ -361,10 +361,10 @@ public partial class Interaction : Node
             else
             {
                 if (AutoGather) Player.AutoMove = false;
-                if (nearLog >= 0 && pieceDistance <= SwingReach && _cooldown <= 0)
+                if (nearPiece >= 0 && pieceDistance <= SwingReach && _cooldown <= 0)
                 {
                     _cooldown = SwingSeconds;
-                    if (AutoGather) GD.Print($"autogather log {logId} piece {nearLog}");
+                    if (AutoGather) GD.Print($"autogather log {logId} piece {nearPiece}");
                     Session.ChopLog(logId);
                 }
             }
@@ -449,8 +449,8 @@ public partial class Interaction : Node
         foreach (var felled in Terrain.LogsNear(foot, SwingReach))
         {
             var (piece, distance) = felled.Nearest(foot.X, foot.Z);
-            var (overX, overZ) = felled.PieceCenter(piece);
-            if (distance < best && InArc(new Vector3(overX, foot.Y, overZ), felled.Radius + felled.PieceLength / 2))
+            var (centerX, centerZ) = felled.PieceCenter(piece);
+            if (distance < best && InArc(new Vector3(centerX, foot.Y, centerZ), felled.Radius + felled.PieceLength / 2))
             {
                 (best, log) = (distance, felled);
             }

@@ -402,7 +402,7 @@ public partial class Player : CharacterBody3D
     /// </summary>
     private double _staminaSpentAt = -10;
 
-    public void PlayAction(string action, Vector3 facing)
+    public void PlayAction(string action, Vector3 toward)
     {
         float speed = 1;
         if (action == "hoe")
@@ -416,9 +416,8 @@ public partial class Player : CharacterBody3D
             action = PickClip;
             speed = PickSpeed;
         }
-        // Despite its name, facing is a world point; he turns toward it only when it lies more
-        // than 0.1 m away on the ground.
-        var d = facing - GlobalPosition;
+        // He turns toward the point only when it lies more than 0.1 m away on the ground.
+        var d = toward - GlobalPosition;
         if (new Vector2(d.X, d.Z).LengthSquared() > 0.01f)
             _actionYaw = Mathf.Atan2(d.X, d.Z) - (action == "chop" ? ChopTurn : 0);
         var swung = SwingOfClip(action);
@@ -461,7 +460,7 @@ public partial class Player : CharacterBody3D
         // bow_aimed holds the draw for 530 ms and bow_shoot for 896 ms, each with a 30 ms margin;
         // DrawingBow is inclusive at the end.
         if (displaying) _drawingUntil = Time.GetTicksMsec()
-            + (ulong)(1000f * (action == "bow_aimed" ? 0.5f : 0.8666667f)) + 30;
+            + (ulong)(1000f * (action == "bow_aimed" ? 0.5f : BowString.Loosed)) + 30;
         // Lock order: a pick gets 900 ms, a sped-up clip (a hoe's chop at 2.2) 450 ms, a bow
         // display 950 ms only under AutoMove and otherwise none, a known swing its own length, any
         // other blow 1100 ms, anything else 700 ms.
@@ -840,8 +839,8 @@ public partial class Player : CharacterBody3D
     /// </summary>
     private bool Embedded()
     {
-        var mesh = GetNode<CollisionShape3D>("CollisionShape3D");
-        if (mesh.Shape is not CapsuleShape3D capsule) return false;
+        var collider = GetNode<CollisionShape3D>("CollisionShape3D");
+        if (collider.Shape is not CapsuleShape3D capsule) return false;
         // Built once on first use, 6 cm thinner and 20 cm shorter than the capsule at that time.
         _slim ??= new CapsuleShape3D { Radius = capsule.Radius - 0.06f, Height = capsule.Height - 0.2f };
         var query = new PhysicsShapeQueryParameters3D
@@ -849,7 +848,7 @@ public partial class Player : CharacterBody3D
             Shape = _slim,
             CollisionMask = CollisionMask,
             Exclude = new Godot.Collections.Array<Rid> { GetRid() },
-            Transform = new Transform3D(Basis.Identity, GlobalPosition + mesh.Position + Vector3.Up * 0.05f),
+            Transform = new Transform3D(Basis.Identity, GlobalPosition + collider.Position + Vector3.Up * 0.05f),
         };
         // At most four overlaps are read, and other characters are skipped.
         foreach (var hit in GetWorld3D().DirectSpaceState.IntersectShape(query, 4))
@@ -865,7 +864,7 @@ public partial class Player : CharacterBody3D
     {
         var up = GlobalTransform.Translated(Vector3.Up * StepHeight);
         // True when he can rise 1.2 m freely, so the overhead test only applies with room above.
-        bool ceiling = !TestMove(GlobalTransform, Vector3.Up * 1.2f, safeMargin: 0.001f);
+        bool roomAbove = !TestMove(GlobalTransform, Vector3.Up * 1.2f, safeMargin: 0.001f);
         for (int i = 0; i < 8; i++)
         {
             float angle = i * Mathf.Tau / 8;
@@ -881,7 +880,7 @@ public partial class Player : CharacterBody3D
 
             // A free step overhead, when there is room above him.
             var overhead = GlobalTransform.Translated(Vector3.Up * 1.2f);
-            if (ceiling && !TestMove(overhead, step, safeMargin: 0.001f))
+            if (roomAbove && !TestMove(overhead, step, safeMargin: 0.001f))
                 return false;
         }
         return true;
@@ -890,10 +889,10 @@ public partial class Player : CharacterBody3D
     private Vector3? FreeSpot(Vector3 near)
     {
         var space = GetWorld3D().DirectSpaceState;
-        var mesh = GetNode<CollisionShape3D>("CollisionShape3D");
+        var collider = GetNode<CollisionShape3D>("CollisionShape3D");
         var query = new PhysicsShapeQueryParameters3D
         {
-            Shape = mesh.Shape,
+            Shape = collider.Shape,
             CollisionMask = CollisionMask,
             Exclude = new Godot.Collections.Array<Rid> { GetRid() },
         };
@@ -915,7 +914,7 @@ public partial class Player : CharacterBody3D
                 // Slopes steeper than about 53° are rejected.
                 if (hit.Count == 0 || ((Vector3)hit["normal"]).Y < 0.6f) continue;
                 var spot = (Vector3)hit["position"] + Vector3.Up * 0.05f;
-                query.Transform = new Transform3D(Basis.Identity, spot + mesh.Position);
+                query.Transform = new Transform3D(Basis.Identity, spot + collider.Position);
                 // Nearest ring first, and the first spot where the full shape overlaps nothing
                 // wins.
                 if (space.IntersectShape(query, 1).Count == 0) return spot;
@@ -1068,13 +1067,13 @@ public partial class Player : CharacterBody3D
             }
         }
 
-        bool blocked = GetViewport().GuiGetHoveredControl() != null;
+        bool overUi = GetViewport().GuiGetHoveredControl() != null;
         if (Input.IsActionPressed("move_to_cursor") && cursor.HasValue)
         {
             var p = cursor.Value;
             // A click taken by something else, or made over the UI, sets no destination; while
             // held, the destination follows the cursor.
-            if (!ClickConsumed && !blocked)
+            if (!ClickConsumed && !overUi)
             {
                 _destination = p;
                 _arriveDistance = ArriveDistance;

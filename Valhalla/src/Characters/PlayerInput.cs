@@ -10,13 +10,13 @@ namespace Valhalla.Characters;
 /// Absicht. So kann kein Client seine eigene Position fälschen.
 /// </summary>
 public readonly record struct PlayerInput(
-    Vector2 Move,       // roh, -1..1 (WASD/Stick) – Server rotiert auf Firmaments-Eigen-Ebene
+    Vector2 Move,       // -1..1 (WASD/Stick), vom Client schon nach der Kamera in die Welt gedreht
     bool Sprint,
     bool Jump,
-    float FaceYaw,      // invertierte Blickrichtung zum Rotationszentrum (siehe FirmamentFace)
+    float FaceYaw,      // Gierwinkel in der Welt, in den er sich dreht
     bool HasFace,
-    bool Block = false, // M4: nur gedrückt → nimmt Projektile
-    bool Dodge = false) // M3: Ausweichen
+    bool Block = false, // nur gedrückt → nimmt Projektile
+    bool Dodge = false) // Ausweichen
 {
     /// <summary>
     /// Idle tick with zero movement, no sprint or jump, and HasFace false, so FaceYaw carries no

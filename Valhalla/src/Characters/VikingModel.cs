@@ -281,7 +281,7 @@ public partial class VikingModel : Node3D
     {
         if (_animations?.HasAnimation("roll") != true || seconds <= 0) return;
         _overlay?.Stop();
-        PlayWhole("roll", (float)(_animations.GetAnimation("roll").Length / seconds));
+        PlayWhole("roll", _animations.GetAnimation("roll").Length / seconds);
     }
 
     /// <summary>Chooses the locomotion from the body's velocity: idle, walk or run; the guarded steps; swimming

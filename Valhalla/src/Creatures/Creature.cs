@@ -78,7 +78,7 @@ public partial class Creature : CharacterBody3D
 		// skips the daze branch and moves on normally.
 		_dazeClip = _animations?.HasAnimation(clip) == true ? clip : "stunned";
 		if (_animations?.HasAnimation(_dazeClip) == true && Def.Gait != null)
-			seconds = Mathf.Max(seconds, (float)_animations.GetAnimation(_dazeClip).Length);     // One full fall, whatever the stun lasted
+			seconds = Mathf.Max(seconds, _animations.GetAnimation(_dazeClip).Length);     // One full fall, whatever the stun lasted
 		// This is measured on the engine tick clock, the same clock Dazed reads, not the caller's
 		// `now`.
 		_dazedUntil = Time.GetTicksMsec() / 1000.0 + seconds;
@@ -119,13 +119,13 @@ public partial class Creature : CharacterBody3D
 	{
 		var z = GlobalBasis.Z; z.Y = 0;
 		var facing = z.LengthSquared() > 1e-6f ? z.Normalized() : Vector3.Forward;
-		var head = GlobalPosition - facing * BodyHalfLength;
-		var tip = GlobalPosition + facing * BodyHalfLength;
+		var rear = GlobalPosition - facing * BodyHalfLength;
+		var front = GlobalPosition + facing * BodyHalfLength;
 		var p = point; p.Y = GlobalPosition.Y;
 		// The body is treated as a segment of ±BodyHalfLength along the heading, widened by
 		// Radius, compared at its own height. For example, half-length 1 and radius 0.5 give a
 		// point 2 m straight ahead a gap of 0.5.
-		return Geometry3D.GetClosestPointToSegment(p, head, tip).DistanceTo(p) - Def.Radius;
+		return Geometry3D.GetClosestPointToSegment(p, rear, front).DistanceTo(p) - Def.Radius;
 	}
 	public double SlowUntil { get; set; }
 	public float SlowFactor { get; set; } = 1f;
@@ -512,7 +512,7 @@ public partial class Creature : CharacterBody3D
 		// A gaited animal with no backing clip: pushed backwards, its walk plays in reverse.
 		if (Def.Gait is { } animalGait && _speed > 0.3f && heading.LengthSquared() > 1e-6f &&
 			(_animations?.HasAnimation("aim_walk_back") != true) &&	// A rig that backs has its own way
-			GlobalBasis.Inverse() * heading.Normalized() is var half && half.Z < -0.5f)
+			GlobalBasis.Inverse() * heading.Normalized() is var localHeading && localHeading.Z < -0.5f)
 		{
 			// The negative speed reverses the clip. Play still applies the tempo to it.
 			Play("walk", -Mathf.Clamp(_speed / animalGait.Walk, 0.5f, 2f));     // Its stride, going back

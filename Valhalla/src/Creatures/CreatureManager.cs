@@ -276,7 +276,7 @@ public partial class CreatureManager : Node3D
 	/// Puts a creature somewhere for a scene, outside any spawn group. `kind`
 	/// is a creature id or a subkind of one; a trailing "!" gives it a brain
 	/// of its own in the show pack.
-	public void SpawnForShow(string kind, Vector3 position, Vector3 facing)
+	public void SpawnForShow(string kind, Vector3 position, Vector3 faceToward)
 	{
 		bool join = kind.EndsWith('!');
 		kind = kind.TrimEnd('!');
@@ -294,13 +294,13 @@ public partial class CreatureManager : Node3D
 		var brain = join ? new CreatureBrain(
 			def, new System.Numerics.Vector2(position.X, position.Z), (int)-id)
 			{ Pack = _showPack } : null;
-		var b = Creature.Create(def, id, position, def.Health, brain);
+		var creature = Creature.Create(def, id, position, def.Health, brain);
 		if (kind != def.Id)
-			b.ModelFile = kind;    // a subkind: the kind's brain, its look
-		AddChild(b);
-		_creatures[b.Id] = b;
-		b.Face(facing, 0);
-		Wire(b);
+			creature.ModelFile = kind;    // a subkind: the kind's brain, its look
+		AddChild(creature);
+		_creatures[creature.Id] = creature;
+		creature.Face(faceToward, 0);
+		Wire(creature);
 	}
 
 	/// Turns each creature's head toward the nearest living player in reach.
@@ -665,13 +665,13 @@ public partial class CreatureManager : Node3D
 	}
 
 	/// A camp placed by a scene: a fire, three guards at it and one walking a
-	/// round about it. `toward` is where the camp is seen from; the guards
+	/// round about it. `seenFrom` is where the camp is seen from; the guards
 	/// face its centre.
-	public void SpawnCamp(Vector3 centre, Vector3 toward)
+	public void SpawnCamp(Vector3 centre, Vector3 seenFrom)
 	{
 		static System.Numerics.Vector2 Flat(Vector3 v) => new(v.X, v.Z);
 		var data = Main.Data;
-		Vector3 ahead = centre - toward; ahead.Y = 0;
+		Vector3 ahead = centre - seenFrom; ahead.Y = 0;
 		// When the camp is seen from its own centre, the direction falls back to Vector3.Forward.
 		ahead = ahead.LengthSquared() > 0.01f ? ahead.Normalized() : Vector3.Forward;
 		var right = ahead.Cross(Vector3.Up);
@@ -713,11 +713,11 @@ public partial class CreatureManager : Node3D
 			Put(kind, at, new[] { Flat(at) });
 		}
 		// The walker's round is four points 12 m out, one on each side.
-		var ground = new[]
+		var round = new[]
 		{
 			At(12, 0), At(0, 12f), At(-12, 0), At(0, -12f),
 		}.Select(Flat).ToArray();
-		Put("undead", At(12, 0), ground);    // one walks the round
+		Put("undead", At(12, 0), round);    // one walks the round
 	}
 
 	/// A pack called up on purpose rather than by the map: it wakes at once,
@@ -762,7 +762,7 @@ public partial class CreatureManager : Node3D
 			// out: serial 3, member 2 gives seed 50.
 			var brain = new CreatureBrain(
 				def, new System.Numerics.Vector2(x, z), (int)(id & 0x7fffffff))
-			{ Pack = @group.Pack };
+			{ Pack = group.Pack };
 
 			var creature = Creature.Create(
 				def, id, new Vector3(x, y, z), def.Health * healthScale, brain);
@@ -981,10 +981,10 @@ public partial class CreatureManager : Node3D
 				foreach (var (peer, pos, alive) in Session.CombatTargets())
 				{
 					float d = new Vector2(pos.X - at.X, pos.Z - at.Z).Length();
-					bool in_reach = attack.Radius > 0
+					bool inReach = attack.Radius > 0
 						? d <= attack.Radius
 						: peer == victim && d <= attack.Range;
-					if (alive && in_reach)
+					if (alive && inReach)
 						Session.DamagePlayer(peer, attack.Damage, creature.Def.Name, at,
 							attack.Heavy, creature.Id);
 				}
