@@ -317,7 +317,7 @@ public partial class IsoCameraRig : Node3D
                 // Free look and a nearly settled turn snap straight to the target; otherwise the yaw eases.
                 float err = Mathf.AngleDifference(Yaw, _targetYaw);
                 Yaw = _freeLook || Mathf.Abs(err) < 0.01f ? _targetYaw
-                    : Mathf.LerpAngle(Yaw, _targetYaw, 1f - Mathf.Exp(-(Aiming ? 8f : 8f) * (float)delta));
+                    : Mathf.LerpAngle(Yaw, _targetYaw, 1f - Mathf.Exp(-8f * (float)delta));
             }
             // Pitch follows the mouse directly, with no easing.
             _tpPitch = _tpTargetPitch;

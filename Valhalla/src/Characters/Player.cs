@@ -959,10 +959,8 @@ public partial class Player : CharacterBody3D
     /// <summary>Speed while guarding, scaled by <see cref="GuardModifier"/>.</summary>
     private float GuardSpeed(Vector3 direction)
     {
-        var facing = new Vector3(Mathf.Sin(_model.Rotation.Y), 0, Mathf.Cos(_model.Rotation.Y));
         if (direction.LengthSquared() < 0.01f) return DodgeDistance;
-        float alongFacing = direction.Normalized().Dot(facing);
-        return (alongFacing > 0.6f ? 4f : alongFacing < -0.5f ? 4f : 4f) * GuardModifier;
+        return 4f * GuardModifier;
     }
 
     /// <summary>Hold the guard whenever a parry window could be called.</summary>
