@@ -86,23 +86,23 @@ public sealed record Appearance(
 
     private static Appearance Decode(AppearanceDef def, int look)
     {
-        int[] i = new int[Widths.Length];
+        int[] fields = new int[Widths.Length];
         for (int k = 0, bit = 0; k < Widths.Length; k++)
         {
             // Only bits 0 to 29 are read, so the sign bits that shifting a negative look brings in
             // never reach a field.
-            i[k] = (look >> bit) & ((1 << Widths[k]) - 1);
+            fields[k] = (look >> bit) & ((1 << Widths[k]) - 1);
             bit += Widths[k];
         }
         var colors = new Dictionary<string, string>
         {
-            ["skin"] = At(def.Colors.Skin, i[5]), ["hair"] = At(def.Colors.Hair, i[6]),
-            ["cloth_main"] = At(def.Colors.Cloth, i[7]), ["cloth_accent"] = At(def.Colors.Cloth, i[8]),
-            ["leather"] = At(def.Colors.Leather, i[9]), ["fur"] = At(def.Colors.Fur, i[10]),
+            ["skin"] = At(def.Colors.Skin, fields[5]), ["hair"] = At(def.Colors.Hair, fields[6]),
+            ["cloth_main"] = At(def.Colors.Cloth, fields[7]), ["cloth_accent"] = At(def.Colors.Cloth, fields[8]),
+            ["leather"] = At(def.Colors.Leather, fields[9]), ["fur"] = At(def.Colors.Fur, fields[10]),
         };
         return new Appearance(
-            At(def.Hair, i[0]).Id, At(def.Beard, i[1]).Id, At(def.Headwear, i[2]).Id,
-            i[3] == 1, i[4] == 1, colors, (look & WomanBit) != 0 ? "woman" : "man");
+            At(def.Hair, fields[0]).Id, At(def.Beard, fields[1]).Id, At(def.Headwear, fields[2]).Id,
+            fields[3] == 1, fields[4] == 1, colors, (look & WomanBit) != 0 ? "woman" : "man");
     }
 
     /// <summary>A new character's dressing for the given body, rolled from the seed.

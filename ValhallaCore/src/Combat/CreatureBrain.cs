@@ -321,7 +321,7 @@ public sealed class CreatureBrain
                 State = BrainState.Idle;
                 return new BrainCommand(Vector2.Zero, 0f, null, null);
             case BrainState.Flee:
-                var away = Alive(_fleeFrom) is { } fugitive ? self - fugitive.Position : Vector2.Zero;
+                var away = Alive(_fleeFrom) is { } pursuer ? self - pursuer.Position : Vector2.Zero;
                 // A near-zero away vector falls back to UnitX so the normalize never gets zero.
                 var fleeDir = away.LengthSquared() > 0.01f ? Vector2.Normalize(away) : Vector2.UnitX;
                 return new BrainCommand(fleeDir, Def.RunSpeed, null, null);
@@ -350,11 +350,11 @@ public sealed class CreatureBrain
                 }
 
                 // Below its courage the rat backs off for a while.
-                var def = Def.Tactics;
+                var tactics = Def.Tactics;
                 // Courage 0 turns this off. For example, with Courage 0.3 and health 0.25 it backs
                 // off for 3 s and cannot trigger again for 12 s, so a creature that stays hurt
                 // repeats this every 12 s.
-                if (def is not null && def.Courage > 0 && health < def.Courage && now >= _braveAgain && now >= _busyUntil)
+                if (tactics is not null && tactics.Courage > 0 && health < tactics.Courage && now >= _braveAgain && now >= _busyUntil)
                 {
                     _backOffUntil = now + BackOff;
                     _braveAgain = now + BraveAgain;
@@ -362,7 +362,7 @@ public sealed class CreatureBrain
                 }
 
                 if (now < _backOffUntil)
-                    return Around(self, target, Def.Tactics!.CircleDistance * 0.7f, Def.RunSpeed, now);
+                    return Around(self, target, Def.Tactics!.CircleDistance * WaitRing, Def.RunSpeed, now);
 
                 // Orbit intermittently.
                 if (Def.Tactics is { CircleEvery: > 0 } tact && now >= _busyUntil)
@@ -393,7 +393,7 @@ public sealed class CreatureBrain
                 {
                     _nextAttack = now + Def.AttackSeconds;
                     // Each blow is busy for at most 0.7 s, even when the attack cycle is longer.
-                    _busyUntil = now + Math.Min(Def.AttackSeconds, 0.7f);
+                    _busyUntil = now + Math.Min(Def.AttackSeconds, BiteSeconds);
                     _windupUntil = _busyUntil;
                     return new BrainCommand(Vector2.Zero, 0f, target.Id, target.Id);
                 }
@@ -438,8 +438,8 @@ public sealed class CreatureBrain
             return Hold(self, target, now);
 
         // Too close to keep its standoff: back away.
-        var def = Def.Tactics;
-        if (def is { Keep: > 0 } && distance < def.Keep * 0.55f)
+        var tactics = Def.Tactics;
+        if (tactics is { Keep: > 0 } && distance < tactics.Keep * TooClose)
         {
             var away = self - target.Position;
             away = away.LengthSquared() > 0.0001f ? Vector2.Normalize(away) : Vector2.UnitX;
@@ -456,9 +456,9 @@ public sealed class CreatureBrain
         // Without a standoff the rat plans one ready blow and closes to its range.
         if (Def.Tactics is { Keep: <= 0 })
         {
-            var gas = attacks.Where(a => now >= _ready.GetValueOrDefault(a.Id) && distance >= a.MinRange && (clear || a.Projectile is null)).ToList();
-            if (_planned is null || !gas.Contains(_planned))
-                _planned = gas.Count > 0 ? Draw(gas) : null;
+            var readyBlows = attacks.Where(a => now >= _ready.GetValueOrDefault(a.Id) && distance >= a.MinRange && (clear || a.Projectile is null)).ToList();
+            if (_planned is null || !readyBlows.Contains(_planned))
+                _planned = readyBlows.Count > 0 ? Draw(readyBlows) : null;
             if (_planned is { } held)
             {
                 if (distance > held.Range * 0.9f)
@@ -499,8 +499,8 @@ public sealed class CreatureBrain
             return Around(self, target, loop.Circulate, Def.WalkSpeed, now);
 
         // Every blow gone: close to within the shortest blow's range and wait there.
-        var reach2 = attacks.Min(a => a.Range) * 0.8f;
-        return distance > reach2 ? Go(Aim(self, target) - self, Def.RunSpeed) : new BrainCommand(Vector2.Zero, 0f, null, target.Id);
+        var closeIn = attacks.Min(a => a.Range) * 0.8f;
+        return distance > closeIn ? Go(Aim(self, target) - self, Def.RunSpeed) : new BrainCommand(Vector2.Zero, 0f, null, target.Id);
     }
 
     private static float Weight(CreatureAttackDef attack) => attack.Weight > 0 ? attack.Weight : 1f;
@@ -570,7 +570,7 @@ public sealed class CreatureBrain
     private BrainCommand Hold(Vector2 self, Seen target, double now)
     {
         // Tactics is non-null here, because Hold is only called when Tactics.Strikers > 0.
-        var ring = Def.Tactics!.CircleDistance * 0.7f;
+        var ring = Def.Tactics!.CircleDistance * WaitRing;
 
         // A rat knocked past its engagement range reclaims it before it keeps ground.
         if (Vector2.Distance(self, target.Position) > ring + CatchUp)
@@ -580,10 +580,10 @@ public sealed class CreatureBrain
             return InFront(self, target, ring, now);
 
         // A flanker goes to the side opposite the striker.
-        if (Pack is { } p && p.RoleOf(this, target.Id, Def.Tactics.Strikers, now) == PackRole.Flanker && p.StrikerPosition(target.Id, now) is { } blockedAt && Vector2.Distance(blockedAt, target.Position) > 0.3f)
+        if (Pack is { } p && p.RoleOf(this, target.Id, Def.Tactics.Strikers, now) == PackRole.Flanker && p.StrikerPosition(target.Id, now) is { } strikerAt && Vector2.Distance(strikerAt, target.Position) > 0.3f)
         {
             // Coming around the side rather than through the target when the spot is far across.
-            var through = target.Position + Vector2.Normalize(target.Position - blockedAt) * ring;
+            var through = target.Position + Vector2.Normalize(target.Position - strikerAt) * ring;
             var way = through - self;
             if (way.Length() > FlankReach)
             {
@@ -691,10 +691,10 @@ public sealed class CreatureBrain
         if (Def.Tactics is { Front: true } && target.Facing.LengthSquared() > 0.0001f)
         {
             var face = Vector2.Normalize(target.Facing);
-            var now2 = self - target.Position;
+            var towardMe = self - target.Position;
             // When Front is set and the creature is more than 85 degrees off where the target
             // faces, it walks back into the front arc instead.
-            if (now2.LengthSquared() > 0.0001f && MathF.Abs(AngleFrom(face, now2)) > 85f)
+            if (towardMe.LengthSquared() > 0.0001f && MathF.Abs(AngleFrom(face, towardMe)) > 85f)
                 return InFront(self, target, distance, now);
         }
 
@@ -748,13 +748,13 @@ public sealed class CreatureBrain
         }
 
         var away = self - target.Position;
-        var center = away.Length();
-        away = center > 0.001f ? away / center : Vector2.UnitX;
+        var currentDistance = away.Length();
+        away = currentDistance > 0.001f ? away / currentDistance : Vector2.UnitX;
 
         // The radial share is outward when inside, inward when outside, and capped at 0.5. For
         // example, distance 6 at 3 gives +0.5, and at 9 gives -0.5. Callers pass Keep > 0, so this
         // never divides by zero.
-        var tangent = new Vector2(-away.Y, away.X) * _side + away * Math.Clamp((distance - center) / distance, -0.5f, 0.5f);
+        var tangent = new Vector2(-away.Y, away.X) * _side + away * Math.Clamp((distance - currentDistance) / distance, -0.5f, 0.5f);
         return new BrainCommand(Vector2.Normalize(tangent), Def.WalkSpeed, null, target.Id);
     }
 
@@ -805,8 +805,8 @@ public sealed class CreatureBrain
 
                 // Lower means the line to the target skims the stone more closely. Travel distance
                 // is added at 0.15 per unit as a tiebreak.
-                var blur = Segment(stone.At, point, target.Position) - stone.Radius;
-                var cost = blur + CooldownJitter * Vector2.Distance(self, point);
+                var skim = Segment(stone.At, point, target.Position) - stone.Radius;
+                var cost = skim + CooldownJitter * Vector2.Distance(self, point);
                 if (cost < score)
                     (score, _coverSpot) = (cost, point);
             }

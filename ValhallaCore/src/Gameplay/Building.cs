@@ -36,7 +36,7 @@ public static class Building
         bool free = false, int point = -1)
     {
         // Materialised once because the pieces are walked many times over.
-        var comesToPlay = nearby as IReadOnlyCollection<PlacedPiece> ?? nearby.ToList();
+        var nearbyPieces = nearby as IReadOnlyCollection<PlacedPiece> ?? nearby.ToList();
         // Folds any whole number into 0..15 sixteenths of a turn, so -1 becomes 15 and 17 becomes
         // 1.
         turn = ((turn % 16) + 16) % 16;
@@ -44,11 +44,11 @@ public static class Building
 
         // Roofs, gables and stairs try their own joins first. They fall through to the general
         // search only when none is found. free skips every join.
-        if (!free && piece.Shape == "roof" && RoofSnap(piece, hit.X, hit.Y, hit.Z, turn, comesToPlay, defs) is { } roofed)
+        if (!free && piece.Shape == "roof" && RoofSnap(piece, hit.X, hit.Y, hit.Z, turn, nearbyPieces, defs) is { } roofed)
             return roofed;
-        if (!free && piece.Shape == "gable" && UnderRoof(piece, hit.X, hit.Z, comesToPlay) is { } end)
+        if (!free && piece.Shape == "gable" && UnderRoof(piece, hit.X, hit.Z, nearbyPieces) is { } end)
             return end;
-        if (!free && piece.Shape == "stairs" && StairsSnap(piece, hit.X, hit.Y, hit.Z, comesToPlay, defs, groundHeight) is { } foot)
+        if (!free && piece.Shape == "stairs" && StairsSnap(piece, hit.X, hit.Y, hit.Z, nearbyPieces, defs, groundHeight) is { } foot)
             return foot;
 
         var points = SnapPoints(piece);
@@ -82,11 +82,11 @@ public static class Building
                 BoxDistance(piece, aimed, connectionPoint)
                     + (piece.Shape is "floor" or "stairs" ? 0.5f : 0.3f))
         };
-        foreach (var other in comesToPlay)
+        foreach (var other in nearbyPieces)
         {
             // 100 is 10 m squared, measured across the ground only. Unknown items are skipped.
             if ((other.X - hit.X) * (other.X - hit.X) + (other.Z - hit.Z) * (other.Z - hit.Z) > 100f || !defs.TryGetValue(other.Item, out var kind)) continue;
-            var carried = Carried(other, kind, comesToPlay, defs);
+            var carried = Carried(other, kind, nearbyPieces, defs);
             foreach (var theirPoint in SnapPoints(kind))
             {
                 var there = PointOf(other.X, other.Y, other.Z, other.RotationY, theirPoint.X, theirPoint.Y, theirPoint.Z);
@@ -97,10 +97,10 @@ public static class Building
                     : Distance(there, hit);
                 foreach (var here in chosen)
                 {
-                    var theirs = PointOf(aimed.X, aimed.Y, aimed.Z, rotation, here.X, here.Y, here.Z);
+                    var ours = PointOf(aimed.X, aimed.Y, aimed.Z, rotation, here.X, here.Y, here.Z);
                     var levels = piece.Shape is "floor" or "stairs"
-                        ? Distance(new(there.X, 0, there.Z), new(theirs.X, 0, theirs.Z))
-                        : Distance(there, theirs);
+                        ? Distance(new(there.X, 0, there.Z), new(ours.X, 0, ours.Z))
+                        : Distance(there, ours);
                     // A pair is dropped only when the bearer's point is far from the aim and the
                     // two points do not already line up. Far pairs that do line up stay in, scored
                     // at 10 or more, so any near join beats them.
@@ -118,7 +118,7 @@ public static class Building
                     var score = across > 1.5f ? 10f + levels
                         : piece.Shape is "floor" or "stairs"
                             ? BoxDistance(piece, at, new(connectionPoint.X, at.Y, connectionPoint.Z)) + 0.25f * levels + 0.25f * MathF.Abs(at.Y - aimed.Y)
-                            : BoxDistance(piece, at, connectionPoint) + 0.01f * across + slant(at);
+                            : BoxDistance(piece, at, connectionPoint) + 0.01f * across + sinking(at);
                     plans.Add((at, score));
                 }
             }
@@ -126,11 +126,11 @@ public static class Building
 
         // Whether a plan runs into what stands or lies wholly in the ground
         bool buried(Placement at) =>
-            Overlaps(piece, at, comesToPlay, defs)
+            Overlaps(piece, at, nearbyPieces, defs)
                 || (piece.Shape is not "floor" and not "stairs" && InGround(piece, at, groundHeight));
 
         // Aimed at open ground, how far a piece sinks into it, as a share of its height
-        float slant(Placement at)
+        float sinking(Placement at)
         {
             if (!onGround) return 0f;
             var box = Support.BoundsOf(piece, new(0, piece.Item, at.X, at.Y, at.Z, at.RotationY, false));
@@ -311,7 +311,7 @@ public static class Building
             var halfTread = def.Size[0] / 2f;
             var halfDepth = def.Size[2] / 2f;
             // Each edge of the walk: its middle, its outward direction and half its length
-            foreach (var (edgeX, edgeZ, outX, outZ, halfEdge) in new (float O, float Q, float NX, float NZ, float Depth)[] {
+            foreach (var (edgeX, edgeZ, outX, outZ, halfEdge) in new (float X, float Z, float OutX, float OutZ, float HalfLength)[] {
                 (halfTread, 0, 1, 0, halfDepth), (-halfTread, 0, -1, 0, halfDepth),
                 (0, halfDepth, 0, 1, halfTread), (0, -halfDepth, 0, -1, halfTread) })
             {
@@ -323,10 +323,10 @@ public static class Building
                 var along = Math.Clamp((x - middleX) * -nz + (z - middleZ) * nx, -halfEdge, halfEdge);
                 var cx = middleX - nz * along;
                 var cz = middleZ + nx * along;
-                var droop = (x - cx) * (x - cx) + (y - top) * (y - top) + (z - cz) * (z - cz);
+                var miss = (x - cx) * (x - cx) + (y - top) * (y - top) + (z - cz) * (z - cz);
                 // Height counts in the distance, so the aim must be within StairsReach of the edge
                 // in 3D.
-                if (droop > chosenScore) continue;
+                if (miss > chosenScore) continue;
                 var yaw = MathF.Atan2(-nx, -nz);
                 // Set out from the middle of that edge, facing the walk
                 var rx = MathF.Round((middleX + nx * halfLength) * 1000f) / 1000f;
@@ -337,7 +337,7 @@ public static class Building
                 // under the ground.
                 if (Taken(placement, pieces, defs) || ry < groundHeight(rx, rz) - Cell * 0.25f) continue;
                 chosen = placement;
-                chosenScore = droop;
+                chosenScore = miss;
             }
         }
         // Beside a flight already in place, or on from either end of it
@@ -345,22 +345,22 @@ public static class Building
         foreach (var landing in pieces)
         {
             if (!defs.TryGetValue(landing.Item, out var def) || def.Shape != "stairs") continue;
-            foreach (var (q, sq, along) in new (float Q, float SQ, float Along)[] {
+            foreach (var (side, up, along) in new (float Side, float Up, float Along)[] {
                 (reach, 0, 0), (-reach, 0, 0), (0, rise, 2 * halfLength), (0, -rise, -2 * halfLength) })
             {
-                var (qx, qz) = Turn(q, along, landing.RotationY);
+                var (qx, qz) = Turn(side, along, landing.RotationY);
                 var rx = MathF.Round((landing.X + qx) * 1000f) / 1000f;
-                var ry = MathF.Round((landing.Y + sq) * 1000f) / 1000f;
+                var ry = MathF.Round((landing.Y + up) * 1000f) / 1000f;
                 var rz = MathF.Round((landing.Z + qz) * 1000f) / 1000f;
                 var placement = new Placement(rx, ry, rz, landing.RotationY, Key(piece, rx, ry, rz, Sixteenths(landing.RotationY)));
                 // Squared box distance keeps this comparable with the walk joins above. Equal
                 // scores let a later candidate win.
-                var droop = BoxDistance(piece, placement, (x, y, z));
-                if (droop * droop > chosenScore || Taken(placement, pieces, defs) || Overlaps(piece, placement, pieces, defs)
+                var miss = BoxDistance(piece, placement, (x, y, z));
+                if (miss * miss > chosenScore || Taken(placement, pieces, defs) || Overlaps(piece, placement, pieces, defs)
                     || Support.BoundsOf(piece, new(0, piece.Item, placement.X, placement.Y, placement.Z, placement.RotationY, false)).MaxY
                         < groundHeight(placement.X, placement.Z) - Cell * 0.15f) continue;
                 chosen = placement;
-                chosenScore = droop * droop;
+                chosenScore = miss * miss;
             }
         }
         return chosen;
@@ -391,7 +391,7 @@ public static class Building
         IReadOnlyCollection<PlacedPiece> pieces, IReadOnlyDictionary<string, BuildingPieceDef> defs)
     {
         var rotation = turn * MathF.PI / 8f;
-        var (ax, ay) = Turn(0, 1, rotation);
+        var (ax, az) = Turn(0, 1, rotation);
         var (sx, sz) = Turn(1, 0, rotation);
         Placement? best = null;
         var bestDistance = RoofReach * RoofReach;
@@ -408,7 +408,7 @@ public static class Building
                 // The aim is measured against the point on the bearing's top nearest it, clamped
                 // to the bearing's width. The roof's centre goes half a cell up-slope from the
                 // bearing's middle, at top height.
-                Meet(p.X + sx * across, top, p.Z + sz * across, p.X + ax * Cell / 2f, top, p.Z + ay * Cell / 2f);
+                Meet(p.X + sx * across, top, p.Z + sz * across, p.X + ax * Cell / 2f, top, p.Z + az * Cell / 2f);
             }
             else
             {
@@ -513,10 +513,10 @@ public static class Building
         if (Rules.BestTool(data, inventory, "hammer") is null && !inventory.Free) return "Kräver byggklubba";
         // Reach is measured across the ground only; height does not count.
         if (MathF.Sqrt((placement.X - playerX) * (placement.X - playerX) + (placement.Z - playerZ) * (placement.Z - playerZ)) > Reach) return "För långt bort";
-        var comesToPlay = existing as IReadOnlyCollection<PlacedPiece> ?? existing.ToList();
+        var standing = existing as IReadOnlyCollection<PlacedPiece> ?? existing.ToList();
         // A matching key or a real overlap both count as occupied.
-        if (comesToPlay.Any(p => data.BuildingPieces.TryGetValue(p.Item, out var def) && KeyOf(def, p) == placement.Key)
-            || Overlaps(piece, placement, comesToPlay, data.BuildingPieces)) return "Upptaget";
+        if (standing.Any(p => data.BuildingPieces.TryGetValue(p.Item, out var def) && KeyOf(def, p) == placement.Key)
+            || Overlaps(piece, placement, standing, data.BuildingPieces)) return "Upptaget";
         return null;
     }
 }

@@ -61,7 +61,7 @@ public static class Farming
             inventory.Remove(new Dictionary<string, int> { [crop.Seed] = 1 });
             // Growth time is shortened by up to a factor of 1.5 at level 100. With GrowHours 12, a
             // 1200 s day and level 40, that gives 600 / 1.2 = 500 s.
-            var speed = 1f + skills.Level("farming") / 100f * 0.5f;
+            var speed = 1f + skills.Level("farming") / (float)SkillSet.MaxLevel * 0.5f;
             var planted = new PlantedCrop(crop.Seed, now, crop.GrowHours / 24.0 * dayLengthSeconds / speed);
             var grew = skills.Gain("farming", 2f);
             return new TendOutcome(true, $"Sådde {crop.Name.ToLowerInvariant()}" +
@@ -73,7 +73,7 @@ public static class Farming
         if (!current.Ripe(now))
             return new TendOutcome(false, $"{c.Name} växer, {current.Growth(now) * 100f:0} %", current, false);
 
-        var luck = skills.Level("farming") / 100f;
+        var luck = skills.Level("farming") / (float)SkillSet.MaxLevel;
         var got = new List<string>();
         foreach (var y in c.Yields)
         {
@@ -168,7 +168,7 @@ public sealed class Inventory
     {
         if (amount <= 0) return 0;
 
-        var actual = (int)Math.Min(amount, Room(item));
+        var actual = Math.Min(amount, Room(item));
         if (actual > 0) _counts[item] = Count(item) + actual;
         // The part that did not fit is added to any earlier overflow for that item, not put in its
         // place.

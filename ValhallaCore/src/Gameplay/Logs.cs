@@ -119,7 +119,7 @@ public static class Logs
                 cut, new(), node.Skill, up);
 
         // Level 50 gives 0.5, which adds 0.1 to each drop chance and 0.25 to the amount roll.
-        float bonus = skills.Level(node.Skill) / 100f;
+        float bonus = skills.Level(node.Skill) / (float)SkillSet.MaxLevel;
         var got = new Dictionary<string, int>();
         foreach (var y in node.Yields ?? [])
         {

@@ -56,10 +56,10 @@ public static class Milling
     {
         // This is the part of the flow along the vanes' facing. With rotationY 0 that is the z
         // part alone, so flow (1, 0) gives 0.
-        float across = flowX * MathF.Sin(rotationY) + flowZ * MathF.Cos(rotationY);
-        float along = MathF.Sqrt(flowX * flowX + flowZ * flowZ);
+        float alongFacing = flowX * MathF.Sin(rotationY) + flowZ * MathF.Cos(rotationY);
+        float speed = MathF.Sqrt(flowX * flowX + flowZ * flowZ);
         // Less than a fifth of the flow along the facing turns nothing.
-        return along < 0.0001f || MathF.Abs(across) < 0.2f * along ? 0f : MathF.Sign(across);
+        return speed < 0.0001f || MathF.Abs(alongFacing) < 0.2f * speed ? 0f : MathF.Sign(alongFacing);
     }
 
     /// <summary>Dump sacks into the hoppers, as many as the mill keeps fit and are carried.

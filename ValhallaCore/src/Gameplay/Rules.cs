@@ -107,7 +107,7 @@ public static class Rules
         // This is the worn bag's armour "slots" value, truncated to an int. Without a bag, or with
         // an unknown or non-armour one, it is 8.
         return id is not null && data.Items.TryGetValue(id, out var def) && def.Armor is { } armor
-            ? (int)Json.Number(armor, "slots") : 8;
+            ? (int)Json.Number(armor, "slots") : NoBagSlots;
     }
 
     /// <summary>Sets the inventory's bag and its room from what is worn.</summary>
@@ -237,7 +237,7 @@ public static class Rules
     {
         // Level 50 gives a bonus of 0.5, which adds 0.1 to each chance and 0.25 to each amount
         // roll.
-        float bonus = skills.Level(skill) / 100f;
+        float bonus = skills.Level(skill) / (float)SkillSet.MaxLevel;
         var gained = new Dictionary<string, int>();
         foreach (var y in yields)
         {

@@ -128,11 +128,11 @@ public sealed record SaveGame(
     /// <summary>The same items under the names they have now; counts that end up under one name are added together.</summary>
     private static Dictionary<string, int> Now(Dictionary<string, int> items)
     {
-        var fixedFirst = new Dictionary<string, int>();
+        var renamed = new Dictionary<string, int>();
         // Names are looked up one step only, and counts that meet under one name add up:
         // {"plank_wall": 3, "wood_wall": 2} becomes {"wood_wall": 5}.
-        foreach (var (item, n) in items) fixedFirst[Now(item)] = fixedFirst.GetValueOrDefault(Now(item)) + n;
-        return fixedFirst;
+        foreach (var (item, n) in items) renamed[Now(item)] = renamed.GetValueOrDefault(Now(item)) + n;
+        return renamed;
     }
 
     /// <summary>

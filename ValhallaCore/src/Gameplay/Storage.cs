@@ -7,7 +7,7 @@ public static class Storage
     {
         // The last keep units stay in the source; a source holding keep or fewer offers nothing.
         var offered = Math.Min(amount, Math.Max(0, from.Count(item) - keep));
-        var moved = (int)Math.Min(offered, to.Room(item));
+        var moved = Math.Min(offered, to.Room(item));
         if (moved <= 0) return 0;
         from.Remove(new Dictionary<string, int> { [item] = moved });
         to.Add(item, moved);

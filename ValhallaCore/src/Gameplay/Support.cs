@@ -126,11 +126,11 @@ public static class Support
             if (here < share[index]) continue;
 
             var piece = known[index];
-            var (cx, cy) = CellOf(piece.Bounds);
-            for (var x = cx - 1; x <= cx + 1; x++) for (var y = cy - 1; y <= cy + 1; y++)
+            var (cx, cz) = CellOf(piece.Bounds);
+            for (var x = cx - 1; x <= cx + 1; x++) for (var z = cz - 1; z <= cz + 1; z++)
             {
-                if (!cells.TryGetValue((x, y), out var cellOf)) continue;
-                foreach (var other in cellOf)
+                if (!cells.TryGetValue((x, z), out var inCell)) continue;
+                foreach (var other in inCell)
                 {
                     if (other == index || !piece.Bounds.Touches(known[other].Bounds)) continue;
                     // A panel only takes support from a wall, door or window.

@@ -49,15 +49,15 @@ public sealed class TerrainEdits
     {
         int x0 = (int)MathF.Floor((x - radius) / Spacing), x1 = (int)MathF.Ceiling((x + radius) / Spacing);
         int z0 = (int)MathF.Floor((z - radius) / Spacing), z1 = (int)MathF.Ceiling((z + radius) / Spacing);
-        for (int zz = z0; zz <= z1; zz++)
-        for (int px = x0; px <= x1; px++)
+        for (int gz = z0; gz <= z1; gz++)
+        for (int gx = x0; gx <= x1; gx++)
         {
-            float dx = px * Spacing - x, dz = zz * Spacing - z;
+            float dx = gx * Spacing - x, dz = gz * Spacing - z;
             if (dx * dx + dz * dz > radius * radius) continue;
             // Painting Earth without replace leaves Paved samples as they are. Other kinds
             // overwrite anything.
-            if (kind == Earth && !replace && _paint.TryGetValue((px, zz), out var old) && old == Paved) continue;
-            _paint[(px, zz)] = kind;
+            if (kind == Earth && !replace && _paint.TryGetValue((gx, gz), out var old) && old == Paved) continue;
+            _paint[(gx, gz)] = kind;
         }
         // Reports the whole scanned square, even where the circle test or the Paved rule skipped
         // every sample.
@@ -159,16 +159,16 @@ public sealed class TerrainEdits
     {
         int x0 = (int)MathF.Floor((x - radius) / Spacing), x1 = (int)MathF.Ceiling((x + radius) / Spacing);
         int z0 = (int)MathF.Floor((z - radius) / Spacing), z1 = (int)MathF.Ceiling((z + radius) / Spacing);
-        for (int zz = z0; zz <= z1; zz++)
-        for (int px = x0; px <= x1; px++)
+        for (int gz = z0; gz <= z1; gz++)
+        for (int gx = x0; gx <= x1; gx++)
         {
-            float dx = px * Spacing - x, dz = zz * Spacing - z;
+            float dx = gx * Spacing - x, dz = gz * Spacing - z;
             float d = MathF.Sqrt(dx * dx + dz * dz);
             if (d > radius) continue;
             // Falloff is 1 at the centre and 0 at the rim. At d = radius/2 it is 0.75.
             float t = d / radius, falloff = 1f - t * t;
             // The clamp comes after the change, so repeated digs settle at -MaxDepth.
-            _offsets[(px, zz)] = Math.Clamp(change(px, zz, falloff), -MaxDepth, MaxDepth);
+            _offsets[(gx, gz)] = Math.Clamp(change(gx, gz, falloff), -MaxDepth, MaxDepth);
         }
         var area = (x0 * Spacing, z0 * Spacing, x1 * Spacing, z1 * Spacing);
         Changed?.Invoke(area);

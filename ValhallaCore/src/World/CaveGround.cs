@@ -152,32 +152,31 @@ private IReadOnlyCollection<(int X, int Y, int Z)> Cut(Vector3 centre, float rad
             var touched = new HashSet<(int X, int Y, int Z)>();
             LastRockHewn = 0;
             var reach = radius + 2 * Voxel;
-            // maxX holds the lower bound and minX the upper. The outer loop walks Z and the inner
-            // one X, so each key is (z, iy, ix) in X, Y, Z order. The range runs two samples past
-            // the radius because the min can still lower samples just outside it.
-            var maxX = (int)MathF.Floor((centre.X - reach) / Voxel); var minX = (int)MathF.Ceiling((centre.X + reach) / Voxel);
-            var maxY = (int)MathF.Floor((centre.Y - reach) / Voxel); var minY = (int)MathF.Ceiling((centre.Y + reach) / Voxel);
-            var maxZ = (int)MathF.Floor((centre.Z - reach) / Voxel); var minZ = (int)MathF.Ceiling((centre.Z + reach) / Voxel);
-            for (var ix = maxZ; ix <= minZ; ix++)
-                for (var iy = maxY; iy <= minY; iy++)
-                    for (var z = maxX; z <= minX; z++)
+            // The range runs two samples past the radius because the min can still lower samples
+            // just outside it.
+            var minX = (int)MathF.Floor((centre.X - reach) / Voxel); var maxX = (int)MathF.Ceiling((centre.X + reach) / Voxel);
+            var minY = (int)MathF.Floor((centre.Y - reach) / Voxel); var maxY = (int)MathF.Ceiling((centre.Y + reach) / Voxel);
+            var minZ = (int)MathF.Floor((centre.Z - reach) / Voxel); var maxZ = (int)MathF.Ceiling((centre.Z + reach) / Voxel);
+            for (var iz = minZ; iz <= maxZ; iz++)
+                for (var iy = minY; iy <= maxY; iy++)
+                    for (var ix = minX; ix <= maxX; ix++)
                     {
-                        var p = new Vector3(z, iy, ix) * Voxel;
-                        var old = Sample(z, iy, ix);
+                        var p = new Vector3(ix, iy, iz) * Voxel;
+                        var old = Sample(ix, iy, iz);
                         var proposed = MathF.Min(old, shape(p));
                         if (proposed >= old) continue; // digging only cuts
                         // Counts samples turning from solid to air where a placed solid rises
                         // above the clamped height field, so rock cut from shapes is counted apart
                         // from the plain height field; the count restarts at 0 on every cut.
-                        if (old > 0 && proposed <= 0 && RockDensity(z, iy, ix) > Math.Clamp(this._height(z * Voxel, ix * Voxel) - iy * Voxel, -2f, 2f)) LastRockHewn++;
-                        this._changed[(z, iy, ix)] = proposed;
+                        if (old > 0 && proposed <= 0 && RockDensity(ix, iy, iz) > Math.Clamp(this._height(ix * Voxel, iz * Voxel) - iy * Voxel, -2f, 2f)) LastRockHewn++;
+                        this._changed[(ix, iy, iz)] = proposed;
                         // A sample on the face two blocks share, or the last one before it, is
                         // read by both blocks, so both are marked. Example: X index 64 marks
                         // blocks 2 and 1, and X index 63 marks blocks 1 and 2.
-                        foreach (var dx in Readers(z))
+                        foreach (var dx in Readers(ix))
                             foreach (var dy in Readers(iy))
-                                foreach (var dz in Readers(ix))
-                                    touched.Add((FloorDiv(z, Cells) + dx, FloorDiv(iy, Cells) + dy, FloorDiv(ix, Cells) + dz));
+                                foreach (var dz in Readers(iz))
+                                    touched.Add((FloorDiv(ix, Cells) + dx, FloorDiv(iy, Cells) + dy, FloorDiv(iz, Cells) + dz));
                     }
 
             // Crumble runs before blocks are recorded and Changed is raised, because it adds the
@@ -211,33 +210,33 @@ private IReadOnlyCollection<(int X, int Y, int Z)> Cut(Vector3 centre, float rad
     public IReadOnlyCollection<(int X, int Y, int Z)> Level(Vector3 centre, float radius, float height, float strength = 0.6f)
         {
             var touched = new HashSet<(int X, int Y, int Z)>();
-            var maxX = (int)MathF.Floor((centre.X - radius) / Voxel); var minX = (int)MathF.Ceiling((centre.X + radius) / Voxel);
-            var maxZ = (int)MathF.Floor((centre.Z - radius) / Voxel); var minZ = (int)MathF.Ceiling((centre.Z + radius) / Voxel);
-            // Only samples from 0.8 m below to 1 m above the pad change; maxY is the lower bound.
-            var maxY = (int)MathF.Floor((height - 0.8f) / Voxel); var minY = (int)MathF.Ceiling((height + Voxel * 2) / Voxel);
-            for (var ix = maxZ; ix <= minZ; ix++)
-                for (var z = maxX; z <= minX; z++)
+            var minX = (int)MathF.Floor((centre.X - radius) / Voxel); var maxX = (int)MathF.Ceiling((centre.X + radius) / Voxel);
+            var minZ = (int)MathF.Floor((centre.Z - radius) / Voxel); var maxZ = (int)MathF.Ceiling((centre.Z + radius) / Voxel);
+            // Only samples from 0.8 m below to 1 m above the pad change.
+            var minY = (int)MathF.Floor((height - 0.8f) / Voxel); var maxY = (int)MathF.Ceiling((height + Voxel * 2) / Voxel);
+            for (var iz = minZ; iz <= maxZ; iz++)
+                for (var ix = minX; ix <= maxX; ix++)
                 {
-                    var dx = z * Voxel - centre.X; var dz = ix * Voxel - centre.Z;
+                    var dx = ix * Voxel - centre.X; var dz = iz * Voxel - centre.Z;
                     var d = MathF.Sqrt(dx * dx + dz * dz);
                     if (d > radius) continue;
                     // 1 - (d/r)²: 1 at the centre, 0 at the edge. d = r/2 gives 0.75, and with
                     // strength 0.6 a weight of 0.45.
                     var fall = 1 - d / radius * (d / radius);
-                    for (var iy = maxY; iy <= minY; iy++)
+                    for (var iy = minY; iy <= maxY; iy++)
                     {
-                        var old = Sample(z, iy, ix);
+                        var old = Sample(ix, iy, iz);
                         // height - iy·Voxel is the density of flat ground at the pad height, so
                         // each sample moves that fraction toward it.
                         var proposed = old + (height - iy * Voxel - old) * MathF.Min(1, strength * fall);
                         // Changes under 0.0001 are skipped so the sparse map does not fill with
                         // values that stay the same.
                         if (MathF.Abs(proposed - old) < 0.0001f) continue;
-                        this._changed[(z, iy, ix)] = proposed;
-                        foreach (var x in Readers(z))
-                            foreach (var iy2 in Readers(iy))
-                                foreach (var y in Readers(ix))
-                                    touched.Add((FloorDiv(z, Cells) + x, FloorDiv(iy, Cells) + iy2, FloorDiv(ix, Cells) + y));
+                        this._changed[(ix, iy, iz)] = proposed;
+                        foreach (var ox in Readers(ix))
+                            foreach (var oy in Readers(iy))
+                                foreach (var oz in Readers(iz))
+                                    touched.Add((FloorDiv(ix, Cells) + ox, FloorDiv(iy, Cells) + oy, FloorDiv(iz, Cells) + oz));
                     }
                 }
             if (touched.Count > 0) Crumble(new Vector3(centre.X, height, centre.Z), radius + Unsupported, touched);
@@ -270,13 +269,13 @@ public (int Size, Vector3 At) LastCrumbled { get; private set; }
     private void Crumble(Vector3 centre, float reach, HashSet<(int X, int Y, int Z)> touched)
         {
             LastCrumbled = (0, centre);
-            var maxX = (int)MathF.Floor((centre.X - reach) / Voxel); var minX = (int)MathF.Ceiling((centre.X + reach) / Voxel);
-            var maxY = (int)MathF.Floor((centre.Y - reach) / Voxel); var minY = (int)MathF.Ceiling((centre.Y + reach) / Voxel);
-            var maxZ = (int)MathF.Floor((centre.Z - reach) / Voxel); var minZ = (int)MathF.Ceiling((centre.Z + reach) / Voxel);
+            var minX = (int)MathF.Floor((centre.X - reach) / Voxel); var maxX = (int)MathF.Ceiling((centre.X + reach) / Voxel);
+            var minY = (int)MathF.Floor((centre.Y - reach) / Voxel); var maxY = (int)MathF.Ceiling((centre.Y + reach) / Voxel);
+            var minZ = (int)MathF.Floor((centre.Z - reach) / Voxel); var maxZ = (int)MathF.Ceiling((centre.Z + reach) / Voxel);
             // The region spans reach on each side; rock running past it counts as held without
             // looking further. Example: reach 4 m gives 17 or 18 samples per axis, about 5,000 in
             // all.
-            var nx = minX - maxX + 1; var ny = minY - maxY + 1; var nz = minZ - maxZ + 1;
+            var nx = maxX - minX + 1; var ny = maxY - minY + 1; var nz = maxZ - minZ + 1;
             var solid = new bool[nx, ny, nz];
             var kept = new bool[nx, ny, nz];
             var queue = new Queue<(int X, int Y, int Z)>();
@@ -284,7 +283,7 @@ public (int Size, Vector3 At) LastCrumbled { get; private set; }
                 for (var iy = 0; iy < ny; iy++)
                     for (var ix = 0; ix < nx; ix++)
                     {
-                        solid[ix, iy, iz] = Sample(maxX + ix, maxY + iy, maxZ + iz) > 0;
+                        solid[ix, iy, iz] = Sample(minX + ix, minY + iy, minZ + iz) > 0;
                         if (!solid[ix, iy, iz]) continue;
                         // solid samples on the region's faces count as attached
                         if (ix is 0 || iy is 0 || iz is 0 || ix == nx - 1 || iy == ny - 1 || iz == nz - 1)
@@ -310,7 +309,7 @@ public (int Size, Vector3 At) LastCrumbled { get; private set; }
                     for (var x = 0; x < nx; x++)
                     {
                         if (!solid[x, y, z] || kept[x, y, z]) continue;
-                        var wx = maxX + x; var wy = maxY + y; var wz = maxZ + z;
+                        var wx = minX + x; var wy = minY + y; var wz = minZ + z;
                         // -Voxel turns a loose sample into air, inside the -2..2 band the other
                         // values use.
                         this._changed[(wx, wy, wz)] = -Voxel;

@@ -76,7 +76,7 @@ public sealed class CaveWater
         var grounds = new Dictionary<(int, int), int>();
 
         var surfaces = new SortedSet<(float, int, int, int)>();
-        var sinks = new Dictionary<(int, int), float>();
+        var seenSurfaces = new Dictionary<(int, int), float>();
 
         // Sorted so overwrites, and so the result, do not depend on hash order.
         foreach (var (chunkX, chunkZ) in water._columns.OrderBy(c => c))
@@ -89,11 +89,11 @@ public sealed class CaveWater
             {
                 if (surfaceAt(x * Voxel, z * Voxel) is not { } aboveWorld)
                     continue; // seen by nobody, so not known
-                var sink = Ground(x, z);
+                var groundY = Ground(x, z);
 
                 // The water stands on the column's ground, up to the surface seen above it.
-                sinks[(x, z)] = aboveWorld;
-                var top = sink + 1;
+                seenSurfaces[(x, z)] = aboveWorld;
+                var top = groundY + 1;
                 // The 1e-3 keeps a voxel sitting exactly at the level dry. With ground 4 and a
                 // surface at 3.2, voxels 5 (2.5) and 6 (3.0) fill and 7 (3.5) does not.
                 while (top * Voxel < aboveWorld - 1e-3f)
@@ -110,8 +110,8 @@ public sealed class CaveWater
                     surfaces.Add((-aboveWorld, x, top, z));
                     top++;
                 }
-                if (sink * Voxel < aboveWorld)
-                    water._skin[(x, sink, z)] = aboveWorld;
+                if (groundY * Voxel < aboveWorld)
+                    water._skin[(x, groundY, z)] = aboveWorld;
             }
         }
 
@@ -141,7 +141,7 @@ public sealed class CaveWater
                 // seen there or it is within 0.05 of the terrain height. Only a dug hollow under
                 // the terrain, with no surface seen over it, can fill.
                 if (ny >= Ground(nx, nz)
-                    && (sinks.ContainsKey((nx, nz)) || ny * Voxel >= Height(nx, nz) - 0.05f))
+                    && (seenSurfaces.ContainsKey((nx, nz)) || ny * Voxel >= Height(nx, nz) - 0.05f))
                     continue; // above the ground, not a hollow to fill
                 water._levels[(nx, ny, nz)] = level;
                 surfaces.Add((-level, nx, ny, nz));
@@ -149,14 +149,14 @@ public sealed class CaveWater
         }
 
         // Around each column the surface was seen over: the solid voxels at its level.
-        foreach (var (column, level) in sinks.OrderBy(kv => kv.Key))
+        foreach (var (column, level) in seenSurfaces.OrderBy(kv => kv.Key))
         {
             // This is the 5 by 5 samples around each seen column, but only those where no surface
             // was seen.
             for (var dz = -2; dz <= 2; dz++)
             for (var dx = -2; dx <= 2; dx++)
             {
-                if (sinks.ContainsKey((column.Item1 + dx, column.Item2 + dz))
+                if (seenSurfaces.ContainsKey((column.Item1 + dx, column.Item2 + dz))
                     || !Near(column.Item1 + dx, column.Item2 + dz))
                     continue;
                 // Only the two voxels under the level get skin: a level of 3.2 gives 6, then 5.

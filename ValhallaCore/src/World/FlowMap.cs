@@ -145,7 +145,7 @@ public sealed class FlowMap
 
     /// <summary>What stands in a cell before anything is diverted.</summary>
     readonly record struct Spot(
-        Kind Kind, float Height, float Key, Stream? Stream, int Index, float T, Lake? Lake,
+        Kind Kind, float Height, float Surface, Stream? Stream, int Index, float T, Lake? Lake,
         bool Blocks = false);
 
     /// <summary>A dug cell beside a stream that lies below the stream's surface.</summary>
@@ -316,7 +316,7 @@ public sealed class FlowMap
             // A bed only counts where the cell lies within 0.9 of the stream's width and the
             // generated ground lies below its surface.
             if (located is { } near &&
-                (near.Item5 > near.Item4.Width * 0.9f || generated >= near.Item4.Surface))
+                (near.Distance > near.Point.Width * 0.9f || generated >= near.Point.Surface))
                 located = null;
 
             Spot spot;
@@ -327,13 +327,13 @@ public sealed class FlowMap
                 spot = new Spot(Kind.Drain, height, height, null, 0, 0f, null);
             else if (generated < 0f && height < 0f)
                 spot = new Spot(Kind.Sea, height, 0f, null, 0, 0f, null);
-            else if (located is { } bed && height < bed.Item4.Surface && cut > -0.05f)
-                spot = new Spot(Kind.Stream, height, bed.Item4.Surface, bed.Item1, bed.Item2, bed.Item3, null);
+            else if (located is { } bed && height < bed.Point.Surface && cut > -0.05f)
+                spot = new Spot(Kind.Stream, height, bed.Point.Surface, bed.Stream, bed.Leg, bed.T, null);
             else if (terrain.Lakes.At(x, z) is { } lake && generated < lake.Level && height < lake.Level)
                 spot = new Spot(Kind.Lake, height, lake.Level, null, 0, 0f, lake);
             else
-                spot = new Spot(Kind.Ground, height, height, located?.Item1, located?.Item2 ?? 0,
-                    located?.Item3 ?? 0f, null, located is { } over && height >= over.Item4.Surface);
+                spot = new Spot(Kind.Ground, height, height, located?.Stream, located?.Leg ?? 0,
+                    located?.T ?? 0f, null, located is { } over && height >= over.Point.Surface);
             looked[cell] = spot;
             return spot;
         }
@@ -347,9 +347,9 @@ public sealed class FlowMap
                     yield return cell;
             foreach (var sample in terrain.Caves.Changes.Keys)
             {
-                // Cave change keys are scaled by 0.5 to give cell coordinates.
-                var cell = ((int)MathF.Round(sample.Item1 * 0.5f / Spacing),
-                    (int)MathF.Round(sample.Item3 * 0.5f / Spacing));
+                // Cave change keys are scaled by the voxel size to give cell coordinates.
+                var cell = ((int)MathF.Round(sample.X * CaveGround.Voxel / Spacing),
+                    (int)MathF.Round(sample.Z * CaveGround.Voxel / Spacing));
                 if (seen.Add(cell)) yield return cell;
             }
         }
@@ -360,7 +360,7 @@ public sealed class FlowMap
             foreach (var cell in Worked())
             {
                 if (terrain.Streams.Locate(cell.X * Spacing, cell.Z * Spacing) is not { } located ||
-                    located.Item5 > located.Item4.Reach + 2f)
+                    located.Distance > located.Point.Reach + 2f)
                     continue;
                 var here = Look(cell);
                 if (here.Kind != Kind.Ground) continue;
@@ -370,13 +370,13 @@ public sealed class FlowMap
                     var next = Look((cell.X + dx, cell.Z + dz));
                     // A breach needs ground that lies below the neighbouring surface by more than
                     // 0.001.
-                    if (next.Kind != Kind.Stream || here.Height >= next.Key - 0.001f) continue;
+                    if (next.Kind != Kind.Stream || here.Height >= next.Surface - 0.001f) continue;
                     var station = next.Index + next.T;
                     // A cell beside several bed cells breaches to the highest surface, and on a
                     // tie to the earliest station.
-                    if (best is null || next.Key > best.Level ||
-                        next.Key == best.Level && station < best.Station)
-                        best = new Breach(cell, next.Stream!, station, next.Key);
+                    if (best is null || next.Surface > best.Level ||
+                        next.Surface == best.Level && station < best.Station)
+                        best = new Breach(cell, next.Stream!, station, next.Surface);
                 }
 
                 if (best is null) continue;
@@ -403,7 +403,7 @@ public sealed class FlowMap
             foreach (var cell in raised)
             {
                 if (terrain.Streams.Locate(cell.X * Spacing, cell.Z * Spacing) is not { } located ||
-                    located.Item5 > located.Item4.Width)
+                    located.Distance > located.Point.Width)
                     continue;
                 var spot = Look(cell);
                 if (!spot.Blocks) continue;
@@ -548,7 +548,7 @@ public sealed class FlowMap
                 {
                     var to = Look((cell.X + dx, cell.Z + dz));
                     // The lake surface must stand more than DugBed above the dug cell.
-                    if (to.Kind != Kind.Lake || here.Height >= to.Key - DugBed) continue;
+                    if (to.Kind != Kind.Lake || here.Height >= to.Surface - DugBed) continue;
                     if (!seeds.TryGetValue(to.Lake!, out var list)) seeds[to.Lake!] = list = [];
                     list.Add(cell);
                     break;
@@ -753,7 +753,7 @@ public sealed class FlowMap
 
             float Surface(Spot look, (int X, int Z) place)
             {
-                var height = BelowDam(look) ? look.Height : look.Key;
+                var height = BelowDam(look) ? look.Height : look.Surface;
                 return Dry(look) && ponded.TryGetValue(place, out var pond) ? MathF.Max(height, pond) : height;
             }
 
@@ -764,7 +764,7 @@ public sealed class FlowMap
                 source is not null
                     ? look.Kind == Kind.Lake && look.Lake == source
                     : !dammed && own is not null && look.Kind == Kind.Stream && look.Stream == own &&
-                      look.Key > level + 0.0001f;
+                      look.Surface > level + 0.0001f;
 
             var cell = start;
             while (true)
@@ -901,7 +901,7 @@ public sealed class FlowMap
                     // Pool marks a short loop back into the own bed, within NearBy points of where
                     // it left.
                     route.Pool = spot.Stream == route.Own && route.IntoIndex < route.Index + NearBy;
-                    route.PoolLevel = MathF.Min(spot.Key, route.Level);
+                    route.PoolLevel = MathF.Min(spot.Surface, route.Level);
                     break;
                 case Kind.Lake:
                     route.Lake = spot.Lake;
@@ -957,7 +957,7 @@ public sealed class FlowMap
                 // 0.25 from 200 l/s upward.
                 var depth = FlowMap.Depth(route.Litres);
                 var steps = route.Own is { } own ? (int)(own.Run + route.Index * 2f) : 0;
-                var others = new Dictionary<(int X, int Z), float>();
+                var pondLevels = new Dictionary<(int X, int Z), float>();
                 foreach (var pond in route.Ponds)
                 {
                     // Water that spills over a rim stands one flow depth above it. No pond ever
@@ -967,7 +967,7 @@ public sealed class FlowMap
                     foreach (var covers in pond.Cells)
                     {
                         if (Look(covers).Height >= level) continue;
-                        others[covers] = others.TryGetValue(covers, out var met)
+                        pondLevels[covers] = pondLevels.TryGetValue(covers, out var met)
                             ? MathF.Max(met, level)
                             : level;
                         if (!UnderStream(Look(covers)))
@@ -984,7 +984,7 @@ public sealed class FlowMap
                     // The surface along a diversion never rises downstream. Each cell is capped by
                     // the one before it and raised to meet any pond that covers it.
                     var limit = MathF.Min(ceiling,
-                        MathF.Max(Look(cell).Height + depth, others.TryGetValue(cell, out var ahead) ? ahead : float.MinValue));
+                        MathF.Max(Look(cell).Height + depth, pondLevels.TryGetValue(cell, out var ahead) ? ahead : float.MinValue));
                     ceiling = limit;
                     var toward = i + 1 < route.Path.Count ? route.Path[i + 1] : route.End;
                     // When a route ends on its own last cell, the direction is carried on from the

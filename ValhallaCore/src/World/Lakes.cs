@@ -232,7 +232,7 @@ public sealed class Lakes
         }
 
         Enter(0, 0);
-        float water = float.MinValue, outletZ = float.NaN;
+        float water = float.MinValue, rimLevel = float.NaN;
         var outlet = (X: 0, Z: 0);
         while (frontier.Count > 0)
         {
@@ -243,17 +243,17 @@ public sealed class Lakes
             water = MathF.Max(water, h);
             // Checked before neighbours are entered, so the edge row is never expanded and indices
             // never leave the array. Ground under 0.3 also ends the flood.
-            if (Math.Abs(ix) == n || Math.Abs(iz) == n || h < 0.3f) { outletZ = water; outlet = (ix, iz); break; }
+            if (Math.Abs(ix) == n || Math.Abs(iz) == n || h < 0.3f) { rimLevel = water; outlet = (ix, iz); break; }
             // A point more than 0.25 m below the water means the flood has crossed a rim and is
             // running downhill. The 5 cm guard keeps this from firing while still at the sink.
             if (h < water - Freeboard - 0.1f && water > floor + 0.05f)
-            { outletZ = water; outlet = (ix, iz); break; }
+            { rimLevel = water; outlet = (ix, iz); break; }
             Enter(ix + 1, iz); Enter(ix - 1, iz); Enter(ix, iz + 1); Enter(ix, iz - 1);
         }
-        if (float.IsNaN(outletZ)) return null;
+        if (float.IsNaN(rimLevel)) return null;
 
         // Rim 12.0 over floor 10.0 gives level 11.85. Rim 20 gives 15, the five-metre cap.
-        float level = MathF.Min(outletZ - Freeboard, floor + 5f);
+        float level = MathF.Min(rimLevel - Freeboard, floor + MaxDepth);
         if (level - floor < minDepth) return null;
 
         var cells = new HashSet<(int, int)>();
@@ -278,14 +278,14 @@ public sealed class Lakes
         // leave two different levels drawn on the same column.
         foreach (var (cx, cz) in cells)
         {
-            var sx2 = cx * Step; var sz2 = cz * Step;
-            if (_terrain.IsOnPath(sx2, sz2) || _terrain.IsNearSite(sx2, sz2, 1.1f)
-                || _terrain.IsUnderHouse(sx2, sz2)) return null;
+            var x = cx * Step; var z = cz * Step;
+            if (_terrain.IsOnPath(x, z) || _terrain.IsNearSite(x, z, 1.1f)
+                || _terrain.IsUnderHouse(x, z)) return null;
         }
         // The outlet is kept only when the rim set the level, not the depth cap, so WayOver gets
         // null in that case. The 0.001 absorbs float rounding.
         return new Lake(level, sx * Step, sz * Step, cells,
-            level >= outletZ - Freeboard - 0.001f
+            level >= rimLevel - Freeboard - 0.001f
                 ? ((sx + outlet.X) * Step, (sz + outlet.Z) * Step) : null);
     }
 }

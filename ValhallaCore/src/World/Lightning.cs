@@ -35,15 +35,15 @@ public static class Lightning
         var first = (long)Math.Floor(from / SlotSeconds);
         var last = (long)Math.Floor(to / SlotSeconds);
         // A square of cells around the range, which the circle test below trims.
-        int ca = Cell(x - range), cb = Cell(x + range);
-        int ja = Cell(z - range), jb = Cell(z + range);
+        int minCellX = Cell(x - range), maxCellX = Cell(x + range);
+        int minCellZ = Cell(z - range), maxCellZ = Cell(z + range);
         for (long slot = first; slot <= last; slot++)
         {
             // The long is cut to 32 bits before mixing, so slots 2^32 apart, about 680 years at 5
             // s, share a salt.
             var salt = (uint)slot * 2654435761u ^ seed;
-            for (int cx = ca; cx <= cb; cx++)
-            for (int cz = ja; cz <= jb; cz++)
+            for (int cx = minCellX; cx <= maxCellX; cx++)
+            for (int cz = minCellZ; cz <= maxCellZ; cz++)
             {
                 // At 3% per 5 s slot, one cell strikes about every 167 s on average.
                 if (TerrainNoise.Hash01(cx, cz, salt) >= Chance) continue;

@@ -108,7 +108,7 @@ public sealed class MovingWater
     /// <summary>
     /// Depth of water above the ground, 0 when there is none or it sits below.
     /// </summary>
-    internal static float Valley(float? surface, float ground) => MathF.Max((surface ?? ground) - ground, 0);
+    internal static float DepthAbove(float? surface, float ground) => MathF.Max((surface ?? ground) - ground, 0);
 
     // How many flow steps a cell lies from its source, if the flow reaches it at all.
     private static int? Steps(WaterField field, (int X, int Z) cell)
@@ -257,7 +257,7 @@ public sealed class MovingWater
 
             // The body counts as rising when its total depth afterwards is at least its total
             // depth before.
-            var rising = body.Points.Sum(p => Valley(p.After, p.Ground)) >= body.Points.Sum(p => Valley(p.Before, p.Ground));
+            var rising = body.Points.Sum(p => DepthAbove(p.After, p.Ground)) >= body.Points.Sum(p => DepthAbove(p.Before, p.Ground));
             // Cells that are dry at one end move from or to just under the body's lowest ground.
             var floor = body.Points.Min(p => p.Ground) - Under;
             // The level the body moves from (rising) or to (falling).

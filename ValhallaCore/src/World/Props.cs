@@ -78,10 +78,10 @@ public static class VegetationScatter
         // cell straddling the border is rolled by both chunks, and the half-open test below keeps
         // its prop in only one. With a 64 m chunk 1: x0 = 64, cells 25..51, and cell 25 spans
         // 62.5–65.
-        int g0 = (int)MathF.Floor(x0 / CellSize), g1 = (int)MathF.Floor((x0 + chunkSize) / CellSize);
-        int h0 = (int)MathF.Floor(z0 / CellSize), h1 = (int)MathF.Floor((z0 + chunkSize) / CellSize);
-        for (int gz = h0; gz <= h1; gz++)
-            for (int gx = g0; gx <= g1; gx++)
+        int gx0 = (int)MathF.Floor(x0 / CellSize), gx1 = (int)MathF.Floor((x0 + chunkSize) / CellSize);
+        int gz0 = (int)MathF.Floor(z0 / CellSize), gz1 = (int)MathF.Floor((z0 + chunkSize) / CellSize);
+        for (int gz = gz0; gz <= gz1; gz++)
+            for (int gx = gx0; gx <= gx1; gx++)
                 if (At(terrain, gx, gz) is PropPlacement p && p.X >= x0 && p.X < x0 + chunkSize && p.Z >= z0 && p.Z < z0 + chunkSize)
                     placements.Add(p);
         return placements;
@@ -220,11 +220,11 @@ public static class VegetationScatter
         int cells = (int)chunkSize;
         // A different offset from props, so ground cover doesn't repeat the prop pattern.
         uint seed = terrain.Seed + 2000;
-        for (int ly = 0; ly < cells; ly++)
+        for (int lz = 0; lz < cells; lz++)
         {
             for (int lx = 0; lx < cells; lx++)
             {
-                int gx = chunkX * cells + lx, gz = chunkZ * cells + ly;
+                int gx = chunkX * cells + lx, gz = chunkZ * cells + lz;
                 float x = gx + TerrainNoise.Hash01(gx, gz, seed + 1), z = gz + TerrainNoise.Hash01(gx, gz, seed + 2);
                 var biome = terrain.BiomeAt(x, z);
 
@@ -250,7 +250,7 @@ public static class VegetationScatter
                     if (terrain.HangsOverCrag(x, z, 0.3f)) continue; // nor on the lip of a crag
                     float dy0 = terrain.DugAt(x, z);
                     if (MathF.Abs(dy0) > 0.12f) continue; // nor where the ground was dug or raised
-                    if (terrain.Edits.PaintAt(x, z, 1) + terrain.Edits.PaintAt(x, z, 2) > 0.3f) continue; // nor where the ground has been painted
+                    if (terrain.Edits.PaintAt(x, z, Gameplay.TerrainEdits.Earth) + terrain.Edits.PaintAt(x, z, Gameplay.TerrainEdits.Paved) > 0.3f) continue; // nor where the ground has been painted
                     // The dug offset is added only after the checks, which read the generated
                     // height.
                     y += dy0;

@@ -48,13 +48,13 @@ public sealed class SnowCover(Func<BiomeDef, double, WeatherSample> weatherAt)
     }
 
     /// <summary>Blends the current and the next weather, so a front arrives gradually.</summary>
-    static (float Depth, float Cold, bool Sunny) Falling(WeatherSample s)
+    static (float Fill, float Cold, bool Sunny) Falling(WeatherSample s)
     {
-        float depth = Amount(s.Current) + (Amount(s.Next) - Amount(s.Current)) * s.Blend;
+        float fill = Amount(s.Current) + (Amount(s.Next) - Amount(s.Current)) * s.Blend;
         float cold = Colder(s.Current) + (Colder(s.Next) - Colder(s.Current)) * s.Blend;
         // Whichever weather outweighs the other in the blend decides whether it is clear.
         WeatherDef bright = s.Blend > 0.5f ? s.Next : s.Current;
-        return (depth, cold, bright.Id == "clear");
+        return (fill, cold, bright.Id == "clear");
     }
 
     /// <summary>Rain and snow both count as falling; other weather lays nothing.</summary>

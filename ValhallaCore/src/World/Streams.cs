@@ -192,7 +192,7 @@ public sealed class Streams
                     // What it began from, and what it ended by running into.
                     if (from is null) { if (stream is not null || into is not null) _springs.Add(new Spring(hx, hz, spring, stream, stream is null ? into : null)); }
                     else if (stream is not null) _outlets.TryAdd(from, stream);
-                    else if (into is not null && (object)into != from) _through.TryAdd(from, into);
+                    else if (into is not null && into != from) _through.TryAdd(from, into);
                     if (stream is null) continue;
                     stream.Run = run; stream.From = from; stream.Into = into; stream.Joins = outlet;
                     Index(stream, streams, index, wet);
@@ -302,12 +302,12 @@ public sealed class Streams
         }
         // A stream from a spring must be at least 60 long (15 cells). One carried on from upstream
         // needs only 6.
-        var long_ = cells.Count * TraceStep >= (run > 0 ? 6 : MinLength);
+        var longEnough = cells.Count * TraceStep >= (run > 0 ? 6 : MinLength);
         // The level of the water it ends in, if any.
         var level = ends == "sea" ? 0 : (float?)into?.Level;
         // The lake and joined stream are returned even when the trace is too short to keep, so
         // lakes still get linked.
-        return (long_ ? Shape(id, cells, ends, run, level) : null, into, joins);
+        return (longEnough ? Shape(id, cells, ends, run, level) : null, into, joins);
     }
 
     /// <summary>The lowest way up and over from a hollow to ground lower than the highest point passed, within a cut's depth and fifteen
@@ -325,17 +325,17 @@ public sealed class Streams
             // A lowest-first flood out of the hollow. The summit is the highest ground crossed so
             // far. Ties are broken by X and then Z, so the same world always gives the same way
             // out.
-            var height = rise.Min; rise.Remove(height);
-            summit = MathF.Max(summit, height.Height);
+            var lowest = rise.Min; rise.Remove(lowest);
+            summit = MathF.Max(summit, lowest.Height);
             // If crossing would mean cutting more than MaxCut above the hollow's floor, there is
             // no way out and the walk tries ponds and crossings instead.
             if (summit - bottom > MaxCut) return null;
             // Success is the first cell more than 0.05 below the summit, or one 15 cells (60
             // units) off along either axis.
-            if (height.Height < summit - 0.05f || Math.Abs(height.X - sx) == 15 || Math.Abs(height.Z - sz) == 15)
+            if (lowest.Height < summit - 0.05f || Math.Abs(lowest.X - sx) == 15 || Math.Abs(lowest.Z - sz) == 15)
             {
                 var path = new List<(int X, int Z)>();
-                var at = (height.X, height.Z);
+                var at = (lowest.X, lowest.Z);
                 while (at != (sx, sz)) { path.Add(at); at = reached[at]; }
                 path.Reverse();
                 // None of the way out may run over cells the walk has already visited.
@@ -343,9 +343,9 @@ public sealed class Streams
             }
             foreach (var (dx, dz) in Eight)
             {
-                var next = (height.X + dx, height.Z + dz);
+                var next = (lowest.X + dx, lowest.Z + dz);
                 if (reached.ContainsKey(next) || visited.Contains(next)) continue;
-                reached[next] = (height.X, height.Z);
+                reached[next] = (lowest.X, lowest.Z);
                 rise.Add((Ground(next.Item1, next.Item2), next.Item1, next.Item2));
             }
         }

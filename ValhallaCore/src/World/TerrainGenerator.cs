@@ -312,7 +312,7 @@ public sealed class TerrainGenerator
     /// <summary>Somewhere to stand: above the shore, out of lakes and streams, off houses and 2.5 m from any other
     /// structure, and not steep.</summary>
     bool Open(float x, float z) =>
-        HeightAt(x, z) > 0.6f && Lakes.At(x, z) is null && !Streams.InWater(x, z, 1f) && !IsUnderHouse(x, z)
+        HeightAt(x, z) > BeachHeight && Lakes.At(x, z) is null && !Streams.InWater(x, z, 1f) && !IsUnderHouse(x, z)
         && !Structures.Any(s => (s.X - x) * (s.X - x) + (s.Z - z) * (s.Z - z) < 2.5f * 2.5f)
         && UpnessAt(x, z) > 0.85f;
 }

@@ -81,7 +81,7 @@ public sealed class WaterField
         var bed = _terrain.OpenHeightAt(x, z);
 
         // The generated height marks the coastline: below 0 the sea is open there.
-        var offIsland = _terrain.GeneratedHeightAt(x, z);
+        var generatedHeight = _terrain.GeneratedHeightAt(x, z);
         var best = (Water?)null;
         void consider(WaterKind kind, float surface, float litres = 0f, float dirX = 0f, float dirZ = 0f)
         {
@@ -92,12 +92,12 @@ public sealed class WaterField
         }
 
         // The sea: the open ocean, or a basin the sea got into, at the one level.
-        if (bed < 0f && (offIsland < 0f || _pits.Wet.ContainsKey(cell))) consider(WaterKind.Sea, 0f);
+        if (bed < 0f && (generatedHeight < 0f || _pits.Wet.ContainsKey(cell))) consider(WaterKind.Sea, 0f);
 
         // Lakes, which the flow map does not carve — only those near here, and only where
         // the generated ground lies below their level.
         foreach (var l in _terrain.Lakes.Near(x, z, x, z))
-            if (l.Touches(x, z) && offIsland < l.Level) consider(WaterKind.Lake, _flow.LakeLevel(l));
+            if (l.Touches(x, z) && generatedHeight < l.Level) consider(WaterKind.Lake, _flow.LakeLevel(l));
 
         // Edited basins a lake has filled.
         if (_pits.FromLakes.TryGetValue(cell, out var fromLake)) consider(WaterKind.Lake, fromLake);

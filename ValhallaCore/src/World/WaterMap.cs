@@ -42,8 +42,8 @@ public sealed class WaterMap
         float Height(int x, int z) => terrain.HeightAt(x * spacing, z * spacing);
         // Open sea is ground generated below sea level and still below it after edits. A dam cell
         // never counts, so the sea cannot enter through it.
-        bool Sea(int x, int z) => terrain.GeneratedHeightAt(x * spacing, z * spacing) < 0f
-            && Height(x, z) < 0f && !dams.Contains((x, z));
+        bool Sea(int x, int z) => terrain.GeneratedHeightAt(x * spacing, z * spacing) < Level
+            && Height(x, z) < Level && !dams.Contains((x, z));
 
         // Lakes first: edited holes below a lake's level that open onto it.
         FillFromLakes(terrain, dams, result);
@@ -53,11 +53,11 @@ public sealed class WaterMap
         // Cells generated below sea level are open sea already; only land an edit dug under it
         // counts as sunk.
         foreach (var (x, z) in terrain.Edits.Offsets.Keys)
-            if (Height(x, z) < 0f && terrain.GeneratedHeightAt(x * spacing, z * spacing) >= 0f) sunk.Add((x, z));
+            if (Height(x, z) < Level && terrain.GeneratedHeightAt(x * spacing, z * spacing) >= Level) sunk.Add((x, z));
         if (sunk.Count == 0) return result;
 
         // The sea enters through the sunk cells that touch it.
-        var downhill = new Queue<(int X, int Z)>();
+        var flood = new Queue<(int X, int Z)>();
         foreach (var (x, z) in sunk)
         {
             // A dammed cell never seeds or receives the flood, so it ends up in Dry.
@@ -67,7 +67,7 @@ public sealed class WaterMap
                 if (Sea(x + dx, z + dz))
                 {
                     result._wet[(x, z)] = 0;
-                    downhill.Enqueue((x, z));
+                    flood.Enqueue((x, z));
                     // One sea neighbour is enough, and stopping here enqueues the seed only once.
                     break;
                 }
@@ -75,9 +75,9 @@ public sealed class WaterMap
         }
 
         // And spreads through every sunk cell joined to those, never across a dam.
-        while (downhill.Count > 0)
+        while (flood.Count > 0)
         {
-            var (x, z) = downhill.Dequeue();
+            var (x, z) = flood.Dequeue();
             // The queue is breadth-first over four neighbours, so the first count a cell gets is
             // its fewest steps from a seed: a cell two steps in from one gets 2.
             var wet = result._wet[(x, z)] + 1;
@@ -87,7 +87,7 @@ public sealed class WaterMap
                 // Skipping cells already counted enqueues each only once, so the loop ends.
                 if (!sunk.Contains(n) || dams.Contains(n) || result._wet.ContainsKey(n)) continue;
                 result._wet[n] = wet;
-                downhill.Enqueue(n);
+                flood.Enqueue(n);
             }
         }
 
@@ -99,17 +99,17 @@ public sealed class WaterMap
 
     private static void FillFromLakes(TerrainGenerator terrain, IReadOnlyCollection<(int X, int Z)> dams, WaterMap map)
     {
-        var held = terrain.Edits.Offsets.Keys.ToList();
-        if (held.Count == 0) return;
+        var edited = terrain.Edits.Offsets.Keys.ToList();
+        if (edited.Count == 0) return;
         var spacing = 1f;
 
         float Height(int x, int z) => terrain.HeightAt(x * spacing, z * spacing);
 
         // Only the lakes near the region any edit touches, not the lakes in the world.
-        var minX = held.Min(p => p.Item1) * spacing;
-        var maxX = held.Max(p => p.Item1) * spacing;
-        var minZ = held.Min(p => p.Item2) * spacing;
-        var maxZ = held.Max(p => p.Item2) * spacing;
+        var minX = edited.Min(p => p.X) * spacing;
+        var maxX = edited.Max(p => p.X) * spacing;
+        var minZ = edited.Min(p => p.Z) * spacing;
+        var maxZ = edited.Max(p => p.Z) * spacing;
         // The search box is the edits' bounds grown by 2 on each side: edits from x=5 to 9 search
         // 3 to 11.
         foreach (var lake in terrain.Lakes.Near(minX - 2f, minZ - 2f, maxX + 2f, maxZ + 2f))
@@ -123,7 +123,7 @@ public sealed class WaterMap
             bool Hole((int X, int Z) p) => Height(p.X, p.Z) < level && !Covers(p.X, p.Z)
                 && !dams.Contains(p);
 
-            var cells = new HashSet<(int X, int Z)>(held.Where(Hole));
+            var cells = new HashSet<(int X, int Z)>(edited.Where(Hole));
             var seen = new HashSet<(int X, int Z)>();
             foreach (var c in cells)
             {
@@ -132,7 +132,7 @@ public sealed class WaterMap
                 var piece = new List<(int X, int Z)> { c };
                 // This set marks cells already in the piece. The list grows while the loop below
                 // walks it, gathering the piece over four neighbours.
-                var queue = new HashSet<(int X, int Z)> { c };
+                var inPiece = new HashSet<(int X, int Z)> { c };
                 var reachesLake = false;
                 var leaks = false;
 
@@ -146,7 +146,7 @@ public sealed class WaterMap
                         var n = (X: x + dx, Z: z + dz);
                         if (cells.Contains(n))
                         {
-                            if (queue.Add(n)) piece.Add(n);
+                            if (inPiece.Add(n)) piece.Add(n);
                             continue;
                         }
                         if (dams.Contains(n)) continue;
@@ -176,7 +176,7 @@ public sealed class WaterMap
     public static IEnumerable<(int X, int Z)> Dammed(float minX, float minY, float minZ, float maxX, float maxZ)
     {
         // A block resting at or above sea level dams nothing.
-        if (minY >= 0f) yield break;
+        if (minY >= Level) yield break;
 
         var spacing = 1f;
         // Bounds are rounded to cells and included at both ends: x from 0.4 to 2.6 covers cells 0

@@ -87,9 +87,9 @@ public sealed class WeatherSystem
         float fog = 0, residual = 0;
         if (TerrainNoise.Hash01(day, 91, Seed) < biome.Atmosphere.MorningMist)
         {
-            long night = (long)Math.Floor(worldSeconds / PeriodSeconds);
+            long period = (long)Math.Floor(worldSeconds / PeriodSeconds);
             // Morning fog only forms when the period before the current one was dry.
-            bool dry = Roll(biome, night - 1).Wetness < 0.5f;
+            bool dry = Roll(biome, period - 1).Wetness < 0.5f;
             // Fog rises from 2 to 5 o'clock and clears from 6.5 to 9, at a strength of 0.7 to 1.2.
             float rise = TerrainNoise.SmoothStep(2f, 5f, hours);
             float fade = 1 - TerrainNoise.SmoothStep(6.5f, 9f, hours);
@@ -101,10 +101,10 @@ public sealed class WeatherSystem
         {
             if (Roll(biome, period - back).Wetness < 0.9f) continue;
             if (Enumerable.Range(0, (int)back).Any(k => Roll(biome, period - k).Wetness >= 0.9f)) break;
-            long night = period - back;
+            long stormPeriod = period - back;
             // Half of ended storms leave mist, decided once per storm period.
-            if (TerrainNoise.Hash01((int)night, 93, Seed) >= AfterRainChance) break;
-            float strength = 0.7f + 0.5f * TerrainNoise.Hash01((int)night, 94, Seed);
+            if (TerrainNoise.Hash01((int)stormPeriod, 93, Seed) >= AfterRainChance) break;
+            float strength = 0.7f + 0.5f * TerrainNoise.Hash01((int)stormPeriod, 94, Seed);
             // Counts seconds since the storm period ended. The mist holds fully for one clock hour
             // and is gone at four.
             double since = worldSeconds - (period - back + 1) * PeriodSeconds;
