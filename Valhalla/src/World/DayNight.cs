@@ -53,10 +53,10 @@ public partial class DayNight : Node
 	[System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
 	struct KeyWeights
 	{
-		public float wn;
-		public float wm;
-		public float wd;
-		public float we;
+		public float Night;
+		public float Dawn;
+		public float Noon;
+		public float Dusk;
 	}
 
 	public override void _Ready()
@@ -89,7 +89,7 @@ public partial class DayNight : Node
 		if (Clock == null) return;
 
 		var (night, dawn, noon, dusk) = Clock.TimeWeights();
-		var weights = new KeyWeights { wn = night, wm = dawn, wd = noon, we = dusk };
+		var weights = new KeyWeights { Night = night, Dawn = dawn, Noon = noon, Dusk = dusk };
 		Vector3 sunDir = ToGodot(Clock.SunDirection);
 		Vector3 moonDir = ToGodot(Clock.MoonDirection);
 		float day = Clock.Daylight, dark = Clock.Night;
@@ -157,13 +157,13 @@ public partial class DayNight : Node
 	/// by the same weights in the same order.
 	/// </summary>
 	static Color BlendColor(Color[] keys, Color fallback, ref KeyWeights weights)
-		=> keys == null ? fallback : keys[0] * weights.wn + keys[1] * weights.wm + keys[2] * weights.wd + keys[3] * weights.we;
+		=> keys == null ? fallback : keys[0] * weights.Night + keys[1] * weights.Dawn + keys[2] * weights.Noon + keys[3] * weights.Dusk;
 
 	/// <summary>
 	/// A non-null keys array must hold at least four entries.
 	/// </summary>
 	static float BlendFloat(float[] keys, float fallback, ref KeyWeights weights)
-		=> keys == null ? fallback : keys[0] * weights.wn + keys[1] * weights.wm + keys[2] * weights.wd + keys[3] * weights.we;
+		=> keys == null ? fallback : keys[0] * weights.Night + keys[1] * weights.Dawn + keys[2] * weights.Noon + keys[3] * weights.Dusk;
 
 	static Vector3 ToGodot(System.Numerics.Vector3 v) => new(v.X, v.Y, v.Z);
 

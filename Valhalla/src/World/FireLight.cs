@@ -65,11 +65,11 @@ public partial class FireLight : Node3D
             _spark, _sparkColors, 0.3f * k, (0.3f, 0.9f), 0.15f, (0.5f, 1.3f),
             turbulence: true));
         // The smoke: above the flue when the fire has a chimney, else only at a good size, and caught by the wind.
-        if (SmokeAt is { } up)
+        if (SmokeAt is { } flue)
         {
             // SmokeAt is in the same space as Position, so subtracting Position gives the flue's
             // offset from the fire. The fire's own rotation and scale are not taken out.
-            var emitter = Particles(up - Position, 16, 4f, new Vector2(0.75f, 0.75f), _smoke, _smokeColors,
+            var emitter = Particles(flue - Position, 16, 4f, new Vector2(0.75f, 0.75f), _smoke, _smokeColors,
                 radius: 0.08f, speed: (0.35f, 0.6f), rise: SmokeRise, scale: (0.9f, 1.8f), grow: true);
             // The process material is kept so that _Process can steer its gravity with the wind.
             // Only the smoke emitter is steered this way.

@@ -224,8 +224,8 @@ public static class GrassMeshes
         var root = new Vector3(Mathf.Cos(angle) * r, 0f, Mathf.Sin(angle) * r);
         var direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
         var bend = direction * rng.RandfRange(0.02f, 0.12f) * height; // always leaning
-        var dir2 = rng.Randf() * Mathf.Tau;
-        var across = new Vector3(Mathf.Cos(dir2), 0f, Mathf.Sin(dir2)) * width;
+        var facing = rng.Randf() * Mathf.Tau;
+        var across = new Vector3(Mathf.Cos(facing), 0f, Mathf.Sin(facing)) * width;
         Strip(st, root, bend, height, across, color * 0.5f, color, taper: false);
         if (head == null) return;
         var tipBase = root + bend + Vector3.Up * height;

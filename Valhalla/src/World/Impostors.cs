@@ -21,17 +21,17 @@ public static class Impostors
     /// The square to photograph, and where it starts vertically. The width matches
     /// the canopy, the height is taken at 2:1 but never shorter than the tallest
     /// vertex, plus a small margin.
-    public static (float Size, float CenterY) Frame(Mesh tree)
+    public static (float Size, float BottomY) Frame(Mesh tree)
     {
         var box = tree.GetAabb();
         // Largest horizontal reach from the origin on either axis, so the frame stays centred on
         // the trunk even when the canopy is lopsided.
         float wide = new[] { box.Position.X, box.End.X, box.Position.Z, box.End.Z }.Max(v => Mathf.Abs(v));
-        const float min = -0.3f;
+        const float bottom = -0.3f;
         // Full width times Height/Width gives the height that keeps the 1:2 picture; e.g. reach
         // 1.5 m gives 6 m, against top 8 m minus -0.3 gives 8.3 m, so 8.3 wins.
-        float size = Mathf.Max(box.End.Y - min, wide * 2f * Height / Width);
-        return (size * 1.02f, min);
+        float size = Mathf.Max(box.End.Y - bottom, wide * 2f * Height / Width);
+        return (size * 1.02f, bottom);
     }
 
     /// The impostor as a billboard mesh: one card carrying the baked picture, faded in
@@ -41,7 +41,7 @@ public static class Impostors
         string path = PathOf(kind, variant);
         if (!ResourceLoader.Exists(path)) return null;
 
-        var (size, centerY) = Frame(tree);
+        var (size, bottomY) = Frame(tree);
         // The card is half as wide as tall, matching the 256x512 picture so it isn't stretched.
         float h = size, w = h * Width / Height;
 
@@ -53,8 +53,8 @@ public static class Impostors
         st.Begin(Mesh.PrimitiveType.Triangles);
         // The bottom edge takes v = 1 because image rows run top-down; the card's base sits at the
         // same -0.3 as the camera frame.
-        V(-w / 2, centerY, 0f, 1f); V(w / 2, centerY, 1f, 1f); V(w / 2, centerY + h, 1f, 0f);
-        V(-w / 2, centerY, 0f, 1f); V(w / 2, centerY + h, 1f, 0f); V(-w / 2, centerY + h, 0f, 0f);
+        V(-w / 2, bottomY, 0f, 1f); V(w / 2, bottomY, 1f, 1f); V(w / 2, bottomY + h, 1f, 0f);
+        V(-w / 2, bottomY, 0f, 1f); V(w / 2, bottomY + h, 1f, 0f); V(-w / 2, bottomY + h, 0f, 0f);
         var mesh = st.Commit();
 
         var mat = new ShaderMaterial {
@@ -79,7 +79,7 @@ public static class Impostors
         {
             var tree = TreeMeshes.Build(kind, variant);
             if (tree == null) continue;
-            var (size, centerY) = Frame(tree);
+            var (size, bottomY) = Frame(tree);
 
             var viewport = new SubViewport {
                 Size = new(Width, Height), TransparentBg = true, OwnWorld3D = true,
@@ -108,7 +108,7 @@ public static class Impostors
             viewport.AddChild(instance);
             var camera = new Camera3D {
                 Projection = Camera3D.ProjectionType.Orthogonal, Size = size,
-                Position = new Vector3(0, centerY + size / 2, 60), Far = 200f,
+                Position = new Vector3(0, bottomY + size / 2, 60), Far = 200f,
             };
             viewport.AddChild(camera);
             camera.MakeCurrent();

@@ -236,10 +236,10 @@ public partial class LightningStorm : Node3D
             // it.
             Vector3 heading = (path[Mathf.Min(start + 6, path.Count - 1)] - path[start]).Normalized();
             Vector3 across = heading.Cross(Vector3.Up).Normalized();
-            Vector3 drpath = across.Rotated(heading, random.RandfRange(0, Mathf.Pi * 2));
+            Vector3 sideways = across.Rotated(heading, random.RandfRange(0, Mathf.Pi * 2));
             // A branch runs 25–55% of the straight distance left from its start to the ground.
             float drop = (ground - path[start]).Length() * random.RandfRange(0.25f, 0.55f);
-            Vector3 end = path[start] + (heading + drpath * random.RandfRange(0.45f, 0.9f)).Normalized() * drop;
+            Vector3 end = path[start] + (heading + sideways * random.RandfRange(0.45f, 0.9f)).Normalized() * drop;
             // A branch has 33 points, is 0.55 as wide and bright as the channel, and fades to
             // nothing at its tip.
             Ribbon(tool, Jag(path[start], end, 5, 0.13f, random), width * 0.55f, 0.55f, eye, fade: true);
@@ -390,9 +390,9 @@ public partial class LightningStorm : Node3D
         {
             var (p, grow) = Near(course[i], eye);
             // Central difference inside, one-sided at either end.
-            Vector3 course2 = course[Mathf.Min(i + 1, course.Count - 1)] - course[Mathf.Max(i - 1, 0)];
+            Vector3 tangent = course[Mathf.Min(i + 1, course.Count - 1)] - course[Mathf.Max(i - 1, 0)];
             // Crossing with the view direction turns the strip to face the camera.
-            Vector3 across = course2.Cross(eye - p);
+            Vector3 across = tangent.Cross(eye - p);
             across = across.LengthSquared() < 1e-6f ? Vector3.Right : across.Normalized();
             lefts[i] = p - across * wide * grow / 2;
             rights[i] = p + across * wide * grow / 2;

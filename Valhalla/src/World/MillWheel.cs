@@ -76,17 +76,17 @@ public partial class MillWheel : Node3D
                     new Vector3(0.08f, 0.08f, Radius), -turn, stave);
             Box(st, outward * (Radius - 0.1f), new Vector3(0.72f, 0.05f, 0.34f),
                 -turn, beam);
-            float bt = turn + 0.5f * Mathf.Tau / n;
-            Vector3 bu = new Vector3(0, Mathf.Sin(bt), Mathf.Cos(bt));
+            float rimTurn = turn + 0.5f * Mathf.Tau / n;
+            Vector3 rimOutward = new Vector3(0, Mathf.Sin(rimTurn), Mathf.Cos(rimTurn));
             // Midpoint of the rim chord between two spokes at radius 1.05. The chord is 2·1.05·sin
             // 15° ≈ 0.54, plus 0.06 of overlap.
-            Vector3 m = bu * 1.05f * Mathf.Cos(Mathf.Pi / 12f);
+            Vector3 rimMiddle = rimOutward * 1.05f * Mathf.Cos(Mathf.Pi / 12f);
             foreach (float side in new[] { -0.32f, 0.32f })
-                Box(st, new Vector3(side, 0, 0) + m,
+                Box(st, new Vector3(side, 0, 0) + rimMiddle,
                     new Vector3(0.09f,
                                 0.12f,
                                 2f * 1.05f * Mathf.Sin(Mathf.Pi / 12f) + 0.06f),
-                    -(bt + Mathf.Pi / 2.0f), stave);
+                    -(rimTurn + Mathf.Pi / 2.0f), stave);
         }
         Box(st, Vector3.Zero, new Vector3(Spin, 0.22f, 0.22f), 0, stave);
         st.GenerateNormals();

@@ -37,7 +37,7 @@ public static class ModelCatalog
                 var box = model.GetAabb();
                 // Half the box diagonal, in world units. A 2×2×1 box at baseSize 1.0 gives 1.5.
                 // The 0.3 floor keeps ground and camera sized for tiny or empty meshes.
-                float diameter = Mathf.Max(box.Size.Length() * 0.5f * baseSize, 0.3f);
+                float radius = Mathf.Max(box.Size.Length() * 0.5f * baseSize, 0.3f);
 
                 // The page shows these at 192 px, half size.
                 var viewport = new SubViewport { Size = new Vector2I(Size, Size) };
@@ -69,7 +69,7 @@ public static class ModelCatalog
                 // A small patch of ground (mossy, as wilderness props render) under the model.
                 var ground = new MeshInstance3D
                 {
-                    Mesh = new PlaneMesh { Size = Vector2.One * diameter * 8.0f },
+                    Mesh = new PlaneMesh { Size = Vector2.One * radius * 8.0f },
                     MaterialOverride = new StandardMaterial3D
                     {
                         AlbedoColor = new Color(0.36f, 0.50f, 0.20f), Roughness = 1.0f,
@@ -77,17 +77,17 @@ public static class ModelCatalog
                 };
                 viewport.AddChild(ground);
 
-                // The same baseSize used for diameter and target, so framing matches the drawn
+                // The same baseSize used for radius and target, so framing matches the drawn
                 // size.
                 var prop = new MeshInstance3D { Mesh = model, Scale = Vector3.One * baseSize };
                 prop.RotationDegrees = new Vector3(0, 20, 0);
                 viewport.AddChild(prop);
 
                 var target = new Vector3(0, box.GetCenter().Y * baseSize, 0);
-                float fitDistance = Mathf.Max(diameter * 3.3f, 4.0f);
+                float fitDistance = Mathf.Max(radius * 3.3f, 4.0f);
                 var camera = new Camera3D
                 {
-                    Fov = Mathf.RadToDeg(2.0f * Mathf.Atan(diameter * 1.7f / fitDistance)),
+                    Fov = Mathf.RadToDeg(2.0f * Mathf.Atan(radius * 1.7f / fitDistance)),
                     Far = 500.0f,
                 };
                 viewport.AddChild(camera);

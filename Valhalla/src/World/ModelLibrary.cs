@@ -68,7 +68,7 @@ public sealed class ModelLibrary
 
             // A deposit loads its fracture per variant; its piece colliders come from that fracture,
             // or else from the part hulls in the model file.
-            var pieceMeshes = def.Collider == "parts"
+            var fractures = def.Collider == "parts"
                 ? Enumerable.Range(0, meshes.Count).Select(v =>
                 {
                     var modelPath = def.Folder.StartsWith("licensed/")
@@ -77,7 +77,7 @@ public sealed class ModelLibrary
                     return LoadFracture($"{modelPath}/{def.Id}_{v}");
                 }).ToArray()
                 : null;
-            var fractured = def.Collider == "parts"
+            var partHulls = def.Collider == "parts"
                 ? Enumerable.Range(0, meshes.Count).Select(v =>
                   {
                       var modelPath = def.Folder.StartsWith("licensed/")
@@ -85,7 +85,7 @@ public sealed class ModelLibrary
                           : "res://assets/models/" + def.Folder;
                       // Without a fracture, the part hulls come straight from the variant's model
                       // file.
-                      return pieceMeshes[v]?.Hulls
+                      return fractures[v]?.Hulls
                              ?? PropModels.LoadPartHulls($"{modelPath}/{def.Id}_{v}.glb");
                   }).ToArray()
                 : null;
@@ -94,8 +94,8 @@ public sealed class ModelLibrary
             if (!_byKind.TryGetValue(kind, out var list))
                 _byKind[kind] = list = new List<Family>();
             // By position, the hull arrays go to Parts and the Fracture objects to Fractured.
-            list.Add(new Family(def, meshes.ToArray(), hulls, fractured,
-                pieceMeshes is null || pieceMeshes.All(f => f is null) ? null : pieceMeshes));
+            list.Add(new Family(def, meshes.ToArray(), hulls, partHulls,
+                fractures is null || fractures.All(f => f is null) ? null : fractures));
         }
 
         // Licensed beats handmade when both cover the same prop kind; handmade remains the fallback.

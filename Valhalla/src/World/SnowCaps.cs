@@ -359,8 +359,8 @@ public static class SnowCaps
         {
             var at = P(pa.Item1, pa.Item2);
             var bt = P(pb.Item1, pb.Item2);
-            float lа = Lift(pa.Item1, pa.Item2);
-            float lb = Lift(pb.Item1, pb.Item2);
+            float liftA = Lift(pa.Item1, pa.Item2);
+            float liftB = Lift(pb.Item1, pb.Item2);
             // A corner with two open sides gets the sum of both outward directions (a diagonal).
             // Where they cancel, the edge's own direction is used.
             var oa = outAt[pa].LengthSquared() > 0.01f ? outAt[pa].Normalized() : outward;
@@ -371,12 +371,12 @@ public static class SnowCaps
                 // by the underside depth. Alpha fades from lift to 0 to meet the underside's
                 // alpha.
                 float t0 = k / 6f, t1 = (k + 1) / 6f;
-                Band(at, oa, lа, t0);
-                Band(bt, ob, lb, t0);
-                Band(bt, ob, lb, t1);
-                Band(at, oa, lа, t0);
-                Band(bt, ob, lb, t1);
-                Band(at, oa, lа, t1);
+                Band(at, oa, liftA, t0);
+                Band(bt, ob, liftB, t0);
+                Band(bt, ob, liftB, t1);
+                Band(at, oa, liftA, t0);
+                Band(bt, ob, liftB, t1);
+                Band(at, oa, liftA, t1);
             }
         }
         // Icicle spots: position, length, width.
@@ -458,8 +458,8 @@ public static class SnowCaps
         {
             // Deeper snow reads brighter,
             float depth = 0.85f + 0.15f * Mathf.SmoothStep(0, 2, inside[i, j]);
-            float margin = outOver[i, j] switch { 0 => 1f, 1 => 0.6f, _ => 0.3f }; // darker near the rim
-            return depth * margin;
+            float rimShade = outOver[i, j] switch { 0 => 1f, 1 => 0.6f, _ => 0.3f }; // darker near the rim
+            return depth * rimShade;
         }
 
         Vector3 P(int i, int j) => new(minX + i * sx, cover[i, j], minZ + j * sz);

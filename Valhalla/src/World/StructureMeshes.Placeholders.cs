@@ -94,7 +94,7 @@ public static partial class StructureMeshes
     /// is set (null otherwise), its collision boxes, and whether it holds a hearth the world
     /// lights with a fire (the oven). Unknown items get a plain crate.
     /// </summary>
-    public static (Mesh Mesh, (Vector3 Center, Vector3 Size)[] Colliders, bool Authored) Station(string item, bool placeholder)
+    public static (Mesh Mesh, (Vector3 Center, Vector3 Size)[] Colliders, bool Hearth) Station(string item, bool placeholder)
     {
         var st = Begin();
         var colliders = new List<(Vector3, Vector3)>();

@@ -50,7 +50,7 @@ public static partial class StructureMeshes
     /// The model of a crafting station from <c>res://assets/stations/{item}.glb</c>, with the
     /// placeholder's colliders; the placeholder itself when no model exists.
     /// </summary>
-    public static (Mesh Mesh, (Vector3 Center, Vector3 Size)[] Colliders, bool Authored) Station(string item)
+    public static (Mesh Mesh, (Vector3 Center, Vector3 Size)[] Colliders, bool Hearth) Station(string item)
     {
         if (StationModels.TryGetValue(item, out var mesh) || ResourceLoader.Exists($"res://assets/stations/{item}.glb"))
         {
@@ -58,10 +58,10 @@ public static partial class StructureMeshes
             StationModels[item] = mesh;
             if (mesh is not null)
             {
-                // Colliders and the Authored flag come from the two-argument overload even when
+                // Colliders and the Hearth flag come from the two-argument overload even when
                 // the model supplies the mesh.
                 var fallback = Station(item, true);
-                return (mesh, fallback.Colliders, fallback.Authored);
+                return (mesh, fallback.Colliders, fallback.Hearth);
             }
         }
         return Station(item, true);      // fallback building
@@ -196,9 +196,9 @@ public static partial class StructureMeshes
             case "beam":                                        // hangs with its top at 2 m
             {
                 // The top stays at 2 m whatever the height, so a 0.3 m beam is centred at 1.85 m.
-                var htc = new Vector3(0, 2f - size.Y / 2f, 0);
-                Box(st, htc, size, col);
-                colliders.Add((htc, size));
+                var center = new Vector3(0, 2f - size.Y / 2f, 0);
+                Box(st, center, size, col);
+                colliders.Add((center, size));
                 break;
             }
             case "roof":                                        // a sloped strip from the back wall toward the ridge
@@ -256,12 +256,12 @@ public static partial class StructureMeshes
             case "stairs":
                 // No colliders here; RampOf supplies the slope. Tread i tops out at size.Y * (i +
                 // 1) / 8, so height 2 gives tops from 0.25 m to 2 m.
-                const int ramp = 8;
-                for (int i = 0; i < ramp; i++)
+                const int treads = 8;
+                for (int i = 0; i < treads; i++)
                 {
-                    float rise = size.Y * (i + 1) / ramp;
-                    var c = new Vector3(0, rise - 0.1f, -size.Z / 2 + size.Z * (i + 0.5f) / ramp);
-                    Box(st, c, new Vector3(size.X, 0.2f, size.Z / ramp), col);
+                    float rise = size.Y * (i + 1) / treads;
+                    var c = new Vector3(0, rise - 0.1f, -size.Z / 2 + size.Z * (i + 0.5f) / treads);
+                    Box(st, c, new Vector3(size.X, 0.2f, size.Z / treads), col);
                 }
                 break;
         }
@@ -271,10 +271,10 @@ public static partial class StructureMeshes
     private static (Mesh Mesh, (Vector3 Center, Vector3 Size)[] Colliders) FirePit()
     {
         var st = Begin();
-        const int slats = 8;                                // eight stones in a ring
-        for (int i = 0; i < slats; i++)
+        const int stones = 8;                               // eight stones in a ring
+        for (int i = 0; i < stones; i++)
         {
-            var a = i / (float)slats * Mathf.Pi * 2;
+            var a = i / (float)stones * Mathf.Pi * 2;
             // Stones sit on a 0.9 m ring, each turned by its own angle.
             Box(st, new Vector3(Mathf.Cos(a) * 0.9f, 0.12f, Mathf.Sin(a) * 0.9f),
                 new Vector3(0.45f, 0.3f, 0.35f), Stone, a);

@@ -349,24 +349,24 @@ public partial class TerrainWorld : Node3D
     /// hashed roll and a noise bias.
     private static GrassMeshes.Variant GrassVariant(GroundCoverPlacement t)
     {
-        var near = TerrainNoise.Hash01((int)Mathf.Floor(t.X * 3.1f), (int)Mathf.Floor(t.Z * 2.7f), 9101);
+        var roll = TerrainNoise.Hash01((int)Mathf.Floor(t.X * 3.1f), (int)Mathf.Floor(t.Z * 2.7f), 9101);
         var bias = TerrainNoise.Fbm(t.X / 9f, t.Z / 9f, 2, 9102);
         // Below 1.3 height only reeds or tall grass grow, whatever the biome.
-        if (t.Y < 1.3f) return near < 0.55f ? GrassMeshes.Variant.Reeds : GrassMeshes.Variant.Tall;
+        if (t.Y < 1.3f) return roll < 0.55f ? GrassMeshes.Variant.Reeds : GrassMeshes.Variant.Tall;
         // This is a substring match, so any biome name containing "forest" takes this branch,
         // ahead of openness.
         if (t.Biome.Contains("forest"))
-            return near < 0.3f ? GrassMeshes.Variant.Fern
-                : near < 0.55f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
+            return roll < 0.3f ? GrassMeshes.Variant.Fern
+                : roll < 0.55f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
         if (t.Open > 0.5f)
         {
-            if (bias > 0.25f && near < 0.7f) return GrassMeshes.Variant.Tall;
-            return t.Biome == "meadows" && bias < -0.2f && near < 0.3f
+            if (bias > 0.25f && roll < 0.7f) return GrassMeshes.Variant.Tall;
+            return t.Biome == "meadows" && bias < -0.2f && roll < 0.3f
                 ? GrassMeshes.Variant.Flowers : GrassMeshes.Variant.Short;
         }
-        if (bias > -0.05f) return near < 0.8f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
-        return t.Biome == "meadows" && bias < -0.2f && near < 0.3f ? GrassMeshes.Variant.Flowers
-            : near < 0.45f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
+        if (bias > -0.05f) return roll < 0.8f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
+        return t.Biome == "meadows" && bias < -0.2f && roll < 0.3f ? GrassMeshes.Variant.Flowers
+            : roll < 0.45f ? GrassMeshes.Variant.Tall : GrassMeshes.Variant.Short;
     }
 
     /// One instanced mesh for all placements of a kind in a chunk, each
@@ -496,13 +496,13 @@ public partial class TerrainWorld : Node3D
             }
             else if (IsTree(p.Kind))
             {
-                // Centred at 1.1x and 2.4x tall, the cylinder runs from 0.1x below the base up to
-                // 2.3x.
-                var x = p.Scale * VisualScale(p.Kind);
+                // Centred at 1.1 × scale and 2.4 × scale tall, the cylinder runs from 0.1 × scale
+                // below the base up to 2.3 × scale.
+                var scale = p.Scale * VisualScale(p.Kind);
                 var col = new CollisionShape3D
                 {
-                    Shape = new CylinderShape3D { Radius = TrunkRadius(p.Kind) * p.Scale, Height = 2.4f * x },
-                    Position = new Vector3(p.X, p.Y + 1.1f * x, p.Z) - chunkOrigin,
+                    Shape = new CylinderShape3D { Radius = TrunkRadius(p.Kind) * p.Scale, Height = 2.4f * scale },
+                    Position = new Vector3(p.X, p.Y + 1.1f * scale, p.Z) - chunkOrigin,
                     Disabled = Changes?.IsDepleted(p.Id) == true,
                 };
                 body.AddChild(col);

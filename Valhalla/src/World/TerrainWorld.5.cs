@@ -123,9 +123,9 @@ public partial class TerrainWorld : Node3D
         // calm and about 85 s while snowing. The shelter channel is not faded.
         if (_trailDrift > 2)
         {
-            var wind = Atmosphere?.Current.Particles is { } a
+            var snowing = Atmosphere?.Current.Particles is { } a
                 && a.GetValueOrDefault("snow") > 0.2f;
-            var ease = wind ? 6 : 1;   // falling snow fills a line back in sooner
+            var ease = snowing ? 6 : 1;   // falling snow fills a line back in sooner
             for (var i = 0; i < _trail.Length; i += 4)
             {
                 // The arithmetic is done in int and floored at 0 so a byte never wraps round to
@@ -201,13 +201,13 @@ public partial class TerrainWorld : Node3D
             var at = new Vector2(x, z);
             Stamp(at, Vector2.Right, false, strength);
             // which way: toward the farthest neighbouring tread close by, or right when there is none
-            var say = System.Linq.Enumerable.DefaultIfEmpty(spots
+            var heading = System.Linq.Enumerable.DefaultIfEmpty(spots
                 .Where(o => { var d = o.DistanceTo(at); return d > 0.3f && d < 1.2f; })
                 .Select(o => o - at), Vector2.Right).OrderByDescending(d => d.Length()).First().Normalized();
             // Plus binds tighter than &, so this is the parity of the half-metre cell the tread
             // lies in. The same spot picks the same foot every time it is restamped.
             var side = ((int)Math.Floor(x * 2) + (int)Math.Floor(z * 2) & 1) == 0 ? 0.13f : -0.13f;
-            Stamp(at + new Vector2(-say.Y, say.X) * side, say, true, strength * 0.9f);
+            Stamp(at + new Vector2(-heading.Y, heading.X) * side, heading, true, strength * 0.9f);
         }
         _trailDirty = true;
     }
@@ -382,18 +382,18 @@ public partial class TerrainWorld : Node3D
         get => _waters.Field;
         set
         {
-            var led = new HashSet<Vector2I>();
+            var touched = new HashSet<Vector2I>();
             // The water carries on from what was showing, or starts out still.
             var moving = _waters == null
                 ? MovingWater.Still(value)
                 : _waters.Moving.Next(value, _now);
             // Cells are grouped in 64-cell chunks. Floor puts cell −1 in chunk −1, not 0.
-            void dirty((int, int) cell) { led.Add(new Vector2I((int)Mathf.Floor(cell.Item1 / 64f), (int)Mathf.Floor(cell.Item2 / 64f))); }
+            void dirty((int, int) cell) { touched.Add(new Vector2I((int)Mathf.Floor(cell.Item1 / 64f), (int)Mathf.Floor(cell.Item2 / 64f))); }
             // Mark what the flow, the pits and the moving water touch.
             foreach (var key in value.Flow.Cells.Keys) { dirty(key); }
-            foreach (var z in value.Pits.FromLakes.Keys) { dirty(z); }
+            foreach (var key in value.Pits.FromLakes.Keys) { dirty(key); }
             foreach (var key in moving.Motions.Keys) { dirty(key); }
-            _waters = new Waters(value, led, moving);
+            _waters = new Waters(value, touched, moving);
             // With caves or cave water about, the cave surfaces are stale.
             _caveStale = !_terrain.Caves.IsEmpty || _caveWater.Columns.Count > 0;
         }
@@ -419,8 +419,8 @@ public partial class TerrainWorld : Node3D
     {
         // A point more than 1 m below the open ground counts as being in a cave.
         if (!_terrain.Caves.IsEmpty && p.Y < _terrain.OpenHeightAt(p.X, p.Z) - 1)
-            return _caveWater.LevelAt(new System.Numerics.Vector3(p.X, p.Y + 0.1f, p.Z)) is { } L
-                ? new Water(WaterKind.Cave, L, L - p.Y) : null;
+            return _caveWater.LevelAt(new System.Numerics.Vector3(p.X, p.Y + 0.1f, p.Z)) is { } level
+                ? new Water(WaterKind.Cave, level, level - p.Y) : null;
         return WaterAt(p.X, p.Z);
     }
 

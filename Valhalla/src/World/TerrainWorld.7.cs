@@ -17,21 +17,21 @@ public partial class TerrainWorld : Node3D
 		float[] Biome,
 		int[] Indices)
 	{
-		private float[] zg = Biome;
-		private int[] zh = Indices;
+		private float[] _biome = Biome;
+		private int[] _indices = Indices;
 
 		public float[] Biome
 		{
-			get => zg;
+			get => _biome;
 			// Init-only, so the array reference is fixed after construction or a with-expression,
 			// though its elements stay writable.
-			init => zg = value;
+			init => _biome = value;
 		}
 
 		public int[] Indices
 		{
-			get => zh;
-			init => zh = value;
+			get => _indices;
+			init => _indices = value;
 		}
 	}
 

@@ -24,5 +24,5 @@ public partial class TerrainWorld : Node3D
     /// The standing water, the cells it has run through and the live source's
     /// stream together, so one value carries all three.
     /// </summary>
-    sealed record Waters(WaterField Field, HashSet<Vector2I> Led, MovingWater Moving);
+    sealed record Waters(WaterField Field, HashSet<Vector2I> Touched, MovingWater Moving);
 }

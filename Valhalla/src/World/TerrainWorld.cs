@@ -158,31 +158,31 @@ public partial class TerrainWorld : Node3D
             var all = group.ToList();
             if (_library.Draws(group.Key))
                 // One MultiMesh per model the library picks for the placements.
-                foreach (var scene in all.GroupBy(p => { var choice = Pick(p); return (choice.Family, choice.Variant); }))
-                    node.AddChild(BuildProps(group.Key, scene.ToList(), node.Position, scene.Key.Family.Variants[scene.Key.Variant],
+                foreach (var byModel in all.GroupBy(p => { var choice = Pick(p); return (choice.Family, choice.Variant); }))
+                    node.AddChild(BuildProps(group.Key, byModel.ToList(), node.Position, byModel.Key.Family.Variants[byModel.Key.Variant],
                         1f, 0f, 0f, p => Pick(p).Size));
             else if (_cardTrees.TryGetValue(group.Key, out var cards))
                 // Each tree picks one of its kind's card variants by its hash.
-                foreach (var field in all.GroupBy(p => Mathf.Min((int)(TreeHash(p.Id, 3u) * cards.Length), cards.Length - 1)))
+                foreach (var byCard in all.GroupBy(p => Mathf.Min((int)(TreeHash(p.Id, 3u) * cards.Length), cards.Length - 1)))
                 {
-                    var picture = _impostors[group.Key][field.Key];
+                    var picture = _impostors[group.Key][byCard.Key];
                     // With a picture, the cards stop Slack past where the picture starts at
                     // ToPicture.X - Slack. The two bands overlap, so no distance shows neither.
                     float drop = picture == null ? 0f : TreeMeshes.ToPicture.Y + Slack;
                     if (_cardTreesFar.TryGetValue(group.Key, out var far))
                     {
                         // The card up to the handover, the far panel beyond it.
-                        node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, cards[field.Key],
+                        node.AddChild(BuildProps(group.Key, byCard.ToList(), node.Position, cards[byCard.Key],
                             1f, 0f, TreeMeshes.HandOver.Y + Slack, null, vary: true, crossFade: true));
-                        node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, far[field.Key],
+                        node.AddChild(BuildProps(group.Key, byCard.ToList(), node.Position, far[byCard.Key],
                             1f, Mathf.Max(TreeMeshes.HandOver.X - Slack, 0f), drop, null, vary: true, crossFade: true));
                     }
                     else
-                        node.AddChild(BuildProps(group.Key, field.ToList(), node.Position, cards[field.Key],
+                        node.AddChild(BuildProps(group.Key, byCard.ToList(), node.Position, cards[byCard.Key],
                             1f, 0f, drop, vary: true, crossFade: true));
                     if (picture != null)
                     {
-                        var printed = BuildProps(group.Key, field.ToList(), node.Position, picture,
+                        var printed = BuildProps(group.Key, byCard.ToList(), node.Position, picture,
                             1f, Mathf.Max(TreeMeshes.ToPicture.X - Slack, 0f), 0f, null, vary: true, crossFade: true, picture: true);
                         // The far picture casts no shadow.
                         printed.CastShadow = GeometryInstance3D.ShadowCastingSetting.Off;
@@ -213,18 +213,18 @@ public partial class TerrainWorld : Node3D
         // is in the anchor group.
         if (data.Caves is { } caves)
         {
-            var cambrico = new Godot.Collections.Array();
-            cambrico.Resize((int)Mesh.ArrayType.Max);
-            cambrico[(int)Mesh.ArrayType.Vertex] = caves.Vertices;
-            cambrico[(int)Mesh.ArrayType.Normal] = caves.Normals;
-            cambrico[(int)Mesh.ArrayType.Color] = caves.Colors;
-            cambrico[(int)Mesh.ArrayType.TexUV] = caves.Shore;
-            cambrico[(int)Mesh.ArrayType.TexUV2] = caves.Bedrock;
-            cambrico[(int)Mesh.ArrayType.Custom0] = caves.Floor;
-            cambrico[(int)Mesh.ArrayType.Custom1] = caves.Biome;
-            cambrico[(int)Mesh.ArrayType.Index] = caves.Indices;
+            var caveArrays = new Godot.Collections.Array();
+            caveArrays.Resize((int)Mesh.ArrayType.Max);
+            caveArrays[(int)Mesh.ArrayType.Vertex] = caves.Vertices;
+            caveArrays[(int)Mesh.ArrayType.Normal] = caves.Normals;
+            caveArrays[(int)Mesh.ArrayType.Color] = caves.Colors;
+            caveArrays[(int)Mesh.ArrayType.TexUV] = caves.Shore;
+            caveArrays[(int)Mesh.ArrayType.TexUV2] = caves.Bedrock;
+            caveArrays[(int)Mesh.ArrayType.Custom0] = caves.Floor;
+            caveArrays[(int)Mesh.ArrayType.Custom1] = caves.Biome;
+            caveArrays[(int)Mesh.ArrayType.Index] = caves.Indices;
             var cave = new ArrayMesh();
-            cave.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, cambrico, null, null, FloorFormat);
+            cave.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, caveArrays, null, null, FloorFormat);
             node.AddChild(new MeshInstance3D { Name = "Cave", Mesh = cave, MaterialOverride = _groundMaterial });
             var caveBody = new StaticBody3D { Name = CaveBodyName };
             // Only the cave collider joins the anchor group; the chunk's ground body does not.

@@ -140,15 +140,15 @@ public static partial class TreeMeshes
 
         // Trunk builds only along +Y, so trunk and limbs are built upright in their own tool and
         // appended once through lay.
-        var pl = Begin();
-        Trunk(pl, length, radius, rng, Vector3.Zero, flare: true);
+        var upright = Begin();
+        Trunk(upright, length, radius, rng, Vector3.Zero, flare: true);
         for (int i = 0; i < 4; i++)
         {
             float at = rng.RandfRange(length * 0.3f, length * 0.9f);
             float h = rng.Randf() * Tau;
-            Limb(pl, new Vector3(0f, at, 0f), new Vector3(Cos(h), 0.4f, Sin(h)).Normalized(), rng.RandfRange(0.4f, 1.2f), radius * 0.25f);
+            Limb(upright, new Vector3(0f, at, 0f), new Vector3(Cos(h), 0.4f, Sin(h)).Normalized(), rng.RandfRange(0.4f, 1.2f), radius * 0.25f);
         }
-        bark.AppendFrom(pl.Commit(), 0, lay);
+        bark.AppendFrom(upright.Commit(), 0, lay);
 
         for (int i = 0; i < 14; i++)
         {
@@ -194,8 +194,8 @@ public static partial class TreeMeshes
             Vertex(ring, c0, Uv(c0), Vector3.Up, face);
         }
 
-        var (trunk, top2) = BarkOf(kind);
-        return Commit(bark, ring, trunk, "stump_top", footTexture: top2);
+        var (trunk, foot) = BarkOf(kind);
+        return Commit(bark, ring, trunk, "stump_top", footTexture: foot);
     }
 
     /// <summary>
@@ -235,7 +235,7 @@ public static partial class TreeMeshes
     }
 
     /// The bark texture of a kind's cut wood, and the foot texture that goes with it.
-    private static (string Trunk, string Pad) BarkOf(PropKind kind) => kind switch
+    private static (string Trunk, string Foot) BarkOf(PropKind kind) => kind switch
     {
         PropKind.Oak => ("bark_oak_painted", "bark_oak_moss"),
         PropKind.Beech or PropKind.SmallBeech => ("bark_beech_painted", null),
@@ -317,12 +317,12 @@ public static partial class TreeMeshes
                 // vertical rows.
                 float heading = a / (float)armsThisWhorl * Tau + w * 0.9f + rng.RandfRange(-0.3f, 0.3f);
                 var dir = new Vector3(Cos(heading), 0f, Sin(heading));
-                float wet = Lerp(0.6f, 1.05f, t) * rng.RandfRange(0.88f, 1.08f);
+                float shade = Lerp(0.6f, 1.05f, t) * rng.RandfRange(0.88f, 1.08f);
                 // Sag is scaled by 1 − t, so it falls to zero at the top whorl and only the low
                 // boughs droop.
                 Bough(needles, AxisAt(y) + dir * radius * 0.4f, dir,
                     armLength * rng.RandfRange(0.8f, 1.15f), pitch + rng.RandfRange(-0.08f, 0.08f),
-                    sag * (1f - t) * rng.RandfRange(0.7f, 1.3f), wet, rng.RandiRange(0, 2));
+                    sag * (1f - t) * rng.RandfRange(0.7f, 1.3f), shade, rng.RandiRange(0, 2));
             }
         }
 
@@ -694,13 +694,13 @@ public static partial class TreeMeshes
             var dir = (outward.Normalized() + RandomInSphere(rng) * 0.5f + Vector3.Up * lift).Normalized();
             var tilt = dir.Cross(RandomInSphere(rng)).Normalized() * reach * 0.5f;
             var tip = p + dir * reach;
-            // wet runs from 0.6 at 4 up to 1.05 at the top, so the crown is darker low down.
-            float wet = Lerp(0.6f, 1.05f, Clamp((p.Y - 4f) / (height - 4f), 0f, 1f)) * rng.RandfRange(0.9f, 1.06f);
+            // shade runs from 0.6 at 4 up to 1.05 at the top, so the crown is darker low down.
+            float shade = Lerp(0.6f, 1.05f, Clamp((p.Y - 4f) / (height - 4f), 0f, 1f)) * rng.RandfRange(0.9f, 1.06f);
             // Normals point from the crown's middle through the card's centre, so the crown shades
             // as one rounded mass rather than card by card.
             var fromTop = (p + dir * reach * 0.5f - middle).Normalized();
             // Vertex alpha is 0 at the card's foot and 1 at its tip.
-            Color at0 = new(wet, wet, wet * 0.95f, 0f), at1 = new(wet, wet, wet * 0.95f, 1f);
+            Color at0 = new(shade, shade, shade * 0.95f, 0f), at1 = new(shade, shade, shade * 0.95f, 1f);
             Vertex(leaves, p - tilt, new(0f, 1f), fromTop, at0);
             Vertex(leaves, tip - tilt, new(0f, 0f), fromTop, at1);
             Vertex(leaves, tip + tilt, new(1f, 0f), fromTop, at1);
@@ -852,11 +852,11 @@ public static partial class TreeMeshes
             float t = w / (whorls - 1f);
             float y = height * Lerp(0.28f, 0.9f, t) + rng.RandfRange(-0.04f, 0.04f) * height;
             int arms = t > 0.85f ? rng.RandiRange(2, 3) : rng.RandiRange(3, 4);
-            float zero = w * 2.4f + rng.Randf() * 0.5f;
+            float whorlHeading = w * 2.4f + rng.Randf() * 0.5f;
 
             for (int a = 0; a < arms; a++)
             {
-                float heading = zero + a / (float)arms * Tau + rng.RandfRange(-0.25f, 0.25f);
+                float heading = whorlHeading + a / (float)arms * Tau + rng.RandfRange(-0.25f, 0.25f);
                 var dir = new Vector3(Cos(heading), 0f, Sin(heading));
                 float size = height * Lerp(0.2f, 0.07f, Pow(t, 1.3f)) * rng.RandfRange(0.8f, 1.1f) * (w == 0 ? 0.8f : 1f);
 
@@ -912,15 +912,15 @@ public static partial class TreeMeshes
         var lean = new Vector3(rng.RandfRange(-0.4f, 0.4f), 0f, rng.RandfRange(-0.4f, 0.4f));
 
         // The trunk: a flared foot and a short, thick bole up to the fork.
-        var road = new List<Vector3>
+        var path = new List<Vector3>
         {
             new(0f, -1f, 0f), new(0f, 0.4f, 0f), new(0f, 1.8f, 0f),
             lean * 0.5f + new Vector3(0f, fork * 0.6f, 0f), lean + new Vector3(0f, fork, 0f),
         };
         // Ten sides near and eight far; the texture wraps twice round the thick bole.
-        Tube(bark, road, [r0 * 1.9f, r0 * 1.3f, r0, r0 * 0.92f, r0 * 0.85f], far ? 8 : 10, 2);
+        Tube(bark, path, [r0 * 1.9f, r0 * 1.3f, r0, r0 * 0.92f, r0 * 0.85f], far ? 8 : 10, 2);
 
-        var top = road[^1];
+        var top = path[^1];
         var sprays = new List<(Vector3 A, Vector3 B)>();
 
         // The limbs: spread round the fork, each rising more steeply as it goes out.
@@ -931,16 +931,16 @@ public static partial class TreeMeshes
             var outDir = new Vector3(Cos(h), 0f, Sin(h));
             float limbLength = height * rng.RandfRange(0.32f, 0.45f);
             // Limbs leave up to 15% of the fork height below the top of the bole.
-            var k = top + Vector3.Down * rng.RandfRange(0f, fork * 0.15f);
-            var limbPath = new List<Vector3> { k };
+            var point = top + Vector3.Down * rng.RandfRange(0f, fork * 0.15f);
+            var limbPath = new List<Vector3> { point };
             for (int i = 1; i <= 4; i++)
             {
                 float u = i / 4f;
                 var wander = outDir.Cross(Vector3.Up) * rng.RandfRange(-1f, 1f) * limbLength * 0.08f;
                 // Each step goes out a quarter of the limb and up 0.1 + 0.22·u² of it, so the rise
                 // climbs from about 0.11 to 0.32 of the length: the limb steepens as it goes out.
-                k += outDir * limbLength / 4f + Vector3.Up * limbLength * (0.1f + 0.22f * u * u) + wander;
-                limbPath.Add(k);
+                point += outDir * limbLength / 4f + Vector3.Up * limbLength * (0.1f + 0.22f * u * u) + wander;
+                limbPath.Add(point);
             }
             Tube(bark, limbPath, [r0 * 0.6f, r0 * 0.42f, r0 * 0.28f, r0 * 0.15f, r0 * 0.04f], far ? 5 : 7);
             for (int s = 1; s < limbPath.Count; ++s)
@@ -949,9 +949,9 @@ public static partial class TreeMeshes
 
         // Boughs climbing out of the fork into the middle of the crown.
         int forks = rng.RandiRange(3, 4);
-        for (int fkI = 0; fkI < forks; fkI++)
+        for (int i = 0; i < forks; i++)
         {
-            var heading2 = (fkI + 0.5f + rng.RandfRange(-0.3f, 0.3f)) / forks * Tau;
+            var heading2 = (i + 0.5f + rng.RandfRange(-0.3f, 0.3f)) / forks * Tau;
             var out2 = new Vector3(Cos(heading2), 0f, Sin(heading2));
             float bough = height - fork;
             var root = top + out2 * height * 0.06f + Vector3.Up * bough * 0.35f + RandomInSphere(rng) * 0.6f;
@@ -994,26 +994,26 @@ public static partial class TreeMeshes
         }
 
         // The canopy proper: leaf cards all over the wood above the fork.
-        var outer = new Vector3(lean.X, height * 0.62f, lean.Z);
-        int needlesN = far ? 80 : 230;
+        var crownMiddle = new Vector3(lean.X, height * 0.62f, lean.Z);
+        int cards = far ? 80 : 230;
         float fill = far ? 1.75f : 1.4f;
-        for (int i = 0; i < needlesN; i++)
+        for (int i = 0; i < cards; i++)
         {
             var (a, b) = sprays[rng.RandiRange(0, sprays.Count - 1)];
             var p = a.Lerp(b, rng.RandfRange(0.25f, 1f));
             // Points less than 1 above the fork are redrawn without counting.
             if (p.Y < fork + 1f) { i--; continue; }
             float reach = rng.RandfRange(3.6f, 5f) * fill;
-            var rompOut = new Vector3(p.X - outer.X, 0f, p.Z - outer.Z);
-            if (rompOut.LengthSquared() < 0.01f) rompOut = new(rng.RandfRange(-1f, 1f), 0f, rng.RandfRange(-1f, 1f));
+            var outward = new Vector3(p.X - crownMiddle.X, 0f, p.Z - crownMiddle.Z);
+            if (outward.LengthSquared() < 0.01f) outward = new(rng.RandfRange(-1f, 1f), 0f, rng.RandfRange(-1f, 1f));
             // lift runs from −0.1 at the fork to 0.9 at the top, so high cards point upward.
             float lift = Lerp(-0.1f, 0.9f, Clamp((p.Y - fork) / (height - fork), 0f, 1f));
-            var dir = (rompOut.Normalized() + RandomInSphere(rng) * 0.5f + Vector3.Up * lift).Normalized();
+            var dir = (outward.Normalized() + RandomInSphere(rng) * 0.5f + Vector3.Up * lift).Normalized();
             var tilt = dir.Cross(RandomInSphere(rng)).Normalized() * reach * 0.5f;
             var tip = p + dir * reach;
-            float wet = Lerp(0.58f, 1.05f, Clamp((p.Y - fork) / (height - fork), 0f, 1f)) * rng.RandfRange(0.9f, 1.06f);
-            var fromTop = (p + dir * reach * 0.5f - outer).Normalized();
-            Color at0 = new(wet, wet, wet * 0.95f, 0f), at1 = new(wet, wet, wet * 0.95f, 1f);
+            float shade = Lerp(0.58f, 1.05f, Clamp((p.Y - fork) / (height - fork), 0f, 1f)) * rng.RandfRange(0.9f, 1.06f);
+            var fromTop = (p + dir * reach * 0.5f - crownMiddle).Normalized();
+            Color at0 = new(shade, shade, shade * 0.95f, 0f), at1 = new(shade, shade, shade * 0.95f, 1f);
             Vertex(leaves, p - tilt, new(0f, 1f), fromTop, at0);
             Vertex(leaves, tip - tilt, new(0f, 0f), fromTop, at1);
             Vertex(leaves, tip + tilt, new(1f, 0f), fromTop, at1);

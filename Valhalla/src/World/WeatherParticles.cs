@@ -271,11 +271,11 @@ public partial class WeatherParticles : Node3D
             var sz = focus.Z + Mathf.Sin(angle) * radius;
             // Land on the cover above the spot, so a roof takes the splash instead of the
             // floor under it; the ground where nothing is above.
-            float rainHeight;
+            float coverHeight;
             var space = GetWorld3D()?.DirectSpaceState;
-            rainHeight = space != null ? Cast(space, sx, sz, focus.Y) : Uncovered;
+            coverHeight = space != null ? Cast(space, sx, sz, focus.Y) : Uncovered;
             // A splash never sits below height 0, whatever the cover or ground reads.
-            var sy = Mathf.Max(rainHeight > Uncovered ? rainHeight : Ground(sx, sz), 0f);
+            var sy = Mathf.Max(coverHeight > Uncovered ? coverHeight : Ground(sx, sz), 0f);
             multimesh.SetInstanceTransform(i, new Transform3D(Basis.Identity, new Vector3(sx, sy, sz)));
             multimesh.SetInstanceCustomData(i, new Color(phase, _splashRandom.Randf(), 0f, 0f));
         }
