@@ -54,8 +54,7 @@ public static class SnowCaps
     {
         // Only successful results are cached; a def without a ramp is retried each call.
         if (Roofs.TryGetValue(def.Item, out var m)) return m;
-        var any = StructureMeshes.RampOf(def, out var size);
-        if (any is not { } ramp) return null;
+        if (StructureMeshes.RampOf(def, out var size) is not { } ramp) return null;
         // Maps corners in -1..1 onto the box's top face in ramp space.
         Vector3 C(float x, float z) => ramp * new Vector3(x * size.X / 2, size.Y / 2, z * size.Z / 2);
         var st = new SurfaceTool();

@@ -317,8 +317,7 @@ public static partial class StructureMeshes
 
     private static void Box(SurfaceTool st, Vector3 center, Vector3 size, Color color, float rotationY = 0)
     {
-        var wood = new Basis(Vector3.Up, rotationY);
-        var basis = wood;
+        var basis = new Basis(Vector3.Up, rotationY);
         var h = size / 2;
         Vector3 P(float x, float y, float z) => center + (basis * new Vector3(x * h.X, y * h.Y, z * h.Z));
         // The top is lightened and the ±Z faces darkened as baked shading; boxes are open

@@ -37,8 +37,8 @@ public partial class TerrainWorld : Node3D
         const float res = TrailPixels / TrailSize;
         foreach (var drawn in _roofs)
         {
-            if (!((Node)drawn).IsInsideTree() || drawn.Mesh == null) continue;
-            var box = ((Node3D)drawn).GlobalTransform * drawn.Mesh.GetAabb();
+            if (!drawn.IsInsideTree() || drawn.Mesh == null) continue;
+            var box = drawn.GlobalTransform * drawn.Mesh.GetAabb();
             // A 0.3 m margin lets shelter reach a little past the roof outline.
             var ox = box.Position.X - 0.3f; var ex = box.End.X + 0.3f;
             var oz = box.Position.Z - 0.3f; var ez = box.End.Z + 0.3f;
@@ -74,8 +74,7 @@ public partial class TerrainWorld : Node3D
     public bool SnowLiesAt(float x, float z, float y)
     {
         if (Snow == null) return false;
-        var b = _terrain.BiomeAt(x, z).Id;
-        var i = _biomeIndex.GetValueOrDefault(b, -1);
+        var i = _biomeIndex.GetValueOrDefault(_terrain.BiomeAt(x, z).Id, -1);
         // This test is stricter than SnowLevelAt: the amount must be over 0.4, and the point must
         // be 0.5 above the line.
         return i >= 0 && _snowLines[i].Y > 0.4f
@@ -273,8 +272,7 @@ public partial class TerrainWorld : Node3D
     float SnowLevelAt(Vector3 at)
     {
         if (Snow == null) return 0;
-        var id = _terrain.BiomeAt(at.X, at.Z).Id;
-        var i = _biomeIndex.GetValueOrDefault(id, -1);
+        var i = _biomeIndex.GetValueOrDefault(_terrain.BiomeAt(at.X, at.Z).Id, -1);
         if (i < 0) return 0;
         // Build-up ramps from 0 at 0.6 below the snow line to full at 0.6 above it. The amount
         // reaches full at 0.625, so an amount of 0.5 gives 0.8.
@@ -322,12 +320,12 @@ public partial class TerrainWorld : Node3D
                 // The check repeats every 4 to 4.7 s. It is staggered by hash so the caps do not
                 // all cast their rays on the same frame.
                 cap.NextRoofCheck = now + 4 + (cap.GetHashCode() & 7) * 0.1;
-                (cap.Drawn as GeometryInstance3D)?.SetInstanceShaderParameter("snow_cover", cap.Roofed ? 0f : 1f);
+                cap.Drawn?.SetInstanceShaderParameter("snow_cover", cap.Roofed ? 0f : 1f);
             }
             cap.Cap.Visible = !cap.Roofed;
             // Under a roof, Level stays 0, so HeavySnowOn is false there.
             cap.Level = cap.Roofed ? 0 : level;
-            (cap.Cap as GeometryInstance3D).SetInstanceShaderParameter("snow_level", level);
+            cap.Cap.SetInstanceShaderParameter("snow_level", level);
             // Straws are only buried once the snow shows and its level is over 0.25.
             Bury(cap, cap.Cap.Visible && level > 0.25f);
         }
@@ -344,7 +342,7 @@ public partial class TerrainWorld : Node3D
         foreach (var straw in cap.Straws)
         {
             if (GodotObject.IsInstanceValid(straw))
-                (straw as GeometryInstance3D).SetInstanceShaderParameter("straw_bury", depth);
+                straw.SetInstanceShaderParameter("straw_bury", depth);
         }
     }
     void UpdateHeat(double delta)
