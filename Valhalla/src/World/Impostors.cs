@@ -75,7 +75,7 @@ public static class Impostors
 
         string folder = ProjectSettings.GlobalizePath("res://assets/foliage");
         foreach (var kind in Kinds)
-        for (int variant = 0; variant < 6; variant++)
+        for (int variant = 0; variant < TreeMeshes.Variants; variant++)
         {
             var tree = TreeMeshes.Build(kind, variant);
             if (tree == null) continue;

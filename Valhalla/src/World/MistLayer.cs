@@ -49,8 +49,8 @@ public partial class MistLayer : MultiMeshInstance3D
     {
         if (_terrain == null || Focus == null || Multimesh == null) return;
         Vector3 focus = Focus.GlobalPosition;
-        (int, int) centre = ((int)Mathf.Floor(focus.X / 56f),
-                             (int)Mathf.Floor(focus.Z / 56f));
+        (int, int) centre = ((int)Mathf.Floor(focus.X / MistBanks.CellSize),
+                             (int)Mathf.Floor(focus.Z / MistBanks.CellSize));
         float amount = Amount();
         // the banks only change when the focus moves to another cell or the weather changes the amount noticeably
         if (centre == _centre && Mathf.Abs(amount - _shown) < 0.01f) return;

@@ -35,8 +35,8 @@ public partial class TerrainWorld : Node3D
         // times 16), so each block is meshed by exactly one chunk.
         foreach (var block in caves.Blocks.ToList())
         {
-            float blockX = block.Item1 * 16f;
-            float blockZ = block.Item3 * 16f;
+            float blockX = block.Item1 * CaveGround.BlockSize;
+            float blockZ = block.Item3 * CaveGround.BlockSize;
             if (blockX < originX || blockX >= originX + ChunkSize || blockZ < originZ || blockZ >= originZ + ChunkSize)
                 continue;
 
@@ -231,7 +231,7 @@ public partial class TerrainWorld : Node3D
         {
             uint seed = _terrain.Seed + 9400u;
             var candidates = l.Cells
-                .Select(c => (X: c.Item1 * 2f, Z: c.Item2 * 2f))
+                .Select(c => (X: c.Item1 * Lakes.Step, Z: c.Item2 * Lakes.Step))
                 .Where(p =>
                 {
                     float depth = l.Level - _terrain.HeightAt(p.X, p.Z);

@@ -160,7 +160,7 @@ public partial class TerrainWorld : Node3D
     {
         // Scans every 2.5-unit scatter cell under the square around (x, z). With a reach of 5 and
         // x = 10, columns 2 to 6 are visited.
-        const float cell = 2.5f;
+        const float cell = VegetationScatter.CellSize;
         var from = Mathf.FloorToInt((x - StrikeReach) / cell);
         var to = Mathf.FloorToInt((x + StrikeReach) / cell);
         var cz0 = Mathf.FloorToInt((z - StrikeReach) / cell);

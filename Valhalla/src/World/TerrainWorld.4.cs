@@ -396,7 +396,7 @@ public partial class TerrainWorld : Node3D
                 var (x, y, z) = log.PieceCenter3(piece);
                 var p = new Vector3(x, y + log.Radius * 0.5f, z); // half a radius above the piece's centre
                 // Pieces over 40 away or behind the camera are not picked.
-                if (!(camera.GlobalPosition.DistanceTo(p) > 40) && !camera.IsPositionBehind(p))
+                if (!(camera.GlobalPosition.DistanceTo(p) > PickDistance) && !camera.IsPositionBehind(p))
                 {
                     float d = camera.UnprojectPosition(p).DistanceTo(screen);
                     // The threshold shrinks to each hit, so the nearest piece on screen wins.
