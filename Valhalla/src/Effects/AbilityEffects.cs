@@ -232,8 +232,8 @@ public static class AbilityEffects
         };
         var ramp = new Gradient();
         ramp.SetColor(0, color);                          // bright
-        ramp.AddPoint(0.6f, color with { A = 0.85f });
         ramp.SetColor(1, color.Darkened(0.2f) with { A = 0f }); // darker, fading out
+        ramp.AddPoint(0.6f, color with { A = 0.85f });
         return new CpuParticles3D
         {
             Amount = amount,
